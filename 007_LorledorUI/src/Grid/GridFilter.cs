@@ -24,6 +24,15 @@ public sealed record GridFilter(
     /// </summary>
     public static GridFilter AnyOf(IEnumerable<object> values) => new(GridFilterKind.AnyOf, Values: values.ToList());
 
+    /// <summary>A date inside any of the named periods (<see cref="DatePeriods"/> keys).</summary>
+    public static GridFilter InPeriods(IEnumerable<string> periods) => new(GridFilterKind.InPeriods, Values: periods.ToList());
+
+    /// <summary>Only empty cells.</summary>
+    public static GridFilter Blanks() => new(GridFilterKind.IsEmpty);
+
+    /// <summary>Only cells holding something.</summary>
+    public static GridFilter NotBlanks() => new(GridFilterKind.IsNotEmpty);
+
     /// <summary>Between low and high (order-insensitive – a backwards range still filters).</summary>
     public static GridFilter Between(object low, object high) =>
         GridDataView.CompareValues(low, high) <= 0
@@ -122,9 +131,9 @@ public sealed record GridFilter(
             // ≥ and ≤ before their single-char prefixes.
             foreach (var (prefix, kind) in new[]
             {
-                (" >= ", GridFilterKind.GreaterOrEqual), (" <= ", GridFilterKind.LessOrEqual),
-                (" <> ", GridFilterKind.NotEquals), (" > ", GridFilterKind.Greater),
-                (" < ", GridFilterKind.Less), (" = ", GridFilterKind.Equals),
+                (">=", GridFilterKind.GreaterOrEqual), ("<=", GridFilterKind.LessOrEqual),
+                ("<>", GridFilterKind.NotEquals), (">", GridFilterKind.Greater),
+                ("<", GridFilterKind.Less), ("=", GridFilterKind.Equals),
             })
             {
                 if (text.StartsWith(prefix, StringComparison.Ordinal))

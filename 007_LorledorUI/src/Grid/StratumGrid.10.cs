@@ -151,11 +151,11 @@ public partial class StratumGrid : Control
             _dataSource = value;
             View.SetSource(value);
             // Bind each field of the source to a column, adding a column where none exists yet.
-            foreach (var field in View.Fields)
+            foreach (var f in View.Fields)
             {
-                var existing = Columns[field.Name];
-                if (existing is null) Columns.AddFor(field);
-                else existing.Attach(field);
+                var existing = Columns[f.Name];
+                if (existing is null) Columns.AddFor(f);
+                else existing.Attach(f);
             }
             _selected.Clear();
             _focused = -1;

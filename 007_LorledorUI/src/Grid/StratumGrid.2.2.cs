@@ -57,6 +57,7 @@ public partial class StratumGrid : Control
 
             object? value = GetRowCellValue(row, column);
             var cellAppearance = style.Clone();
+            ApplyRules(row, column, value, cellAppearance);
             RowCellStyle?.Invoke(this, new StratumGridCellStyleEventArgs(row, column, value, cellAppearance));
 
             var custom = new StratumGridCustomDrawCellEventArgs(this, g, row, column, value,
@@ -148,7 +149,7 @@ public partial class StratumGrid : Control
 
         if (info.GroupSummaries is not null)
             foreach (var (summary, sValue) in info.GroupSummaries)
-                if (summary.InGroups && summary.Type != StratumGridSummaryItemType.None)
+                if (summary.InGroups)
                     text += "   " + summary.Text(sValue);
 
         using var groupFont = new Font(Font, FontStyle.Bold);
@@ -195,7 +196,7 @@ public partial class StratumGrid : Control
     {
         base.OnMouseDown(e);
         CloseEditor(true);
-        Focus();
+        if (TakesFocusOnClick) Focus();
 
         if (FilterMouseDown(e))
             return;

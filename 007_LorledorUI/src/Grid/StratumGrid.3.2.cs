@@ -6,7 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using Lorledor.Themes;
 using Lorledor.UI;
 
 namespace Lorledor.UI.Grid;
@@ -214,7 +213,7 @@ public partial class StratumGrid : Control
 
     public void ShowEditor(int row, StratumGridColumn column, string? typed = null)
     {
-        CloseEditor(keep: true);
+        CloseEditor(accept: true);
         if (!MayEdit(row, column)) return;
 
         MakeVisible(row);
@@ -292,7 +291,7 @@ public partial class StratumGrid : Control
         // The close on leaving is deferred until the input queue has drained, so a focus move is
         // judged once it has landed and an editor that still holds the focus stays open.
         var mine = editor;
-        editor.Leave += (_, _) => BeginInvoke(() => { if (_editor == mine) CloseEditor(keep: true); });
+        editor.Leave += (_, _) => BeginInvoke(() => { if (_editor == mine) CloseEditor(accept: true); });
         Controls.Add(editor);
         editor.BringToFront();
         editor.Focus();
@@ -301,7 +300,7 @@ public partial class StratumGrid : Control
     // Closing
 
     /// <summary>Closes the open editor, keeping or discarding its value.</summary>
-    public void CloseEditor(bool keep)
+    public void CloseEditor(bool accept)
     {
         if (_editor == null) return;
 
@@ -313,7 +312,7 @@ public partial class StratumGrid : Control
 
         // The fields are cleared before the editor is removed, so the leave it receives as it
         // goes does not commit it a second time.
-        if (keep && read != null) value = read();
+        if (accept && read != null) value = read();
         _editor = null;
         _readEditor = null;
         _editColumn = null;
@@ -323,7 +322,7 @@ public partial class StratumGrid : Control
         Controls.Remove(control);
         control.Dispose();
 
-        if (keep && column != null && row >= 0 && !SameValue(GetRowCellValue(row, column), value))
+        if (accept && column != null && row >= 0 && !SameValue(GetRowCellValue(row, column), value))
             Commit(row, column, value);
         Invalidate();
     }
@@ -334,7 +333,7 @@ public partial class StratumGrid : Control
     /// </summary>
     private static bool SameValue(object? a, object? b)
     {
-        if (IsAbsent(a) || IsAbsent(b)) return IsAbsent(a) == IsAbsent(b);
+        if (IsBlank(a) || IsBlank(b)) return IsBlank(a) == IsBlank(b);
         return GridDataView.CompareValues(a, b) == 0;
     }
 
@@ -344,7 +343,7 @@ public partial class StratumGrid : Control
         {
             case Keys.Escape:
                 e.Handled = true;
-                CloseEditor(keep: false);
+                CloseEditor(accept: false);
                 break;
             case Keys.F9:
                 // An F9 from an editor would otherwise stop at the editor and never open the drilldown.
@@ -356,7 +355,7 @@ public partial class StratumGrid : Control
                 break;
             case Keys.Enter:
                 if (sender is not StratumSpin)
-                    CloseEditor(keep: true);
+                    CloseEditor(accept: true);
                 break;
         }
     }
@@ -370,7 +369,7 @@ public partial class StratumGrid : Control
         var row = _editRow;
         var shown = Columns.Shown.ToList();
         var at = _editColumn == null ? -1 : shown.IndexOf(_editColumn);
-        CloseEditor(keep: true);
+        CloseEditor(accept: true);
 
         for (var step = 1; step <= shown.Count; step++)
         {
@@ -671,7 +670,34 @@ public partial class StratumGrid : Control
         foreach (var period in DatePeriods.All)
             periods.Items.Add(new PeriodItem(period), current != null && current.Kind == GridFilterKind.InPeriods && current.Values.Contains(period));
 
+        // Which side was ticked last: the dates, or the periods.
+        var datesLast = false;
+
+        // A tick on a year or month reaches every date below it; a parent is ticked when all below it are.
+        void DateChanged(object? sender, TreeViewEventArgs e)
+        {
+            if (settling || e.Action == TreeViewAction.Unknown || e.Node is null) return;
+            settling = true;
+            foreach (var leaf in Leaves(e.Node)) leaf.Checked = e.Node.Checked;
+            Settle(all);
+            settling = false;
+            datesLast = true;
+            Changed();
+        }
+
+        // OK is offered once anything at all is ticked; the periods' own tick lands after ItemCheck.
+        void Changed() => BeginInvoke(new Action(() =>
+            ok.Enabled = periods.CheckedItems.Count > 0 || leaves.Any(n => n.Checked)));
+
+        // Dates ticked after a period take its place.
+        void SyncPeriods()
+        {
+            if (!datesLast) return;
+            for (var i = 0; i < periods.Items.Count; i++) periods.SetItemChecked(i, false);
+        }
+
         tree.AfterCheck += DateChanged;
+        periods.ItemCheck += (_, _) => datesLast = false;
         periods.ItemCheck += (_, _) => Changed();
         all.Expand();
         if (all.Nodes.Count > 0) all.Nodes[all.Nodes.Count - (hasBlanks && all.Nodes.Count > 1 ? 2 : 1)].Expand();
@@ -694,7 +720,7 @@ public partial class StratumGrid : Control
             // tree below it was changed since then, and the boxes are consulted in that order.
             SyncPeriods();
             if (periods.CheckedItems.Count > 0)
-                SetColumnFilter(column, GridFilter.InPeriods(periods.CheckedItems.Cast<PeriodItem>().Select(i => i.Period).ToList()));
+                SetColumnFilter(column, GridFilter.InPeriods(periods.CheckedItems.Cast<PeriodItem>().Select(i => i.Name).ToList()));
             else
             {
                 var chosen = leaves.Where(n => n.Checked)

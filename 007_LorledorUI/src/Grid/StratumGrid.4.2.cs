@@ -304,10 +304,10 @@ namespace Lorledor.UI.Grid
                 {
                     if (ticked[position]) { chosen.Add(values[position]); }
                 }
-                View.ClearFilter(column.FieldName);
-                View.SetFilter(chosen.Count == 0
-                    ? new GridFilter(column.FieldName, GridFilterKind.Contains, string.Empty)
-                    : new GridFilter(column.FieldName, GridFilterKind.AnyOf, chosen));
+                View.SetFilter(column.FieldName, null);
+                View.SetFilter(column.FieldName, chosen.Count == 0
+                    ? new GridFilter(GridFilterKind.Contains, string.Empty)
+                    : new GridFilter(GridFilterKind.AnyOf, Values: chosen));
                 drop.Close();
                 OnFiltersChanged();
             };
@@ -526,7 +526,7 @@ namespace Lorledor.UI.Grid
             string label(object? value)
             {
                 // A blank value reads as (Blank).
-                if (StratumGridColumn.IsEmpty(value)) { return "(Blank)"; }
+                if (IsBlank(value)) { return "(Blank)"; }
                 return column?.Format(value) ?? Convert.ToString(value) ?? string.Empty;
             }
             return filter.Kind switch

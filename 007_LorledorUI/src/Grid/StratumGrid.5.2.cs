@@ -57,7 +57,7 @@ public partial class StratumGrid : Control
 
     private void ClearColumnFilters()
     {
-        CloseFilterEditor(commit: false);
+        CloseFilterEditor(apply: false);
         _suspended = null;
         _typed.Clear();
         foreach (var column in Columns)
@@ -243,15 +243,15 @@ public partial class StratumGrid : Control
 
     private GridSummary FooterSummaryFor(StratumGridColumn column) =>
         View.Summaries.FirstOrDefault(s => s.InFooter
-            && string.Equals(s.Field, column.FieldName, StringComparison.OrdinalIgnoreCase));
+            && string.Equals(s.UnderColumn ?? s.Field, column.FieldName, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Footer cell for a column; <c>null</c> keeps the computed default.</summary>
     public void SetFooterSummary(StratumGridColumn column, GridSummaryType? type, string format = null)
     {
         View.Summaries.RemoveAll(s => s.InFooter && !s.InGroups
-            && string.Equals(s.Field, column.FieldName, StringComparison.OrdinalIgnoreCase));
+            && string.Equals(s.UnderColumn ?? s.Field, column.FieldName, StringComparison.OrdinalIgnoreCase));
         foreach (var summary in View.Summaries.Where(s => s.InFooter
-            && string.Equals(s.Field, column.FieldName, StringComparison.OrdinalIgnoreCase)))
+            && string.Equals(s.UnderColumn ?? s.Field, column.FieldName, StringComparison.OrdinalIgnoreCase)))
             summary.InFooter = false;
         if (type is { } t)
         {
@@ -328,7 +328,7 @@ public partial class StratumGrid : Control
             }, sortable, column.SortDescending == true);
             Item("Clear Sorting", () =>
             {
-                View.ClearSort();
+                View.SortBy(null);
             }, sortable && View.Sort.Count > 0);
             menu.Items.Add(new ToolStripSeparator());
             bool grouped = View.GroupFields.Contains(column.FieldName, StringComparer.OrdinalIgnoreCase);
@@ -352,8 +352,8 @@ public partial class StratumGrid : Control
 
         menu.Items.Add(new ToolStripSeparator());
         if (column != null)
-            Item("Best Fit", () => BestFitColumn(column), true);
-        Item("Best Fit (all columns)", BestFitAllColumns, true);
+            Item("Best Fit", () => BestFit(column), true);
+        Item("Best Fit (all columns)", BestFitColumns, true);
 
         menu.Items.Add(new ToolStripSeparator());
         if (column is { AllowFilter: true } && View.FilterOn(column.FieldName) != null)

@@ -3,7 +3,7 @@ namespace Lorledor.UI.Grid
     /// <summary>
     /// Auto is the first member and so the default editor kind.
     /// </summary>
-    public enum GridEditorKind { Auto, Text, Number, Date, Check, List }
+    public enum GridEditorKind { Auto, Text, Number, Date, Check, List, Numeric = Number, ComboBox = List }
     public enum GridFilterKind
     {
         /// <summary>Text contains the value.</summary>
