@@ -4,6 +4,17 @@ internal static class Module1
     internal static int[] offsets;
     internal static string[] cache;
 
+    // The table's data is not part of this source tree: it stands empty, every offset 0, so each
+    // index up to the highest one the code asks for (2745) reads as an empty string.
+    static Module1()
+    {
+        encodedChars = [];
+        offsets = new int[2747];
+        cache = new string[2746];
+    }
+
+    internal static string ʘ(int index) => GetString(index);
+
     internal static string GetString(int index)
     {
         string text;
@@ -36,4 +47,10 @@ internal static class Module1
 
         return text;
     }
+}
+
+/// <summary>The same string table as <see cref="Module1"/>, under the name the grid and PDF files use.</summary>
+internal static class StratumStrings
+{
+    internal static string Get(int index) => Module1.GetString(index);
 }

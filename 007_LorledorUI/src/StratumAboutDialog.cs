@@ -1,4 +1,3 @@
-using Stratum.Apps;
 using System.Diagnostics;
 using System.Net;
 
@@ -43,7 +42,7 @@ public sealed class StratumAboutDialog : StratumForm
     };
 
     var title = new StratumLabel { Dock = DockStyle.Top, AutoSize = false, Height = 34, Text = program };
-    title.Font = new Font(Core.Theming.StratumTheme.Font.FontFamily, Core.Theming.StratumTheme.Font.Size + 6f, FontStyle.Bold);
+    title.Font = new Font(StratumTheme.Font.FontFamily, StratumTheme.Font.Size + 6f, FontStyle.Bold);
 
     var version = new StratumLabel { Dock = DockStyle.Top, AutoSize = false, Height = 24, Text = $"Version {StratumVersion.Program}" };
 
@@ -77,15 +76,15 @@ public sealed class StratumAboutDialog : StratumForm
       if (licenceLine != null)
       {
         licence.Text = licenceLine();
-        licence.ForeColor = Core.Theming.StratumTheme.Text;
+        licence.ForeColor = StratumTheme.Text;
         return;
       }
-      licence.Visible = Core.Licensing.StratumLicensing.Product != null;
-      licence.Text = Core.Licensing.StratumLicensing.Product == null ? string.Empty
-                   : Core.Licensing.StratumLicensing.Describe();
-      licence.ForeColor = Core.Licensing.StratumLicensing.State == Core.Licensing.StratumLicenceState.TrialEnded
-                        ? Core.Theming.StratumTheme.Negative
-                        : Core.Theming.StratumTheme.Text;
+      licence.Visible = StratumLicensing.Product != null;
+      licence.Text = StratumLicensing.Product == null ? string.Empty
+                   : StratumLicensing.Describe();
+      licence.ForeColor = StratumLicensing.State == StratumLicenceState.TrialEnded
+                        ? StratumTheme.Negative
+                        : StratumTheme.Text;
     }
     refreshLicence();
     // Track licence changes while this dialog is open, so the dialog 
@@ -96,11 +95,11 @@ public sealed class StratumAboutDialog : StratumForm
       // before the handle exists are dropped.
       if (IsHandleCreated) BeginInvoke(refreshLicence);
     };
-    Core.Licensing.StratumLicensing.Changed += changed;
+    StratumLicensing.Changed += changed;
 
     // The handler is removed on close so the static event no longer holds a closed dialog and its
     // labels.
-    FormClosed += (_, _) => Core.Licensing.StratumLicensing.Changed -= changed;
+    FormClosed += (_, _) => StratumLicensing.Changed -= changed;
 
     var flow = new FlowLayoutPanel
     {

@@ -655,7 +655,7 @@ internal sealed class StratumCaptionBar : Control
 
         // The KeyTip for the search box, while the tips are showing and there is a box.
         if (form.Ribbon.KeyTips == StratumRibbon.KeyTipLevel.Tabs && !search.IsEmpty)
-            StratumRibbon.DrawKeyTip(g, "G", new Point(search.X + S(15), search.Y + search.Height / 2), Font, StratumTheme.BorderAccent);
+            StratumRibbon.DrawKeyTip(g, "G", new Point(search.X + S(15), search.Y + search.Height / 2), Font);
 
         // Window buttons, marks drawn in the accent's ink, becoming the red close button on hover.
         foreach (CaptionPart part in new[] { CaptionPart.Minimise, CaptionPart.Maximise, CaptionPart.Close })
@@ -674,7 +674,7 @@ internal sealed class StratumCaptionBar : Control
                 g.FillRectangle(wash, r);
             }
 
-            using Pen pen = new(mark, Math.Max(1f, DeviceDpi / 96f));
+            using Pen pen = new(mark, Math.Max(1f, MonoCompat.DeviceDpi(this) / 96f));
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2, g2 = S(5);
 
             switch (part)

@@ -10,7 +10,7 @@ namespace Lorledor.UI;
 public class StratumCheck : CheckBox, IStratumEditor
 {
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true), Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumConst.AboutLicense;
+    public string About => StratumAbout.Stamp;
 
     /// <summary>
     /// A bool is taken as is, and null or DBNull give false. Strings go through bool.TryParse, so

@@ -58,7 +58,7 @@ namespace Lorledor.UI
         [Browsable(true), Category("Design"), ParenthesizePropertyName(true),
          DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden),
          ReadOnly(true), Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-        public string About { get { return Common.UI_ABOUT_TEXT; } }
+        public string About { get { return StratumAbout.Stamp; } }
 
         /// <summary>
         /// Text markup in the selection: e.g.

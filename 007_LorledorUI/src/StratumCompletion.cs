@@ -153,7 +153,7 @@ namespace Lorledor.UI
             if (IsOpen == false)
             {
                 win = new StratumDropWindow(view);
-                win.ShowBeside(box, cur, want, beside: true);
+                win.ShowBeside(box, cur, want, above: false);
                 // Clearing win when the window closes makes IsOpen false, so the next Show builds
                 // a new window.
                 win.FormClosed += (_, _) => win = null;
@@ -161,7 +161,7 @@ namespace Lorledor.UI
             else
             {
                 // Already open: only moved and resized to follow the word.
-                win!.Bounds = StratumDropWindow.Beside(box, cur, want, beside: true);
+                win!.Bounds = StratumDropWindow.Beside(box, cur, want, above: false);
                 view.Invalidate();
             }
         }

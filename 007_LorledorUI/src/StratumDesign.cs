@@ -65,7 +65,7 @@ internal static class StratumDesign
 	/// </summary>
 	public static void CloseOnClickOutside(ToolStripDropDown menu)
 	{
-		var watch = new Timer { Interval = 50 };
+		var watch = new System.Windows.Forms.Timer { Interval = 50 };
 		// Starts as pressed, and Opened resets it, so the button still held from the click that
 		// opened the menu is not read as an outside click; only a fresh press closes it.
 		var wasDown = true;
@@ -135,7 +135,7 @@ internal static class StratumDesign
 	/// </summary>
 	public static void WatchPickArrow(Control control, Func<Rectangle?> arrow, Action clicked)
 	{
-		var watch = new Timer { Interval = 50 };
+		var watch = new System.Windows.Forms.Timer { Interval = 50 };
 		var wasDown = false;
 		var downOnArrow = false;
 		watch.Tick += (_, _) =>

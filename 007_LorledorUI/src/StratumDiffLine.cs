@@ -2,8 +2,6 @@ using System.Windows.Forms;
 
 namespace Lorledor.UI;
 
-/// <summary>How a diff line relates to the accepted text.</summary>
-public enum StratumDiffLineKind { Unchanged, Changed, Added, Removed }
 /// <summary>One line of the diff, carrying both line numbers (where they exist) and the inline (start, length)
 /// span of the part of a changed line that was rewritten.</summary>
 public sealed record StratumDiffLine(StratumDiffLineKind Kind, string Text, int OldNumber, int NewNumber)

@@ -1528,7 +1528,7 @@ public class StratumDockManager : Component, ISupportInitialize
                     _ = used.Add(panel);
                     panel.Tabbed = (bool?)el.Attribute("Tabbed") ?? false;
                     panel.ChildOrientation = Enum.TryParse((string?)el.Attribute("ChildOrientation"), out Orientation o) ? o : Orientation.Vertical;
-                    panel.TabsPosition = Enum.TryParse((string?)el.Attribute("TabsPosition"), out StratumDockTabsPosition tp) ? tp : StratumDockTabsPosition.Center;
+                    panel.TabsPosition = Enum.TryParse((string?)el.Attribute("TabsPosition"), out StratumDockTabsPosition tp) ? tp : StratumDockTabsPosition.Bottom;
                     foreach (var child in kids) InsertChild(panel, child, -1);
                     // The stored index is clamped to the rebuilt children, which can be fewer than
                     // were saved. For example, 3 stored with only 2 panels found gives 1.

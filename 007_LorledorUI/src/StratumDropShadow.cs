@@ -60,7 +60,7 @@ namespace Lorledor.UI
       }
       protected override void WndProc(ref Message m)
       {
-         if (m.Msg == 0x21) { m.Result = 0x03; return; }     // never activate on click
+         if (m.Msg == 0x21) { m.Result = (IntPtr)0x03; return; }     // never activate on click
          if (m.Msg == 0x84) { m.Result = (IntPtr)(-1); return; }  // pass hits through (hit-test transparent)
          base.WndProc(ref m);
       }
@@ -96,7 +96,7 @@ namespace Lorledor.UI
       {
          if (!target.IsHandleCreated || !target.Visible) return;
          // At 144 DPI the scale is 1.5, giving spread 45 and drop 15.
-         float scale = target.DeviceDpi / 96.0f;
+         float scale = MonoCompat.DeviceDpi(target) / 96.0f;
          int spread = (int)Math.Round(Spread * scale), drop = (int)Math.Round(Drop * scale);
          Rectangle dock = target.Bounds;
          // A top-level target's Bounds are already in screen coordinates; a child's are converted.

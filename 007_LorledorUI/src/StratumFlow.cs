@@ -88,7 +88,7 @@ public class StratumFlowStep
 
     /// <summary>The width and height the step will be drawn at.</summary>
     public SizeF Size => (Owner?.LayoutOf(this)
-        ?? StratumFlow.Measure(this, [], StratumFlow.DefaultSpacing)).Size;
+        ?? StratumFlow.Measure(this, [], StratumFlow.DefaultSendFormat)).Size;
 
     /// <summary>The step's position and size together - its rectangle within the diagram.</summary>
     public RectangleF Bounds => new(_location, Size);

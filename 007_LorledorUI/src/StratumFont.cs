@@ -29,7 +29,7 @@ public class StratumFont : StratumCombo
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true),
      DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true),
      Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumControlsLicence.About;
+    public string About => StratumAbout.Stamp;
     [Browsable(false), EditorBrowsable(EditorBrowsableState.Never), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public new bool TextEditable { get => base.TextEditable; set => base.TextEditable = value; }
     [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

@@ -84,7 +84,7 @@ static class StratumGuardRuntime
             if (split <= 0)
                 return "the file signature manifest StratumGuard.sig is malformed";
             // The ECC public key the manifest is signed with.
-            using var scheme = ECDsa.Create();
+            using var scheme = ECDsaCompat.Create();
             scheme.ImportSubjectPublicKeyInfo(Convert.FromBase64String("MFYwEAYHKoZIzj0CAQYFK4EEABADQgAEHEdCHobY3Qtkvz67wJwBpZbHSDMhtlm2n3VK8NaHMRvvFVX8aX/zPeQJgmSahKslw9SrAZRcrN4qoAhckiCJRg=="), out _);
             // The signed text is the trimmed, non-blank entries joined with "\n", so line endings
             // and indentation don't affect it; lines after the "ALL " line are ignored.

@@ -51,6 +51,33 @@ public class StratumLabel : Label
     }
 
     /// <summary>
+    /// Reads <see cref="Control.Text"/> as <see cref="StratumMarkup"/> (bold, colour, links...);
+    /// a click on an <c>&lt;a href&gt;</c> link opens its target.
+    /// </summary>
+    public bool AllowHtml
+    {
+        get => _allowHtml;
+        set { _allowHtml = value; Invalidate(); }
+    }
+    private bool _allowHtml;
+
+    /// <summary>The flags that show or hide the mnemonic underline as a control's UseMnemonic and ShowKeyboardCues say.</summary>
+    public static TextFormatFlags PrefixFlags(bool useMnemonic, bool showKeyboardCues) =>
+        !useMnemonic ? TextFormatFlags.NoPrefix : showKeyboardCues ? TextFormatFlags.Default : TextFormatFlags.HidePrefix;
+
+    private Rectangle TextBounds => new(Padding.Left, Padding.Top,
+        Math.Max(0, Width - Padding.Horizontal), Math.Max(0, Height - Padding.Vertical));
+
+    protected override void OnMouseClick(MouseEventArgs e)
+    {
+        base.OnMouseClick(e);
+        if (!_allowHtml) return;
+        using var g = CreateGraphics();
+        var href = StratumMarkup.LinkAt(g, Text, Font, TextBounds, e.Location, TextAlign, _wordWrap);
+        if (href != null) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(href) { UseShellExecute = true });
+    }
+
+    /// <summary>
     /// Sizes the label to its text and returns it, for the common case of a
     /// short fixed string.
     /// </summary>
@@ -66,6 +93,11 @@ public class StratumLabel : Label
         {
             using var pen = new Pen(StratumTheme.Border);
             e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
+        }
+        if (_allowHtml)
+        {
+            StratumMarkup.Draw(e.Graphics, Text, Font, TextBounds, Enabled ? ForeColor : StratumTheme.DisabledText, TextAlign, _wordWrap);
+            return;
         }
         if (!_wordWrap)
         {

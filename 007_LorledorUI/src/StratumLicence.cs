@@ -65,7 +65,7 @@ public sealed record StratumLicence(string Company, IReadOnlyList<string> Produc
 
         try
         {
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = ECDsaCompat.Create();
             ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
             var signature = Convert.FromBase64String(
                 lines[si]["signature:".Length..].Trim());
@@ -104,7 +104,7 @@ public sealed record StratumLicence(string Company, IReadOnlyList<string> Produc
 
         problem = null;
         return new StratumLicence(company,
-            products.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            products.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray(),
             seats, until, issued, Read("id") ?? "", text2);
     }
 }

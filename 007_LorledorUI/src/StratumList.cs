@@ -275,7 +275,7 @@ namespace Lorledor.UI
                 // (mid-update), its item heights would be measured stale - a later pass syncs.
                 //
                 if (list.DrawMode == System.Windows.Forms.DrawMode.OwnerDrawVariable
-                    && (int)SendMessage(list.Handle, /*LB_GETCOUNT*/0x18B, nint.Zero, nint.Zero) < list.Items.Count)
+                    && (int)SendMessage(list.Handle, /*LB_GETCOUNT*/0x18B, 0, 0) < list.Items.Count)
                     return;
                 int total = 0;
                 // Summing stops once the total passes the client height, so long lists cost only a

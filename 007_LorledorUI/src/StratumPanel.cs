@@ -15,7 +15,7 @@ public class StratumPanel : Panel
     [Browsable(true), Category("Design"), ReadOnly(true), ParenthesizePropertyName(true),
      DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden),
      Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => AssemblyInfo.Version;
+    public string About => StratumAbout.Stamp;
 
     public override Font Font
     {

@@ -12,7 +12,7 @@ namespace Lorledor.UI;
 public class StratumRadioGroup : Control
 {
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true), Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumConst.AboutLicense;
+    public string About => StratumAbout.Stamp;
 
     /// <summary>
     /// Row is the fixed height of each option and Dot the circle diameter, both in pixels.

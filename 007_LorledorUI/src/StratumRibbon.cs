@@ -18,7 +18,7 @@ namespace Lorledor.UI {
 
         /// <summary>Identifies the control in the Visual Studio property grid.</summary>
         [Category("Design"), Browsable(true), Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved."), ReadOnly(true), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ParenthesizePropertyName(true)]
-        public string About => StratumAttribution.ControlDescription(nameof(StratumRibbon));
+        public string About => StratumAbout.Stamp;
 
         const int fImageSize = 32, fSmallIconSize = 16;
 

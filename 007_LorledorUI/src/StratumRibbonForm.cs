@@ -400,7 +400,7 @@ public class StratumRibbonForm : StratumForm
 	}
 
 	/// <summary>Scales a 96-DPI pixel size to the form's current DPI.</summary>
-	internal int Scale(int pixels) => (int)Math.Round(pixels * DeviceDpi / 96f);
+	internal int Scale(int pixels) => (int)Math.Round(pixels * MonoCompat.DeviceDpi(this) / 96f);
 
 	// Moves the ribbon and the caption bar to the end of the child order whenever another control is added.
 	protected override void OnControlAdded(ControlEventArgs e)

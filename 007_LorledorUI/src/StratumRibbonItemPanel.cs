@@ -257,7 +257,7 @@ internal sealed class StratumRibbonItemPanel : Form
             if (Picture.SelectedItem is not string name || name.StartsWith(OldDrawing, StringComparison.Ordinal)) return;
             SetProperty(nameof(StratumRibbonItem.ImageName), name == NoPicture ? null : name);
             // a picked icon supersedes the glyph
-            SetProperty(nameof(StratumRibbonItem.Picture), null);
+            SetProperty(nameof(StratumRibbonItem.Glyph), null);
         };
         Badge.SelectedIndexChanged += (s, e) =>
         {

@@ -58,7 +58,7 @@ public sealed class StratumSingleInstance : IDisposable
 				{
 					if (!form.IsDisposed && form.IsHandleCreated)
 					{
-						form.BeginInvoke(delegate
+						form.BeginInvoke((MethodInvoker)delegate
 						{
 							if (form.WindowState == FormWindowState.Minimized)
 							{

@@ -49,7 +49,7 @@ public class StratumStatusBar : Control
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true),
      DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true),
      Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumOrb.AboutText;
+    public string About => StratumAbout.Stamp;
 
     public StratumStatusBar()
     {
@@ -113,7 +113,7 @@ public class StratumStatusBar : Control
     {
         // Panel setters may run on a worker thread. BeginInvoke posts the repaint without waiting
         // for the UI thread.
-        if (InvokeRequired) BeginInvoke(Invalidate);
+        if (InvokeRequired) BeginInvoke((Action)Invalidate);
         else Invalidate();
     }
 

@@ -17,7 +17,7 @@ namespace Lorledor.UI
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         [ReadOnly(true)]
         [Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-        public string About => TimestampFor.About;
+        public string About => StratumAbout.Stamp;
 
       
 

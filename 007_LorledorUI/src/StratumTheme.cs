@@ -570,6 +570,12 @@ public static class StratumTheme
 
     public static Font Font { get; } = new("Segoe UI", 8.25f, FontStyle.Regular, GraphicsUnit.Point);
 
+    /// <summary>The fixed-width font of code and completion lists, at the theme font's size.</summary>
+    public static Font Mono { get; } = new(FontFamily.GenericMonospace, 8.25f, FontStyle.Regular, GraphicsUnit.Point);
+
+    /// <summary>The classic colours, under which the caption bar is not drawn in the accent: the stock blue.</summary>
+    public static StratumPalette ClassicColors => Blue;
+
     /// <summary>
     /// How close together a Stratum program's controls are. One setting for the program,
     /// applied where the program's window is chosen and read at layout, so programs Stratum

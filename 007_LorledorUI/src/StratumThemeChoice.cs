@@ -10,6 +10,9 @@ public static class StratumThemeChoice
     /// <summary>The menu's label for following Windows.</summary>
     public const string SystemLabel = "System (as Windows)";
 
+    /// <summary>The caption of the theme button in the title bar.</summary>
+    public const string Caption = "Theme";
+
     /// <summary>The file the remembered choice is kept in.</summary>
     private static readonly string File = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

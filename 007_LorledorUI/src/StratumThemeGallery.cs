@@ -27,7 +27,7 @@ public sealed class StratumThemeGallery : Control
     private Size TileSize => new(At(116), At(86));
 
     /// <summary>Scales a logical size by the control's own DPI.</summary>
-    private int At(int i) => (int)Math.Round(i * DeviceDpi / 96.0);
+    private int At(int i) => (int)Math.Round(i * MonoCompat.DeviceDpi(this) / 96.0);
 
     /// <summary>The tiles in display order.</summary>
     internal List<Tile> Tiles => boxes.Select(b => b.Tile).ToList();
@@ -42,7 +42,7 @@ public sealed class StratumThemeGallery : Control
         groups.Add(("Light", Themes(p => !p.IsDark)));
         groups.Add(("Dark", Themes(p => p.IsDark)));
         groups.Add(("Sync with Windows", [
-            new Tile("System", StratumTheme.FollowActive, null),
+            new Tile("System", StratumTheme.SystemName, null),
             new Tile("High contrast", "High contrast", StratumTheme.HighContrast),
         ]));
         // Layout must run before the focus lookup, because Tiles is read from the laid-out boxes
@@ -85,7 +85,7 @@ public sealed class StratumThemeGallery : Control
     /// Whether a tile describes the theme the app is on right now: the system tile while the theme
     /// follows Windows, otherwise the tile whose choice names the current theme.
     /// </summary>
-    private static bool Current(Tile tile) => tile.Choice == StratumTheme.FollowActive
+    private static bool Current(Tile tile) => tile.Choice == StratumTheme.SystemName
         ? StratumTheme.FollowsSystem
         : !StratumTheme.FollowsSystem && string.Equals(tile.Choice, StratumTheme.Current.Name, StringComparison.OrdinalIgnoreCase);
 

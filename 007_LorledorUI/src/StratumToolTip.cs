@@ -105,7 +105,7 @@ namespace Lorledor.UI
       // Drawing picks the same mode as Measure. Changing AllowHtml between popup and draw would
       // paint text into a size measured the other way.
       if (AllowHtml)
-        StratumMarkup.Draw(g, e.ToolTipText, StratumTheme.Font, text, StratumTheme.Text, ContentAlignment.TopLeft, trimmed: true);
+        StratumMarkup.Draw(g, e.ToolTipText, StratumTheme.Font, text, StratumTheme.Text, ContentAlignment.TopLeft, wordWrap: true);
       else
         TextRenderer.DrawText(g, e.ToolTipText, StratumTheme.Font, text, StratumTheme.Text, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
     }

@@ -244,7 +244,7 @@ namespace Lorledor.UI
                 // value is clamped to 0..0x7FFF. For example, 40000 becomes 32767 and -5 becomes
                 // 0.
                 int x = Math.Clamp(value, 0, 0x7FFF);
-                SendMessage(Handle, WM_HSCROLL, SB_THUMBPOSITION | (x << 16), IntPtr.Zero);
+                SendMessage(Handle, WM_HSCROLL, (IntPtr)(SB_THUMBPOSITION | (x << 16)), IntPtr.Zero);
             }
         }
 
@@ -256,7 +256,7 @@ namespace Lorledor.UI
         {
             node.EnsureVisible();
             // SB_LEFT scrolls to the far left, undoing any sideways shift EnsureVisible made.
-            if (IsHandleCreated) SendMessage(Handle, WM_HSCROLL, SB_LEFT, IntPtr.Zero);
+            if (IsHandleCreated) SendMessage(Handle, WM_HSCROLL, (IntPtr)SB_LEFT, IntPtr.Zero);
         }
 
         /// <summary>

@@ -1,9 +1,5 @@
 namespace Lorledor.UI
 {
-    /// <summary>
-    /// None is the first member, so a default value means no part.
-    /// </summary>
-    internal enum CaptionPart { None, Icon, QuickAccess, TitleItem, DesignAdd, DesignArrow, Minimise, Maximise, Close, Search }
     public enum StratumBadge { None, Add, Delete, Star, Edit, Blocked }
     public enum StratumConversationKind { You, Assistant, Tool, Note }
     /// <summary>A named visual density mode.</summary>
@@ -21,15 +17,12 @@ namespace Lorledor.UI
     /// Float is the first member, so a default-initialised style is Float, not Fill.
     /// </summary>
     public enum StratumDockingStyle { Float, Top, Bottom, Left, Right, Fill }
-    public enum StratumEditButton { Ellipsis, Search, Folder, Plus, Clear }
     public enum StratumEditorKind { Text, Combo, Date, Spin, Font }
     public enum StratumGlyph { Logbook, Calendar, Gauge, Person, People, Car, Import, Shuffle, Complete, Save, Print, Pdf, Folder, Spreadsheet, Theme }
     /// <summary>
     /// Licensed is the first member and so the default value.
     /// </summary>
     public enum StratumLicenceState { Licensed, Trial, TrialEnded }
-    /// <summary>Severity of a toast notification.</summary>
-    public enum StratumToastKind { Info, Success, Warning, Error }
     public enum StratumDiffLineKind { Context, Added, Removed, Hunk, Header }
     /// <summary>Which view of the comparison is shown: both, first alone, second alone, or the changes list.</summary>
     public enum StratumPdfComparePane { All, First, Second, Changes }

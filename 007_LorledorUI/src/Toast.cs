@@ -248,7 +248,7 @@ namespace Lorledor.UI
       CloseBox = new Rectangle(Width - 22, 6, 14, 14);
       // Text height leaves room for the action line at the foot when there is one.
       Rectangle text = new Rectangle(x, Pad, CloseBox.Left - x - 4, Height - 20 - (Tapped != null ? FontHeights.Of(Font) + 4 : 0));
-      StratumMarkup.Draw(g, MarkupText, Font, text, StratumTheme.Text, ContentAlignment.TopLeft, trimmed: true);
+      StratumMarkup.Draw(g, MarkupText, Font, text, StratumTheme.Text, ContentAlignment.TopLeft, wordWrap: true);
       using (Pen x_ = new(StratumTheme.Glyph, 1.4f))
       {
         g.DrawLine(x_, CloseBox.Left + 3, CloseBox.Top + 3, CloseBox.Right - 3, CloseBox.Bottom - 3);

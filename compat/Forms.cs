@@ -1,0 +1,84 @@
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace System;
+
+/// <summary>Single-precision maths, as .NET Core has it; net48 lacks it.</summary>
+public static class MathF
+{
+    public static float Abs(float x) => Math.Abs(x);
+    public static float Ceiling(float x) => (float)Math.Ceiling(x);
+    public static float Exp(float x) => (float)Math.Exp(x);
+    public static float Round(float x) => (float)Math.Round(x);
+    public static float Sqrt(float x) => (float)Math.Sqrt(x);
+}
+
+/// <summary>Environment.TickCount64, as .NET Core has it.</summary>
+public static class EnvironmentCompat
+{
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since the system started (Stopwatch-based, so it does not wrap after 24.9 days).</summary>
+        public static long TickCount64 => Diagnostics.Stopwatch.GetTimestamp() * 1000 / Diagnostics.Stopwatch.Frequency;
+    }
+}
+
+/// <summary>Members of Windows Forms and System.Drawing that .NET Core has and net48 lacks.</summary>
+public static class FormsCompat
+{
+    private static readonly ConditionalWeakTable<TextBox, string> placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>The grey hint shown while the box is empty (EM_SETCUEBANNER; Mono draws none).</summary>
+        public string PlaceholderText
+        {
+            get => placeholders.TryGetValue(box, out var text) ? text : string.Empty;
+            set
+            {
+                placeholders.Remove(box);
+                placeholders.Add(box, value ?? string.Empty);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    if (box.IsHandleCreated) SendMessage(box.Handle, 0x1501, (IntPtr)1, value ?? string.Empty);
+                    else box.HandleCreated += (_, _) => SendMessage(box.Handle, 0x1501, (IntPtr)1, box.PlaceholderText);
+                }
+            }
+        }
+    }
+
+    extension(Icon)
+    {
+        /// <summary>The icon of a file at about the asked size; null when the file has none.</summary>
+        public static Icon? ExtractIcon(string filePath, int id, int size)
+        {
+            using var icon = Icon.ExtractAssociatedIcon(filePath);
+            return icon is null ? null : new Icon(icon, size, size);
+        }
+    }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
+}
+
+/// <summary>
+/// Reports whether the program runs under Mono, whose Windows Forms lacks some members that the
+/// reference assemblies show (they throw MissingMethodException), so call sites can step round them.
+/// </summary>
+public static class MonoCompat
+{
+    public static bool IsMono { get; } = Type.GetType("Mono.Runtime") != null;
+
+    /// <summary>Control.DeviceDpi where the runtime has it; 96 times the screen scale elsewhere.</summary>
+    public static int DeviceDpi(Control control)
+    {
+        if (!IsMono) return DeviceDpiOf(control);
+        using var g = control.CreateGraphics();
+        return (int)g.DpiX;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int DeviceDpiOf(Control control) => control.DeviceDpi;
+}
