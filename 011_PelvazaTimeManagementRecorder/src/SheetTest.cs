@@ -67,7 +67,7 @@ internal static class SheetTest
                 new(new DocumentKey("acad", "GE-02.dwg"), day, 1200, start, start.AddMinutes(20)),
                 new(new DocumentKey("acad", "GE-03.dwg"), day, 900, start, start.AddMinutes(15)),
             },
-            programName: p => p == "claude" ? "Claude" : "AutoCAD", null);
+            names: p => p == "claude" ? "Claude" : "AutoCAD", null);
         var catalogue = new Catalogue();
         catalogue.AddProject("GE", "Glenmore Campus");
         catalogue.Remember("GE-01.dwg", "GE", "Drawing");

@@ -293,7 +293,7 @@ internal sealed class TimesheetForm : StratumRibbonForm
         var stateText = _sheet.State switch
         {
             SheetState.Sent => $"Sent {_sheet.SentAt:ddd d MMM HH:mm}. You can still change it and send it again.",
-            SheetState.Changed => $"Changed since it was sent on {_sheet.SentAt:ddd d MMM HH:mm}. Send it again so the office has this version.",
+            SheetState.ChangedSinceSent => $"Changed since it was sent on {_sheet.SentAt:ddd d MMM HH:mm}. Send it again so the office has this version.",
             _ => "Not sent yet. It stays on this computer until you send it."
         };
         var returned = _status.Values.Count(s => s.Status == "returned");
@@ -304,7 +304,7 @@ internal sealed class TimesheetForm : StratumRibbonForm
                          $"{returned} returned, {_status.Values.Count(s => s.Status == "pending")} waiting.";
         _state.Text = stateText;
         // Accent when the sheet needs sending again or a line came back.
-        _state.ForeColor = _sheet.State == SheetState.Changed || returned > 0 ? StratumTheme.Accent : null;
+        _state.ForeColor = _sheet.State == SheetState.ChangedSinceSent || returned > 0 ? StratumTheme.Accent : null;
         _where.Text = _link.Joined
             ? "Sends to " + _link.Office + ", as " + _link.Person
             : settings.SendFolder.Length == 0 ? "No folder chosen to send to yet" : "Sends to " + settings.SendFolder;
@@ -344,7 +344,7 @@ internal sealed class TimesheetForm : StratumRibbonForm
             _send.Enabled = measured > 0;
             return;
         }
-        _send.Text = _sheet.State == SheetState.Unsent
+        _send.Text = _sheet.State == SheetState.Draft
             ? $"Send week ({count}, {Hours(_sheet.Total)})"
             : $"Send again ({count}, {Hours(_sheet.Total)})";
         // A sheet sent and unchanged cannot be sent again; a change after sending enables the
