@@ -700,7 +700,7 @@ public sealed class TimeRepository
     /// seen, so no other bookings are touched.
     /// </summary>
     public int WithdrawExternalBookings(string prefix, DateTime from, DateTime to,
-        IReadOnlySet<string> keep, string withdrawnBy)
+        ISet<string> keep, string withdrawnBy)
     {
         EnsureOnce();
         using var conn = new SqlConnection(_connectionString);

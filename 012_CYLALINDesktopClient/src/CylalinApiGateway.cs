@@ -290,7 +290,7 @@ internal sealed class CylalinApiGateway : IDisposable
                     HttpStatusCode.PaymentRequired => "There are not enough usage tokens available.",
                     HttpStatusCode.Forbidden => "Your licence does not currently provide access to this product.",
                     HttpStatusCode.Conflict => "We could not verify your account. Check your details and try again.",
-                    HttpStatusCode.TooManyRequests => "Too many requests. Wait a minute before trying again.",
+                    (HttpStatusCode)429 => "Too many requests. Wait a minute before trying again.",
                     HttpStatusCode.InternalServerError => "The licensing service is temporarily unavailable. Please try again later.",
                     HttpStatusCode.BadGateway => "The licensing service could not complete the request. Please try again.",
                     _ => "The licensing service could not complete your request. Please try again."

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Globalization;
 using System.Text.Json;
 using System.Windows;
-using CYLALIN.Desktop.Client.UI;
 
 namespace CYLALIN.Desktop.Client;
 
@@ -320,12 +319,12 @@ public sealed class CylalinDesktopClient : ICylalinDesktopClient, ICylalinClient
 
         return new CylalinLicenseDetailsResult(
             registrationIdentified,
-            registrationIdentified ? CylalinResultStatus.Success : CylalinResultStatus.Unavailable,
+            registrationIdentified ? CylalinResultStatus.Succeeded : CylalinResultStatus.Unavailable,
             message,
             CylalinRegistrationState.Registered,
-            CylalinProductLicenseState.Valid,
+            CylalinProductLicenseState.Licensed,
             subscriptionDetails.IsAvailable
-                ? subscriptionDetails.Balance > 0m ? CylalinSubscriptionState.Valid : CylalinSubscriptionState.Exhausted
+                ? subscriptionDetails.Balance > 0m ? CylalinSubscriptionState.Active : CylalinSubscriptionState.InsufficientBalance
                 : CylalinSubscriptionState.Unknown,
             licenseDetails,
             subscriptionDetails);
