@@ -71,7 +71,7 @@ public sealed class TimesheetStore(string folder)
         var sent = Build(sheet, days, catalogue, user, computer, at, onlyMeasured: false);
         var name = new StringBuilder();
         foreach (var ch in $"{user} {computer} {ServerClient.Iso(sheet.Week)}")
-            name.Append(Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch);
+            name.Append(ch is '\\' or '/' || Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch);
         var path = Path.Combine(folder, name + ".json");
         var tmp = path + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(sent, s_json));
