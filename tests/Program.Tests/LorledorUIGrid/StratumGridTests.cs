@@ -1,0 +1,211 @@
+using System.Data;
+using System.Drawing;
+using System.Windows.Forms;
+using Lorledor.UI;
+using Lorledor.UI.Grid;
+using Xunit;
+
+namespace Program.Tests.LorledorUIGrid;
+
+/// <summary>The grid's jobs, through the real control: sorting, filtering, summaries, editing, export.</summary>
+public sealed class StratumGridTests
+{
+    /// <summary>The grid as a user reaches it: clicks and painting go through its own handlers.</summary>
+    private sealed class Grid : StratumGrid
+    {
+        public void Click(Point p)
+        {
+            OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+            OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+        }
+
+        public Bitmap Paint()
+        {
+            var bitmap = new Bitmap(Width, Height);
+            using var g = Graphics.FromImage(bitmap);
+            OnPaint(new PaintEventArgs(g, ClientRectangle));
+            return bitmap;
+        }
+
+        /// <summary>A point in the middle of a column's header or of one of its cells.</summary>
+        public Point PointOf(string field, int row = -1)
+        {
+            for (var y = 0; y < Height; y += 2)
+                for (var x = 0; x < Width; x += 4)
+                {
+                    var hit = CalcHitInfo(new Point(x, y));
+                    if (hit.Column?.FieldName != field || hit.ResizeColumn != null) continue;
+                    if (row < 0 ? hit.InColumnHeader : hit.InRow && hit.RowHandle == row)
+                        return new Point(x + 10, y + 4);
+                }
+            throw new InvalidOperationException(field);
+        }
+    }
+
+    private static Grid NewGrid()
+    {
+        var table = new DataTable();
+        table.Columns.Add("Name", typeof(string));
+        table.Columns.Add("Hours", typeof(decimal));
+        table.Rows.Add("Ann", 8m);
+        table.Rows.Add("Bob", 3m);
+        table.Rows.Add("Cid", 6m);
+        return new Grid { Size = new Size(400, 240), Editable = true, DataSource = table };
+    }
+
+    private static string[] Names(StratumGrid grid) =>
+        Enumerable.Range(0, grid.RowCount).Select(r => (string)grid.GetRowCellValue(r, "Name")!).ToArray();
+
+    [Fact]
+    public void ClickingAHeader_SortsByThatColumn_AndAgain_TheOtherWay()
+    {
+        var grid = NewGrid();
+        var header = grid.PointOf("Hours");
+        grid.Click(header);
+        Assert.Equal(["Bob", "Cid", "Ann"], Names(grid));
+        grid.Click(header);
+        Assert.Equal(["Ann", "Cid", "Bob"], Names(grid));
+    }
+
+    [Fact]
+    public void TypedFilter_ReadsOperatorsOnNumbers_AndTextOtherwise()
+    {
+        var grid = NewGrid();
+        grid.SetAutoFilterText(grid.Columns["Hours"]!, ">5");
+        Assert.Equal(["Ann", "Cid"], Names(grid));
+        grid.SetAutoFilterText(grid.Columns["Hours"]!, "<> 8");
+        Assert.Equal(["Bob", "Cid"], Names(grid));
+        // An operand that is no number is looked for as text.
+        grid.SetAutoFilterText(grid.Columns["Hours"]!, ">x");
+        Assert.Equal(0, grid.RowCount);
+        // On a text column an operator is just text too.
+        grid.SetAutoFilterText(grid.Columns["Hours"]!, "");
+        grid.SetAutoFilterText(grid.Columns["Name"]!, ">5");
+        Assert.Equal(0, grid.RowCount);
+        grid.SetAutoFilterText(grid.Columns["Name"]!, "b");
+        Assert.Equal(["Bob"], Names(grid));
+        Assert.True(grid.IsFiltered);
+        grid.ClearFilters();
+        Assert.Equal(3, grid.RowCount);
+    }
+
+    [Fact]
+    public void AnEdit_IsCommittedAndTheFooterTotalFollows()
+    {
+        var grid = NewGrid();
+        var total = new GridSummary(GridSummaryType.Sum, "Hours");
+        grid.View.Summaries.Add(total);
+        var changed = new List<object?>();
+        grid.CellValueChanged += (_, e) => changed.Add(e.Value);
+        Assert.Equal(17m, grid.View.FooterValue(total));
+
+        grid.ShowEditor(1, grid.Columns["Hours"]!);
+        grid.Controls.OfType<StratumSpin>().Single().Value = 5m;
+        grid.CloseEditor(accept: true);
+
+        Assert.Equal(5m, grid.GetRowCellValue(1, "Hours"));
+        Assert.Equal([5m], changed);
+        Assert.Equal(19m, grid.View.FooterValue(total));
+        Assert.False(grid.IsEditing);
+    }
+
+    [Fact]
+    public void Validation_RefusesAValue_OrPutsAnotherInItsPlace()
+    {
+        var grid = NewGrid();
+        // The refusal is a tooltip, which needs the grid on a window.
+        using var form = new Form { Controls = { grid } };
+        grid.ValidatingEditor += (_, e) =>
+        {
+            if ((decimal)e.Value! > 24m) { e.Valid = false; e.ErrorText = "A day has 24 hours."; }
+            else e.Value = Math.Round((decimal)e.Value!);
+        };
+        var hours = grid.Columns["Hours"]!;
+
+        grid.ShowEditor(0, hours);
+        grid.Controls.OfType<StratumSpin>().Single().Value = 30m;
+        grid.CloseEditor(accept: true);
+        Assert.Equal(8m, grid.GetRowCellValue(0, "Hours"));
+
+        grid.ShowEditor(0, hours);
+        grid.Controls.OfType<StratumSpin>().Single().Value = 7.4m;
+        grid.CloseEditor(accept: true);
+        Assert.Equal(7m, grid.GetRowCellValue(0, "Hours"));
+
+        // Closing without accepting leaves the cell as it was.
+        grid.ShowEditor(0, hours);
+        grid.Controls.OfType<StratumSpin>().Single().Value = 1m;
+        grid.CloseEditor(accept: false);
+        Assert.Equal(7m, grid.GetRowCellValue(0, "Hours"));
+    }
+
+    [Fact]
+    public void ExportTable_HoldsTheVisibleColumnsInOrder_WithValueAndShownText()
+    {
+        var grid = NewGrid();
+        grid.Columns["Hours"]!.FormatString = "0.0";
+        grid.Columns["Hours"]!.Caption = "Time";
+        grid.Columns["Hours"]!.VisibleIndex = -1;
+        grid.View.SortBy("Name", descending: true);
+
+        var table = grid.ExportTable();
+        Assert.Equal(["Time", "Name"], table.Captions);
+        Assert.Equal((6m, "6.0"), table.Rows[0][0]);
+        Assert.Equal(("Cid", "Cid"), table.Rows[0][1]);
+
+        // Hidden columns and group rows stay out.
+        grid.Columns["Name"]!.Visible = false;
+        grid.View.GroupBy("Hours");
+        table = grid.ExportTable();
+        Assert.Equal(["Time"], table.Captions);
+        Assert.Equal(3, table.Rows.Count);
+    }
+
+    [Fact]
+    public void FooterSummary_UnderAnotherColumn_AndFormatRules_ArePainted()
+    {
+        var grid = NewGrid();
+        grid.Columns.AddUnbound("Total", typeof(string), _ => "");
+        grid.View.Summaries.Add(new GridSummary(GridSummaryType.Sum, "Hours") { UnderColumn = "Total", Formatter = v => "ΣΣΣΣΣΣΣΣΣΣ" });
+        grid.ShowFooter = true;
+        grid.FormatRules.Add(new StratumGridFormatRule("Hours", v => (decimal)v! > 5m) { BackColor = Color.Red, WholeRow = true });
+
+        using var picture = grid.Paint();
+        // Cid's row (6 hours) is red across, Bob's (3) is not; Ann's (8) is the selected row, which keeps its tint.
+        var cid = grid.PointOf("Name", 2);
+        var bob = grid.PointOf("Name", 1);
+        Assert.Equal(Color.Red.ToArgb(), picture.GetPixel(grid.Width / 2 + 60, cid.Y).ToArgb());
+        Assert.NotEqual(Color.Red.ToArgb(), picture.GetPixel(grid.Width / 2 + 60, bob.Y).ToArgb());
+        // The footer shows the sum under "Total" and nothing under "Hours".
+        var footerY = grid.Height - grid.RowHeight / 2 - 2;
+        Assert.True(Inked(picture, grid.PointOf("Total").X, footerY));
+        Assert.False(Inked(picture, grid.PointOf("Hours").X, footerY));
+    }
+
+    /// <summary>Whether text is drawn at a point's neighbourhood (a dark pixel on the light footer).</summary>
+    private static bool Inked(Bitmap picture, int x, int y)
+    {
+        for (var dx = 0; dx < 40; dx++)
+            for (var dy = -4; dy <= 4; dy++)
+                if (picture.GetPixel(Math.Min(picture.Width - 1, x + dx), y + dy).GetBrightness() < 0.4f) return true;
+        return false;
+    }
+
+    [Fact]
+    public void SelectRows_KeepsOneRowWithoutMultiSelect_AndSkipsWhatIsNoRow()
+    {
+        var grid = NewGrid();
+        var focusMoves = 0;
+        grid.FocusedRowChanged += (_, _) => focusMoves++;
+
+        grid.SelectRows([2, 1, 9], 1);
+        Assert.Equal([1], grid.GetSelectedRows());
+        Assert.Equal(1, grid.FocusedRowHandle);
+
+        grid.MultiSelect = true;
+        grid.SelectRows([2, 0, 2, -4], 7);
+        Assert.Equal([0, 2], grid.GetSelectedRows());
+        Assert.Equal(0, grid.FocusedRowHandle);
+        Assert.Equal(2, focusMoves);
+    }
+}
