@@ -64,21 +64,25 @@ public static class FormsCompat
 }
 
 /// <summary>
-/// Reports whether the program runs under Mono, whose Windows Forms lacks some members that the
-/// reference assemblies show (they throw MissingMethodException), so call sites can step round them.
+/// The display scale of a control. Mono's Windows Forms lacks Control.DeviceDpi and
+/// LogicalToDeviceUnits although the reference assemblies show them (a call throws
+/// MissingMethodException), so their call sites go through here: under Mono the screen's DPI.
 /// </summary>
-public static class MonoCompat
+public static class Dpi
 {
     public static bool IsMono { get; } = Type.GetType("Mono.Runtime") != null;
 
-    /// <summary>Control.DeviceDpi where the runtime has it; 96 times the screen scale elsewhere.</summary>
-    public static int DeviceDpi(Control control)
-    {
-        if (!IsMono) return DeviceDpiOf(control);
-        using var g = control.CreateGraphics();
-        return (int)g.DpiX;
-    }
+    private static readonly Lazy<int> screen = new(() => { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)g.DpiX; });
+
+    /// <summary>Control.DeviceDpi.</summary>
+    public static int Of(Control control) => IsMono ? screen.Value : DeviceDpiOf(control);
+
+    /// <summary>Control.LogicalToDeviceUnits: <paramref name="value"/> pixels at 96 DPI, scaled to the control's DPI.</summary>
+    public static int Units(Control control, int value) => IsMono ? (int)Math.Round(value * screen.Value / 96.0) : UnitsOf(control, value);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static int DeviceDpiOf(Control control) => control.DeviceDpi;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int UnitsOf(Control control, int value) => control.LogicalToDeviceUnits(value);
 }

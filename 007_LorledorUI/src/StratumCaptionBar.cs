@@ -674,7 +674,7 @@ internal sealed class StratumCaptionBar : Control
                 g.FillRectangle(wash, r);
             }
 
-            using Pen pen = new(mark, Math.Max(1f, MonoCompat.DeviceDpi(this) / 96f));
+            using Pen pen = new(mark, Math.Max(1f, Dpi.Of(this) / 96f));
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2, g2 = S(5);
 
             switch (part)

@@ -600,9 +600,9 @@ public class StratumCodeView : Control
     /// <summary>The physical height of one text row, including its breathing room. Measured from the
     /// font rather than hardcoded: a fixed row height would paint a larger font's glyphs over each
     /// other once <see cref="Zoom"/> or the system DPI grows it past the constant.</summary>
-    private int LineHeight => Mono.Height + LogicalToDeviceUnits(2);
+    private int LineHeight => Mono.Height + Dpi.Units(this, 2);
 
-    private int NoteHeight => note.Length == 0 ? 0 : LineHeight + LogicalToDeviceUnits(6);
+    private int NoteHeight => note.Length == 0 ? 0 : LineHeight + Dpi.Units(this, 6);
 
     /// <summary>
     /// Whole rows only, and at least one: a 400px area with 17px rows and no banner gives 23.
@@ -615,9 +615,9 @@ public class StratumCodeView : Control
     /// </summary>
     private int Gutter => TextRenderer.MeasureText(new string('0', Math.Max(4, lines.Count.ToString().Length + 1)), Mono,
                                                    Size.Empty, TextFormatFlags.NoPadding).Width
-                          + LogicalToDeviceUnits(8);
+                          + Dpi.Units(this, 8);
 
-    private int TextX => Gutter + LogicalToDeviceUnits(8);
+    private int TextX => Gutter + Dpi.Units(this, 8);
 
     private void Sync()
     {
@@ -762,7 +762,7 @@ public class StratumCodeView : Control
                 graphics.FillRectangle(rowFill, gutter, y, width - gutter, metric);
             }
 
-            TextRenderer.DrawText(graphics, (index + 1).ToString(), Mono, new Rectangle(0, y, gutter - LogicalToDeviceUnits(6), metric),
+            TextRenderer.DrawText(graphics, (index + 1).ToString(), Mono, new Rectangle(0, y, gutter - Dpi.Units(this, 6), metric),
                                   index == marked ? StratumTheme.Accent : StratumTheme.DisabledText,
                                   TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
                                   | TextFormatFlags.VerticalCenter | TextFormatFlags.Right);
@@ -837,7 +837,7 @@ public class StratumCodeView : Control
 
         if ((ModifierKeys & Keys.Shift) != 0)
         {
-            scrollX = Math.Max(0, scrollX - delta * LogicalToDeviceUnits(60));
+            scrollX = Math.Max(0, scrollX - delta * Dpi.Units(this, 60));
             Invalidate();
             return;
         }
@@ -941,8 +941,8 @@ public class StratumCodeView : Control
             case Keys.Escape: anchor = caret = -1; Invalidate(); break;
             case Keys.Down: ScrollTo(top + 1); break;
             case Keys.Up: ScrollTo(top - 1); break;
-            case Keys.Right: scrollX += LogicalToDeviceUnits(40); Invalidate(); break;
-            case Keys.Left: scrollX = Math.Max(0, scrollX - LogicalToDeviceUnits(40)); Invalidate(); break;
+            case Keys.Right: scrollX += Dpi.Units(this, 40); Invalidate(); break;
+            case Keys.Left: scrollX = Math.Max(0, scrollX - Dpi.Units(this, 40)); Invalidate(); break;
             case Keys.PageDown: ScrollTo(top + Rows); break;
             case Keys.PageUp: ScrollTo(top - Rows); break;
             case Keys.Home:

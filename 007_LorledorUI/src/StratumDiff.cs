@@ -219,13 +219,13 @@ public class StratumDiff : Control {
     /// setter disposes it.
     /// </summary>
     private Font Mono => mono ??= new Font(FontFamily.Families.Any(f => f.Name == Module1.ʘ(259)) ? Module1.ʘ(259) : Module1.ʘ(258), 9.5f * zoom / 100f);
-    private int LineHeight => Mono.Height + LogicalToDeviceUnits(2);
+    private int LineHeight => Mono.Height + Dpi.Units(this, 2);
     /// <summary>
     /// At least 1, so LargeChange, paging and the top clamp stay meaningful when the control is
     /// shorter than one line.
     /// </summary>
     private int Rows => Math.Max(1, ClientSize.Height / LineHeight);
-    private int Gutter => TextRenderer.MeasureText(Module1.ʘ(398), Mono, Size.Empty, TextFormatFlags.NoPadding).Width + LogicalToDeviceUnits(8); // width of one line-number column
+    private int Gutter => TextRenderer.MeasureText(Module1.ʘ(398), Mono, Size.Empty, TextFormatFlags.NoPadding).Width + Dpi.Units(this, 8); // width of one line-number column
 
     private void UpdateScroll() {
         bool needed = lines.Count > Rows;
@@ -290,12 +290,12 @@ public class StratumDiff : Control {
             if (rowBack is Color rb) using (SolidBrush b = new(rb)) g.FillRectangle(b, textLeft, y, width - textLeft, lineHeight);
 
             Color numberColor = StratumTheme.DisabledText;
-            if (line.OldNumber > 0) TextRenderer.DrawText(g, line.OldNumber.ToString(), Mono, new Rectangle(0, y, gutter - LogicalToDeviceUnits(4), lineHeight), numberColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.ExpandTabs | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
-            if (line.NewNumber > 0) TextRenderer.DrawText(g, line.NewNumber.ToString(), Mono, new Rectangle(gutter, y, gutter - LogicalToDeviceUnits(4), lineHeight), numberColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.ExpandTabs | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            if (line.OldNumber > 0) TextRenderer.DrawText(g, line.OldNumber.ToString(), Mono, new Rectangle(0, y, gutter - Dpi.Units(this, 4), lineHeight), numberColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.ExpandTabs | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            if (line.NewNumber > 0) TextRenderer.DrawText(g, line.NewNumber.ToString(), Mono, new Rectangle(gutter, y, gutter - Dpi.Units(this, 4), lineHeight), numberColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.ExpandTabs | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 
             Rectangle clip = new(textLeft, y, width - textLeft, lineHeight);
             g.SetClip(clip);
-            int x = textLeft + LogicalToDeviceUnits(4) - hOffset;
+            int x = textLeft + Dpi.Units(this, 4) - hOffset;
 
             // A selected row shows only the selection color, without the word highlight.
             if (line.Changed is (int cs, int cl) && cl > 0 && rowBack != selection) {
@@ -329,7 +329,7 @@ public class StratumDiff : Control {
         int notches = e.Delta / 120;
         if ((ModifierKeys & Keys.Control) != 0) Zoom += notches * 10;
         else if ((ModifierKeys & Keys.Shift) != 0) {
-            hOffset = Math.Max(0, hOffset - notches * LogicalToDeviceUnits(60));
+            hOffset = Math.Max(0, hOffset - notches * Dpi.Units(this, 60));
             Invalidate();
         }
         else ScrollTo(top - notches * 3);

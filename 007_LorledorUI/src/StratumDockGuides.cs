@@ -35,8 +35,8 @@ internal sealed class StratumDockGuides : IDisposable
         // from it for the whole drag.
         _formBounds = form.RectangleToScreen(form.ClientRectangle);
         // DPI-scaled: at 150% scaling, 32 becomes 48 pixels and 10 becomes 15.
-        int size = form.LogicalToDeviceUnits(32);
-        int margin = form.LogicalToDeviceUnits(10);
+        int size = Dpi.Units(form, 32);
+        int margin = Dpi.Units(form, 10);
 
         foreach (var style in new[] { StratumDockingStyle.Left, StratumDockingStyle.Right, StratumDockingStyle.Top, StratumDockingStyle.Bottom })
         {

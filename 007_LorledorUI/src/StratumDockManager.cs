@@ -894,8 +894,8 @@ public class StratumDockManager : Component, ISupportInitialize
         var client = side ? this._form.ClientSize.Width : this._form.ClientSize.Height;
         // The size is kept between 40 logical pixels and the client size less 60. At 100 % scaling
         // with a client width of 900, that is 40..840.
-        var min = panel.LogicalToDeviceUnits(40);
-        extent = Math.Clamp(extent, min, Math.Max(min, client - panel.LogicalToDeviceUnits(60)));
+        var min = Dpi.Units(panel, 40);
+        extent = Math.Clamp(extent, min, Math.Max(min, client - Dpi.Units(panel, 60)));
         panel.Extent = extent;
         if (panel.Sliding) { this.PlaceSlide(panel, extent); return; }
         if (side) panel.Width = extent;
@@ -1050,7 +1050,7 @@ public class StratumDockManager : Component, ISupportInitialize
         root.SetBaseDock(DockStyle.None); // stops docking it, but keeping Dock, and Extent
         this._slidingPanel = root;
         // The slide is at least 80 logical pixels wide, even when the stored Extent is smaller.
-        var full = Math.Max(root.Extent, root.LogicalToDeviceUnits(80));
+        var full = Math.Max(root.Extent, Dpi.Units(root, 80));
         var animate = this.AutoHideSpeed > 0 && !this._options.HidePanelsImmediately;
         // When animating, the panel starts 1 pixel wide next to its strip and grows to full size.
         this.PlaceSlide(root, animate ? 1 : full);

@@ -654,19 +654,19 @@ public class StratumDockPanel : Panel
     // ------------------------------------------------------------ geometry ---
 
     internal int CaptionHeight => ShowsCaption
-        ? Math.Max(LogicalToDeviceUnits(22), FontHeights.Of(Font) + LogicalToDeviceUnits(8)) : 0;
+        ? Math.Max(Dpi.Units(this, 22), FontHeights.Of(Font) + Dpi.Units(this, 8)) : 0;
 
     /// <summary>
     /// Same height rule as the caption. Example at 96 DPI with a 16-pixel font: max(22, 16 + 8)
     /// gives 24.
     /// </summary>
     internal int TabsHeight => IsContainer && _tabbed
-        ? Math.Max(LogicalToDeviceUnits(22), FontHeights.Of(Font) + LogicalToDeviceUnits(8)) : 0;
+        ? Math.Max(Dpi.Units(this, 22), FontHeights.Of(Font) + Dpi.Units(this, 8)) : 0;
 
-    internal int SplitterSize => LogicalToDeviceUnits(5);
+    internal int SplitterSize => Dpi.Units(this, 5);
 
     /// <summary>Sizing grip along the inner edge of panels docked on an edge.</summary>
-    private int EdgeSize => HasSizingEdge ? LogicalToDeviceUnits(5) : 0;
+    private int EdgeSize => HasSizingEdge ? Dpi.Units(this, 5) : 0;
 
     /// <summary>1px frame around leaf panels.</summary>
     private int Frame => !IsContainer ? 1 : 0;
@@ -871,9 +871,9 @@ public class StratumDockPanel : Panel
     private Rectangle ButtonRect(int slot)
     {
         var caption = CaptionRect;
-        int size = caption.Height - LogicalToDeviceUnits(6);
-        int gap = LogicalToDeviceUnits(2);
-        return new Rectangle(caption.Right - LogicalToDeviceUnits(4) - (slot + 1) * size - slot * gap,
+        int size = caption.Height - Dpi.Units(this, 6);
+        int gap = Dpi.Units(this, 2);
+        return new Rectangle(caption.Right - Dpi.Units(this, 4) - (slot + 1) * size - slot * gap,
             caption.Y + (caption.Height - size) / 2, size, size);
     }
 
@@ -895,11 +895,11 @@ public class StratumDockPanel : Panel
         if (tabs.IsEmpty) return result;
         bool side = SideTabs;
         // Tabs start 2 units in and 4 units are held back, leaving 2 at each end of the strip.
-        int following = (side ? tabs.Y : tabs.X) + LogicalToDeviceUnits(2);
-        int pad = LogicalToDeviceUnits(8), img = LogicalToDeviceUnits(16);
+        int following = (side ? tabs.Y : tabs.X) + Dpi.Units(this, 2);
+        int pad = Dpi.Units(this, 8), img = Dpi.Units(this, 16);
         var desired = Children.Select(c => TextRenderer.MeasureText(c.TabCaption, Font).Width + 2 * pad
-                                           + (c.Image is null ? 0 : img + LogicalToDeviceUnits(4))).ToList();
-        int available = (side ? tabs.Height : tabs.Width) - LogicalToDeviceUnits(4);
+                                           + (c.Image is null ? 0 : img + Dpi.Units(this, 4))).ToList();
+        int available = (side ? tabs.Height : tabs.Width) - Dpi.Units(this, 4);
         int total = desired.Sum();
         // When the tabs do not fit, all are scaled by the same ratio. Example: desired 120 and 80,
         // available 150: a ratio of 0.75 gives 90 and 60. The 30-unit minimum is applied after
@@ -907,7 +907,7 @@ public class StratumDockPanel : Panel
         var ratio = total > available && total > 0 ? available / (double)total : 1.0;
         for (int i = 0; i < Children.Count; i++)
         {
-            var length = Math.Max(LogicalToDeviceUnits(30), (int)(desired[i] * ratio));
+            var length = Math.Max(Dpi.Units(this, 30), (int)(desired[i] * ratio));
             result.Add((Children[i], side
                 ? new Rectangle(tabs.X, following, tabs.Width, length)
                 : new Rectangle(following, tabs.Y, length, tabs.Height)));
@@ -1149,21 +1149,21 @@ public class StratumDockPanel : Panel
         var fore = active ? Color.White : StratumTheme.HeaderText;
 
         var owner = CaptionOwner;
-        int x = rect.X + LogicalToDeviceUnits(6);
+        int x = rect.X + Dpi.Units(this, 6);
         // The image comes from the caption owner, which is the active tab in a tabbed group.
         var image = _manager?.DockingOptions.ShowCaptionImage ?? true ? owner.Image : null;
         if (image is not null)
         {
-            int size = LogicalToDeviceUnits(16);
+            int size = Dpi.Units(this, 16);
             g.DrawImage(image,
                 new Rectangle(x, rect.Y + (rect.Height - size) / 2, size, size));
-            x += size + LogicalToDeviceUnits(4);
+            x += size + Dpi.Units(this, 4);
         }
 
         // Caption text stops 2 units left of the leftmost visible button, or at the caption edge
         // when no button shows.
         int rightLimit = new[] { CloseRect, PinRect, MaximizeRect, TasksRect }.Where(r => !r.IsEmpty).Select(r => r.X)
-            .DefaultIfEmpty(rect.Right).Min() - LogicalToDeviceUnits(2);
+            .DefaultIfEmpty(rect.Right).Min() - Dpi.Units(this, 2);
         TextRenderer.DrawText(g, owner.Text, Font,
             new Rectangle(x, rect.Y, Math.Max(0, rightLimit - x), rect.Height), fore,
             TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter |
@@ -1190,7 +1190,7 @@ public class StratumDockPanel : Panel
 
         var smoothing = g.SmoothingMode;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using var pen = new Pen(fore, Math.Max(1f, LogicalToDeviceUnits(1) * 1.3f));
+        using var pen = new Pen(fore, Math.Max(1f, Dpi.Units(this, 1) * 1.3f));
         float cx = rect.X + rect.Width / 2f, cy = rect.Y + rect.Height / 2f;
         // The glyph half-size is 22% of the button width, which is 3.52 pixels for a 16-pixel
         // button.
@@ -1236,8 +1236,8 @@ public class StratumDockPanel : Panel
         using (var back = new SolidBrush(StratumTheme.HeaderBack)) g.FillRectangle(back, tabs);
         using var border = new Pen(StratumTheme.Border);
         var selected = ActiveChild;
-        int iconSize = LogicalToDeviceUnits(16);
-        int pad = LogicalToDeviceUnits(8);
+        int iconSize = Dpi.Units(this, 16);
+        int pad = Dpi.Units(this, 8);
         foreach (var (tab, bounds) in TabBoxes())
         {
             bool chosen = tab == selected;
@@ -1248,7 +1248,7 @@ public class StratumDockPanel : Panel
             if (chosen)
             {
                 using var accent = new SolidBrush(StratumTheme.Accent);
-                int thickness = LogicalToDeviceUnits(2);
+                int thickness = Dpi.Units(this, 2);
                 // The selected tab's accent bar sits on the strip's outer edge.
                 g.FillRectangle(accent, _tabsPosition switch
                 {
@@ -1269,7 +1269,7 @@ public class StratumDockPanel : Panel
                 {
                     g.DrawImage(tabImage,
                         new Rectangle(bounds.X + (bounds.Width - iconSize) / 2, ty, iconSize, iconSize));
-                    ty += iconSize + LogicalToDeviceUnits(4);
+                    ty += iconSize + Dpi.Units(this, 4);
                 }
 
                 var saved = g.Save();
@@ -1297,7 +1297,7 @@ public class StratumDockPanel : Panel
                 if (tab.Image is { } tabImage)
                 {
                     g.DrawImage(tabImage, new Rectangle(x, bounds.Y + (bounds.Height - iconSize) / 2, iconSize, iconSize));
-                    x += iconSize + LogicalToDeviceUnits(4);
+                    x += iconSize + Dpi.Units(this, 4);
                 }
 
                 TextRenderer.DrawText(g, tab.TabCaption, Font,
@@ -1466,7 +1466,7 @@ public class StratumDockPanel : Panel
             var now = PointToScreen(e.Location);
             bool horizontal = _childOrientation == Orientation.Horizontal;
             int delta = horizontal ? now.X - split.Pointer.X : now.Y - split.Pointer.Y;
-            int minimum = LogicalToDeviceUnits(30);
+            int minimum = Dpi.Units(this, 30);
             // Each neighbour must keep at least 30 logical units. Example at 96 DPI with sizes 100
             // and 80: delta is limited to -70…50. Math.Min/Math.Max with 0 stop a neighbour that
             // is already under the minimum from jumping; it simply cannot shrink further.

@@ -96,7 +96,7 @@ namespace Lorledor.UI
       {
          if (!target.IsHandleCreated || !target.Visible) return;
          // At 144 DPI the scale is 1.5, giving spread 45 and drop 15.
-         float scale = MonoCompat.DeviceDpi(target) / 96.0f;
+         float scale = Dpi.Of(target) / 96.0f;
          int spread = (int)Math.Round(Spread * scale), drop = (int)Math.Round(Drop * scale);
          Rectangle dock = target.Bounds;
          // A top-level target's Bounds are already in screen coordinates; a child's are converted.

@@ -1741,22 +1741,22 @@ namespace Lorledor.UI {
                 Enabled = true;
             }
             int CaptionWidth() =>
-                Math.Max(TextRenderer.MeasureText(Bar.Text, fRibbon.Font).Width, fRibbon.LogicalToDeviceUnits(Bar.CaptionWidth)) + fRibbon.LogicalToDeviceUnits(12);
+                Math.Max(TextRenderer.MeasureText(Bar.Text, fRibbon.Font).Width, Dpi.Units(fRibbon, Bar.CaptionWidth)) + Dpi.Units(fRibbon, 12);
             /// <summary>
             /// Sizes are in logical units scaled to the ribbon's DPI. The bar is at least 140
             /// logical units wide, and the row at least 24 units or the text height plus 8.
             /// </summary>
             public override Size GetPreferredSize(Size constrainingSize) =>
-                new Size(fRibbon.LogicalToDeviceUnits(28) + CaptionWidth() + fRibbon.LogicalToDeviceUnits(Math.Max(Bar.BarWidth, 140)) + fRibbon.LogicalToDeviceUnits(10),
-                         Math.Max(fRibbon.LogicalToDeviceUnits(24), TextRenderer.MeasureText("Ag", fRibbon.Font).Height + fRibbon.LogicalToDeviceUnits(8)));
+                new Size(Dpi.Units(fRibbon, 28) + CaptionWidth() + Dpi.Units(fRibbon, Math.Max(Bar.BarWidth, 140)) + Dpi.Units(fRibbon, 10),
+                         Math.Max(Dpi.Units(fRibbon, 24), TextRenderer.MeasureText("Ag", fRibbon.Font).Height + Dpi.Units(fRibbon, 8)));
             protected override void OnPaint(PaintEventArgs e) {
-                int left = fRibbon.LogicalToDeviceUnits(28);
-                int pad = fRibbon.LogicalToDeviceUnits(4);
+                int left = Dpi.Units(fRibbon, 28);
+                int pad = Dpi.Units(fRibbon, 4);
                 var caption = new Rectangle(left, 0, CaptionWidth(), Height);
                 var back = Owner?.BackColor ?? SystemColors.Menu;
                 var fore = ForeColor;
                 TextRenderer.DrawText(e.Graphics, Bar.Text, fRibbon.Font, caption, fore, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-                var bar = new Rectangle(caption.Right, pad, Width - caption.Right - fRibbon.LogicalToDeviceUnits(10), Height - 2 * pad);
+                var bar = new Rectangle(caption.Right, pad, Width - caption.Right - Dpi.Units(fRibbon, 10), Height - 2 * pad);
                 // The bar is drawn only when more than 10 px are left for it.
                 if (bar.Width > 10) fRibbon.DrawProgress(e.Graphics, Bar, bar, Bar.Enabled, back, fore);
             }

@@ -66,6 +66,7 @@ public class StratumRibbonForm : StratumForm
 		// A method group, not a list, so each enumeration sees the current tabs and backstage
 		// items.
 		CommandSearch = new StratumCommandPalette { Source = Commands };
+		if (!Dpi.IsMono) WatchDpi();
 	}
 
 	/// <summary>The command search popup, shown under the command search box; its filtered
@@ -400,7 +401,7 @@ public class StratumRibbonForm : StratumForm
 	}
 
 	/// <summary>Scales a 96-DPI pixel size to the form's current DPI.</summary>
-	internal int Scale(int pixels) => (int)Math.Round(pixels * MonoCompat.DeviceDpi(this) / 96f);
+	internal int Scale(int pixels) => (int)Math.Round(pixels * Dpi.Of(this) / 96f);
 
 	// Moves the ribbon and the caption bar to the end of the child order whenever another control is added.
 	protected override void OnControlAdded(ControlEventArgs e)
@@ -446,12 +447,12 @@ public class StratumRibbonForm : StratumForm
 		Ribbon?.HideKeyTips(); // positions move on a resize
 	}
 
-	protected override void OnDpiChanged(DpiChangedEventArgs e)
-	{
-		base.OnDpiChanged(e);
+	// Mono's Windows Forms has no DpiChanged (an OnDpiChanged override stops the form's type from
+	// loading there), so the event is watched only where the runtime has it.
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	private void WatchDpi() => DpiChanged += (_, _) =>
 		// The bar is 30 pixels at 96 DPI, rescaled for the new DPI.
 		titleBar.Height = Scale(30);
-	}
 
 	protected override CreateParams CreateParams
 	{
@@ -522,7 +523,7 @@ public class StratumRibbonForm : StratumForm
 		// Let the base handler compute the standard frame first, then put the top edge back where
 		// it was, so no caption band or top border is taken from the client area. Left, right and
 		// bottom keep the frame the base computed.
-		if (m.Msg == WmNcCalcSize && m.WParam != IntPtr.Zero && !DesignMode)
+		if (m.Msg == WmNcCalcSize && m.WParam != IntPtr.Zero && !DesignMode && !Dpi.IsMono)
 		{
 			// Collapse the caption strip, so the ribbon's bar owns the top of the window.
 			var before = Marshal.PtrToStructure<NcCalcSizeParams>(m.LParam);

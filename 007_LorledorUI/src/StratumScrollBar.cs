@@ -141,7 +141,7 @@ public class StratumScrollBar : Control
     }
 
     /// <summary>The thick dimension of a slim bar: ten logical pixels, scaled to the control.</summary>
-    public static int SlimThickness(Control c) => c.LogicalToDeviceUnits(10);
+    public static int SlimThickness(Control c) => Dpi.Units(c, 10);
 
     /// <summary>The back arrow's rectangle.</summary>
     internal Rectangle BackBox => Vertical
@@ -172,7 +172,7 @@ public class StratumScrollBar : Control
             // The thumb length is the page's share of the track, but never less than 20 logical
             // pixels or more than the track. A 200-pixel track with LargeChange 10 over a range of
             // 101 gives 19, which is raised to 20 at 100% scaling.
-            int thumbLength = Math.Clamp((int)((long)trackLength * largeChange / range), Math.Min(trackLength, LogicalToDeviceUnits(20)), trackLength);
+            int thumbLength = Math.Clamp((int)((long)trackLength * largeChange / range), Math.Min(trackLength, Dpi.Units(this, 20)), trackLength);
             // Maps the value onto the free travel. With a 200-pixel track, a 20-pixel thumb, a
             // minimum of 0, MaximumValue 91 and value 45, the offset is 180 * 45 / 91 = 89. The
             // long cast keeps the product from overflowing on large ranges.
@@ -208,7 +208,7 @@ public class StratumScrollBar : Control
         Rectangle thumb = ThumbBox;
         if (active && !thumb.IsEmpty)
         {
-            int inset = slim ? Math.Max(1, LogicalToDeviceUnits(2)) : Math.Max(2, LogicalToDeviceUnits(3));
+            int inset = slim ? Math.Max(1, Dpi.Units(this, 2)) : Math.Max(2, Dpi.Units(this, 3));
             Rectangle shape = Vertical ? Rectangle.Inflate(thumb, -inset, -1) : Rectangle.Inflate(thumb, -1, -inset);
             Color color = pressedPart == Part.Thumb ? palette.Glyph
                 : hoverPart == Part.Thumb ? Blend(palette.Glyph, palette.HeaderBack, 0.35f)

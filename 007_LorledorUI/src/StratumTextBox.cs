@@ -343,7 +343,7 @@ namespace Lorledor.UI
 
                 // A flat bar must not crowd the text: match the scaled
                 // system width.
-                return Math.Max(LogicalToDeviceUnits(14), SystemInformation.VerticalScrollBarWidth * 3 / 4);
+                return Math.Max(Dpi.Units(this, 14), SystemInformation.VerticalScrollBarWidth * 3 / 4);
             }
         }
 
@@ -454,7 +454,7 @@ namespace Lorledor.UI
         {
             // Negative counts give zero lines. With 3 lines at 16 px and a vertical inset of 6 at
             // 96 DPI the height is 48 + 6 + 2 = 56.
-            return Math.Max(0, lines) * LineSpacing + Inset.Vertical + LogicalToDeviceUnits(2);
+            return Math.Max(0, lines) * LineSpacing + Inset.Vertical + Dpi.Units(this, 2);
         }
 
    

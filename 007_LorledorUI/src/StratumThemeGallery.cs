@@ -27,7 +27,7 @@ public sealed class StratumThemeGallery : Control
     private Size TileSize => new(At(116), At(86));
 
     /// <summary>Scales a logical size by the control's own DPI.</summary>
-    private int At(int i) => (int)Math.Round(i * MonoCompat.DeviceDpi(this) / 96.0);
+    private int At(int i) => (int)Math.Round(i * Dpi.Of(this) / 96.0);
 
     /// <summary>The tiles in display order.</summary>
     internal List<Tile> Tiles => boxes.Select(b => b.Tile).ToList();
