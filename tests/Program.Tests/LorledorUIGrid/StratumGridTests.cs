@@ -208,4 +208,35 @@ public sealed class StratumGridTests
         Assert.Equal(0, grid.FocusedRowHandle);
         Assert.Equal(2, focusMoves);
     }
+
+    [Fact]
+    public void Sheet_ShowsAGridPerWorksheet_AndTellsOfAnEdit()
+    {
+        var cells = StratumSheet.NewCells(2);
+        cells.Rows.Add("a", "b");
+        using var form = new Form { ClientSize = new Size(500, 300) };
+        var sheet = new StratumSheet { Dock = DockStyle.Fill };
+        form.Controls.Add(sheet);
+        sheet.ShowWorkbook([new StratumSheetData("One", cells), new StratumSheetData("Two", StratumSheet.NewCells(28))]);
+        var changed = 0;
+        sheet.CellChanged += (_, _) => changed++;
+
+        Assert.Equal(["One", "Two"], sheet.Sheets.Select(s => s.Name));
+        Assert.Same(cells, sheet.SelectedSheet!.Cells);
+        var grids = Descendants(sheet).OfType<StratumGrid>().ToList();
+        Assert.Equal(2, grids.Count);
+        Assert.Equal("AB", grids[1].Columns[27].FieldName);
+
+        grids[0].ShowEditor(0, grids[0].Columns["B"]!);
+        grids[0].Controls.OfType<StratumTextBox>().Single().Text = "c";
+        sheet.CommitEdits();
+        Assert.Equal("c", cells.Rows[0]["B"]);
+        Assert.Equal(1, changed);
+
+        sheet.ReadOnly = true;
+        Assert.All(grids, g => Assert.False(g.Editable));
+    }
+
+    private static IEnumerable<Control> Descendants(Control control) =>
+        control.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 }
