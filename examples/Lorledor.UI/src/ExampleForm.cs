@@ -25,6 +25,7 @@ internal sealed partial class ExampleForm : StratumRibbonForm
         BuildEditors(Area("Editors"));
         BuildLists(Area("Lists"));
         BuildViews(Area("Views"));
+        BuildGrid(Area("Grid"));
         foreach (var page in Ribbon.Pages.ToList()) AddCommonGroups(page);
         StratumTitleBarItems.Add(Ribbon, "the example", () =>
         {
