@@ -70,7 +70,8 @@ namespace Lorledor.UI
       {
          // A control without a handle or not shown gets no shadow; a detached shadow is never
          // reused, so a reshown control needs a new Attach.
-         if (!target.IsHandleCreated || !target.Visible) return;
+         // Mono has no layered windows: the shadow would stand as an opaque box beside the pop-up.
+         if (!target.IsHandleCreated || !target.Visible || Dpi.IsMono) return;
          StratumDropShadow shadow = new(target);
          void reposition(object s, EventArgs e) { if (!shadow.IsDisposed) shadow.Place(); }
          // Unhooks every handler so the target no longer references the shadow.

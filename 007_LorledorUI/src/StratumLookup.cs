@@ -38,7 +38,7 @@ namespace Lorledor.UI
         [Browsable(true), Category("Design"), ParenthesizePropertyName(true),
          DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true),
          Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-        public string About => StratumProduct.Notice;
+        public string About => StratumAbout.Stamp;
 
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public List<(string Field, string Caption, int Width)> Columns { get; } = [];
