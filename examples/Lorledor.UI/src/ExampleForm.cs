@@ -25,6 +25,7 @@ internal sealed partial class ExampleForm : StratumRibbonForm
         BuildEditors(Area("Editors"));
         BuildLists(Area("Lists"));
         BuildViews(Area("Views"));
+        BuildDocking(Area("Docking"));
         BuildGrid(Area("Grid"));
         foreach (var page in Ribbon.Pages.ToList()) AddCommonGroups(page);
         StratumTitleBarItems.Add(Ribbon, "the example", () =>
@@ -125,6 +126,13 @@ internal sealed partial class ExampleForm : StratumRibbonForm
         radio.SelectedIndex = 1;
         radio.SelectedIndexChanged += (_, _) => Say("Radio: " + radio.SelectedIndex);
         Row(area, ref y, "Radio group", radio);
+        var lookup = new StratumLookup
+        {
+            DataSource = new[] { new { Id = 1, Name = "Bridge survey" }, new { Id = 2, Name = "Harbour wall" }, new { Id = 3, Name = "Station roof" } },
+            ValueMember = "Id", DisplayMember = "Name", Value = 2,
+        };
+        lookup.ValueChanged += (_, _) => Say("Lookup: " + lookup.Value);
+        Row(area, ref y, "Lookup", lookup);
         var button = new StratumButton { Text = "Press me", Height = 30, Width = 120 };
         button.Click += (_, _) => Say("Button pressed");
         Row(area, ref y, "Button", button);
@@ -204,5 +212,22 @@ internal sealed partial class ExampleForm : StratumRibbonForm
         var code = new StratumCodeView { Bounds = new Rectangle(12, 280, 708, 190) };
         code.AppendText("// A few lines of code in the code view\nstatic int Add(int a, int b)\n{\n    return a + b;\n}\n");
         area.Controls.Add(code);
+    }
+
+    private void BuildDocking(StratumRibbonPage page)
+    {
+        var area = Holder(page);
+        var host = new UserControl { Dock = DockStyle.Fill };
+        area.Controls.Add(host);
+        var docks = new StratumDockManager { Form = host };
+        var files = new StratumList { Dock = DockStyle.Fill };
+        foreach (var name in new[] { "report.pdf", "week-19.json", "notes.txt" }) files.Items.Add(name);
+        docks.AddPanel(StratumDockingStyle.Left, files, "Files").Width = 220;
+        docks.AddPanel(StratumDockingStyle.Right, new StratumLabel { Text = "Size: 24 KB\nChanged: 2026-05-19", WordWrap = true, TextAlign = ContentAlignment.TopLeft, Dock = DockStyle.Fill, Padding = new Padding(8) }, "Properties").Width = 220;
+        var output = docks.AddPanel(StratumDockingStyle.Bottom, new StratumTextBox { Multiline = true, Text = "Build started...\r\nBuild succeeded.", Dock = DockStyle.Fill }, "Output");
+        output.Height = 140;
+        var log = docks.AddPanel(StratumDockingStyle.Right, new StratumLabel { Text = "Nothing logged.", Dock = DockStyle.Fill, Padding = new Padding(8) }, "Log");
+        log.Visibility = StratumDockVisibility.AutoHide;
+        host.Controls.Add(new StratumLabel { Text = "The document area: drag a panel's caption to dock it elsewhere or float it.", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
     }
 }
