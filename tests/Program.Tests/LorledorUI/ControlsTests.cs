@@ -170,4 +170,30 @@ public sealed class ControlsTests
             Assert.Equal(2, raised);
         });
     }
+
+    [Fact]
+    public void ADockPanel_HidesToItsEdgesStrip_FloatsInItsOwnWindow_AndDocksBack()
+    {
+        UiThread.RunApart(() =>
+        {
+            using var window = new Form { Size = new Size(800, 600) };
+            var host = new UserControl { Dock = DockStyle.Fill };
+            window.Controls.Add(host);
+            var docks = new StratumDockManager { Form = host };
+            var files = docks.AddPanel(StratumDockingStyle.Left, new StratumList(), "Files");
+            window.Show();
+            files.Visibility = StratumDockVisibility.AutoHide;
+            Assert.Contains(files, docks.AutoHidePanels);
+            Assert.Contains(host.Controls.Cast<Control>(), c => c.GetType().Name == "StratumDockStrip" && c.Dock == DockStyle.Left);
+            files.Visibility = StratumDockVisibility.Visible;
+            files.Dock = StratumDockingStyle.Float;
+            var floating = files.FloatForm;
+            Assert.NotNull(floating);
+            Assert.Same(floating, files.FindForm());
+            files.Dock = StratumDockingStyle.Right;
+            Assert.Null(files.FloatForm);
+            Assert.True(floating!.IsDisposed);
+            Assert.Same(host, files.Parent);
+        });
+    }
 }
