@@ -1,6 +1,5 @@
 using System.Globalization;
 using DraleLix.Data;
-using DraleLix.Drawing;
 using DraleLix.Expressions;
 using DraleLix.Model;
 
@@ -172,7 +171,7 @@ public static class ChartRenderer
         RectangleF area = RectangleF.Inflate(box, -4, -4);
         if (title.Length > 0)
         {
-            FontSpec titleFont = new(font.Family, font.Size + 1, Bold: true);
+            FontSpec titleFont = new(font.Family, font.Size + 1, bold: true);
             output.Add(new TextItem(area.X, area.Y + FontMetrics.Ascent(titleFont), title, titleFont, chart.TextColor));
             float titleAdvance = FontMetrics.LineHeight(titleFont) + 4;
             // Math.Max keeps the height non-negative when the title is taller than the box.
@@ -259,7 +258,7 @@ public static class ChartRenderer
             output.Add(new LineItem(plot.X, plot.Bottom, plot.Right, plot.Bottom, chart.AxisColor, 0.75f));
         }
         // The border is drawn last so it lies over every fill.
-        if (chart.Borders != ReportBorders.None && chart.BorderWidth > 0)
+        if (chart.Borders != BorderSides.None && chart.BorderWidth > 0)
         {
             output.Add(new RectItem(box, Color.Transparent, chart.BorderColor, chart.BorderWidth));
         }
@@ -482,7 +481,7 @@ public static class ChartRenderer
         RectangleF area = RectangleF.Inflate(box, -4, -4);
         if (title.Length > 0)
         {
-            FontSpec titleFont = new(font.Family, font.Size + 1, Bold: true);
+            FontSpec titleFont = new(font.Family, font.Size + 1, bold: true);
             output.Add(new TextItem(area.X, area.Y + FontMetrics.Ascent(titleFont), title, titleFont, chart.TextColor));
             float titleAdvance = FontMetrics.LineHeight(titleFont) + 4;
             area = new RectangleF(area.X, area.Y + titleAdvance, area.Width, Math.Max(0, area.Height - titleAdvance));
@@ -727,7 +726,7 @@ public static class ChartRenderer
         output.Add(new LineItem(plot.X, plot.Bottom, plot.Right, plot.Bottom, chart.AxisColor, 0.75f));
         output.Add(new LineItem(plot.X, plot.Y, plot.X, plot.Bottom, chart.AxisColor, 0.75f));
         DrawLegend();
-        if (chart.Borders != ReportBorders.None && chart.BorderWidth > 0)
+        if (chart.Borders != BorderSides.None && chart.BorderWidth > 0)
         {
             output.Add(new RectItem(box, Color.Transparent, chart.BorderColor, chart.BorderWidth));
         }

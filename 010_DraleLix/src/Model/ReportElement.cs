@@ -294,7 +294,7 @@ public sealed class ChartElement : ReportElement
             Series.Clear();
             // Splitting on \n with trimming also accepts \r\n text, skips blank lines and strips
             // spaces around each line.
-            foreach (var line in (value ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var line in (value ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
             {
                 var fields = SplitFields(line);
                 // A line without at least a name and an expression is skipped.
