@@ -253,7 +253,7 @@ public class ReportDesignerControl : UserControl
 		// A single bracketed name such as "[Customer]"; the length check excludes "[]".
 		if (result.Length > 2 && result.StartsWith('[') && result.EndsWith(']'))
 		{
-			group.Header.Elements.Add(new TextElement { Name = Report.CreateUniqueName("text"), Text = "{" + result + "}", Width = 200, Height = 18, Y = 3, Font = new FontSpec(FontFamilyKind.SansSerif, 10, Bold: true) });
+			group.Header.Elements.Add(new TextElement { Name = Report.CreateUniqueName("text"), Text = "{" + result + "}", Width = 200, Height = 18, Y = 3, Font = new FontSpec(FontFamilyKind.SansSerif, 10, bold: true) });
 		}
 		_surface.RefreshLayout();
 		_surface.SelectBand(group.Header);
