@@ -10,7 +10,7 @@ public sealed class NotSerializedAttribute : Attribute;
 
 /// <summary>
 /// Base class for everything that can be printed on a band.
-/// Coordinates are in design units (1/100 inch).
+/// Coordinates are in design units: points (1/72 inch), as the page setup.
 /// </summary>
 public abstract class ReportElement
 {
