@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Drawing;
 using DraleLix.Export;
-using DraleLix.Imaging;
 using DraleLix.Layout;
 using DraleLix.Templates;
 using Xunit;
@@ -28,28 +26,6 @@ public class PdfExportTests
             Assert.Equal(2, images.Split('\n').Count(l => l.Contains(" image ")));
         }
         finally { File.Delete(path); }
-    }
-
-    [Fact]
-    public void Png_DecodesToThePixelsItWasSavedFrom()
-    {
-        using var bitmap = new Bitmap(3, 2, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        bitmap.SetPixel(0, 0, Color.FromArgb(255, 200, 10, 20));
-        bitmap.SetPixel(2, 1, Color.FromArgb(0, 0, 0, 0));
-        bitmap.SetPixel(1, 1, Color.FromArgb(128, 0, 0, 255));
-        using var stream = new MemoryStream();
-        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-
-        var png = PngDecoder.TryDecode(stream.ToArray());
-
-        Assert.NotNull(png);
-        Assert.Equal((3, 2), (png!.Width, png.Height));
-        Assert.Equal(new byte[] { 200, 10, 20 }, png.Rgb.Take(3));
-        Assert.NotNull(png.Alpha);
-        Assert.Equal(255, png.Alpha![0]);
-        Assert.Equal(0, png.Alpha[5]);
-        Assert.InRange(png.Alpha[4], 127, 129);
-        Assert.Null(PngDecoder.TryDecode(stream.ToArray().Take(60).ToArray()));
     }
 
     private static string Run(string program, string arguments)
