@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Globalization;
 
 namespace DraleLix.Model;
@@ -6,6 +7,7 @@ namespace DraleLix.Model;
 /// A font as the report asks for it: one of the standard PDF families, a size in points and its
 /// styles. Saved as text ("Sans, 9, Bold") that <see cref="Parse"/> reads back unchanged.
 /// </summary>
+[TypeConverter(typeof(ExpandableObjectConverter))]
 public sealed class FontSpec
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
