@@ -29,25 +29,23 @@ public sealed class FontSpec
 
     public FontSpec Clone() => new(Family, Size, Bold, Italic, Underline);
 
-    /// <summary>Reads the text <see cref="ToString"/> writes. A part it does not know is an error.</summary>
+    /// <summary>
+    /// Reads the text <see cref="ToString"/> writes. A part it does not know keeps its default
+    /// (Sans, 9, no style), as the serializer skips what it cannot read rather than fail the load.
+    /// </summary>
     public static FontSpec Parse(string text)
     {
         var parts = (text ?? "").Split(',').Select(p => p.Trim()).ToArray();
-        if (!Enum.TryParse(parts[0], true, out FontFamilyKind family) || !Enum.IsDefined(typeof(FontFamilyKind), family))
-            throw new FormatException($"'{text}' is not a font: unknown family '{parts[0]}'.");
-        var font = new FontSpec(family);
-        if (parts.Length > 1)
-        {
-            if (!float.TryParse(parts[1], NumberStyles.Float, Inv, out var size) || size <= 0)
-                throw new FormatException($"'{text}' is not a font: bad size '{parts[1]}'.");
+        var font = new FontSpec();
+        if (Enum.TryParse(parts[0], true, out FontFamilyKind family) && Enum.IsDefined(typeof(FontFamilyKind), family))
+            font.Family = family;
+        if (parts.Length > 1 && float.TryParse(parts[1], NumberStyles.Float, Inv, out var size) && size > 0)
             font.Size = size;
-        }
         foreach (var style in parts.Skip(2))
         {
             if (style.Equals("Bold", StringComparison.OrdinalIgnoreCase)) font.Bold = true;
             else if (style.Equals("Italic", StringComparison.OrdinalIgnoreCase)) font.Italic = true;
             else if (style.Equals("Underline", StringComparison.OrdinalIgnoreCase)) font.Underline = true;
-            else throw new FormatException($"'{text}' is not a font: unknown style '{style}'.");
         }
         return font;
     }

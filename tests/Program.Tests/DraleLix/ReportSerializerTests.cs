@@ -38,13 +38,12 @@ public class ReportSerializerTests
     }
 
     [Fact]
-    public void FontSpec_WritesOneNamePerFamilyAndRejectsWhatItCannotRead()
+    public void FontSpec_WritesOneNamePerFamilyAndReadsPastWhatItDoesNotKnow()
     {
         Assert.Equal("Mono, 10.25", new FontSpec(FontFamilyKind.Monospace, 10.25f).ToString());
         Assert.Equal("Sans, 8, Bold", new FontSpec(FontFamilyKind.SansSerif, 8f, bold: true).ToString());
         var font = FontSpec.Parse("serif, 0.1, italic");
         Assert.Equal((FontFamilyKind.Serif, 0.1f, false, true), (font.Family, font.Size, font.Bold, font.Italic));
-        Assert.Throws<FormatException>(() => FontSpec.Parse("Sans, 9, Heavy"));
-        Assert.Throws<FormatException>(() => FontSpec.Parse("Fraktur, 9"));
+        Assert.Equal("Sans, 9, Bold", FontSpec.Parse("Fraktur, big, Heavy, Bold").ToString());
     }
 }
