@@ -114,8 +114,8 @@ public sealed class AddInTests
 
         public string? NextOrNone() => _lines.TryTake(out var line, TimeSpan.FromSeconds(1)) ? line : null;
 
-        // Mono's pipes go on waiting for a connection after a cancel, so the waiting pipe itself
-        // is closed, which ends the wait, lest it take the next listener's lines.
+        // Under Mono only closing the waiting pipe ends its wait; left waiting, it would take the
+        // next listener's lines.
         public void Dispose()
         {
             lock (_gate)

@@ -10,7 +10,7 @@ public static class Program
     /// The pause after each event, a person's pace: longer than the add-in waits for the pipe
     /// (250 ms), so that each line is sent, or given up, before the next event.
     /// </summary>
-    public static TimeSpan Pace { get; set; } = TimeSpan.FromMilliseconds(400);
+    private static readonly TimeSpan Pace = TimeSpan.FromMilliseconds(400);
 
     public static int Main(string[] args)
     {
