@@ -10,7 +10,7 @@ public sealed class NotSerializedAttribute : Attribute;
 
 /// <summary>
 /// Base class for everything that can be printed on a band.
-/// Coordinates are in design units (1/100 inch).
+/// Coordinates are in design units: points (1/72 inch), as the page setup.
 /// </summary>
 public abstract class ReportElement
 {
@@ -294,7 +294,7 @@ public sealed class ChartElement : ReportElement
             Series.Clear();
             // Splitting on \n with trimming also accepts \r\n text, skips blank lines and strips
             // spaces around each line.
-            foreach (var line in (value ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var line in (value ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
             {
                 var fields = SplitFields(line);
                 // A line without at least a name and an expression is skipped.
