@@ -174,7 +174,7 @@ public sealed class ControlsTests
     [Fact]
     public void ADockPanel_HidesToItsEdgesStrip_FloatsInItsOwnWindow_AndDocksBack()
     {
-        UiThread.RunApart(() =>
+        UiThread.Run(() =>
         {
             using var window = new Form { Size = new Size(800, 600) };
             var host = new UserControl { Dock = DockStyle.Fill };

@@ -30,7 +30,7 @@ public sealed class DialogsTests
     [Fact]
     public void TheMessageBox_ReturnsTheButtonPressed()
     {
-        UiThread.RunApart(() =>
+        UiThread.Run(() =>
         {
             var result = Answer(() => StratumMessageBox.Show("Save the changes?", "Example", MessageBoxButtons.YesNoCancel), form => Press(form, "No"));
             Assert.Equal(DialogResult.No, result);
@@ -40,7 +40,7 @@ public sealed class DialogsTests
     [Fact]
     public void TheInputBox_ReturnsWhatWasTyped_OrNullWhenCancelled()
     {
-        UiThread.RunApart(() =>
+        UiThread.Run(() =>
         {
             var typed = Answer(() => StratumInputBox.Show("Your name:", "Example", "Ada"), form =>
             {
@@ -56,7 +56,7 @@ public sealed class DialogsTests
     [Fact]
     public void CommandSearch_FindsARibbonCommandByItsWords_AndRunsIt()
     {
-        UiThread.RunApart(() =>
+        UiThread.Run(() =>
         {
             using var form = new StratumRibbonForm();
             var ran = "";

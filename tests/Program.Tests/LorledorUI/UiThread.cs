@@ -4,9 +4,7 @@ namespace Program.Tests.LorledorUI;
 
 /// <summary>
 /// Runs the window tests on one thread: Mono's Windows Forms keeps a message queue per thread,
-/// and windows made on one thread upset modal loops run on another. A test that shows a ribbon
-/// window or a modal dialog runs on a fresh thread of its own (RunApart): under Mono, windows
-/// shown before on the same thread can end a later modal loop at once.
+/// and windows made on one thread upset modal loops run on another.
 /// </summary>
 internal static class UiThread
 {
@@ -19,20 +17,11 @@ internal static class UiThread
         thread.Start();
     }
 
-    public static void Run(Action test) => Wait(action => work.Add(action), test);
-
-    public static void RunApart(Action test) => Wait(action =>
-    {
-        var thread = new Thread(() => action()) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-    }, test);
-
-    private static void Wait(Action<Action> start, Action test)
+    public static void Run(Action test)
     {
         Exception? failure = null;
         using var done = new ManualResetEventSlim();
-        start(() => { try { test(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
+        work.Add(() => { try { test(); } catch (Exception e) { failure = e; } finally { done.Set(); } });
         done.Wait();
         if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
