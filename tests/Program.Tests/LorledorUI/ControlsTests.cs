@@ -69,7 +69,7 @@ public sealed class ControlsTests
     }
 
     [Fact]
-    public void ACheckClicked_TurnsOn_AndRaisesEditValueChanged()
+    public void ACheckTurnedOn_ReadsTrue_AndRaisesEditValueChanged()
     {
         UiThread.Run(() =>
         {
