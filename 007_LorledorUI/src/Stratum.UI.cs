@@ -21,8 +21,8 @@ namespace Lorledor.UI
 {
     public static class StratumUpdate
     {
-        /// <summary>The download site, the same everywhere.</summary>
-        public const string Site = "https://downloads.example/";
+        /// <summary>The download site, the same everywhere; the STRATUM_UPDATE_SITE environment variable points it elsewhere (a stand-in site).</summary>
+        public static string Site => Environment.GetEnvironmentVariable("STRATUM_UPDATE_SITE") is { Length: > 0 } site ? site : "https://downloads.example/";
 
         // ---------------------------------------------------------- the plumbing ----
 
