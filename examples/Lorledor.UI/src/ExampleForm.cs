@@ -82,6 +82,7 @@ internal sealed partial class ExampleForm : StratumRibbonForm
             var answer = StratumInputBox.Show(this, "Your name:", "Example", "Ada");
             Say("Input box: " + (answer ?? "(cancelled)"));
         }, large: true).ImageName = "input";
+        AddUpdateGroup(page);
     }
 
     /// <summary>A caption and a control beside it, one row of a page's form.</summary>
