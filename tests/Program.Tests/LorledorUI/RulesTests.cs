@@ -12,6 +12,7 @@ using Xunit;
 namespace Program.Tests.LorledorUI;
 
 /// <summary>The rules the controls and services rest on.</summary>
+[Collection("StratumUpdate.Site")] // one test reads the default site, which Update/UpdateSiteTests points elsewhere while they run
 public sealed class RulesTests
 {
     [Theory]
