@@ -57,8 +57,8 @@ public sealed class UpdateSiteTests : IDisposable
                 var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
                 if (form is null) return;
                 timer.Stop();
-                shown = form.Text + "\n" + StratumUpdate.WhatsNewShown(form);
                 form.DialogResult = DialogResult.No;
+                shown = form.Text + "\n" + StratumUpdate.WhatsNewShown(form);
             };
             timer.Start();
             var check = StratumUpdate.CheckInteractiveAsync(null, "TimeLog", "TimeLog");
