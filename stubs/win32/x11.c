@@ -34,20 +34,22 @@ static Display *X(void)
     return display;
 }
 
-__attribute__((constructor)) static void redirect(void)
-{
-    int event, error;
-    if (X() && XCompositeQueryExtension(display, &event, &error)) {
-        XCompositeRedirectSubwindows(display, DefaultRootWindow(display), CompositeRedirectAutomatic);
-        XFlush(display);
-    }
-}
-
 /* A window gone between two questions gives an X error; it is passed over, as Windows answers 0. */
 static int (*previous)(Display *, XErrorEvent *);
 static int ignore(Display *d, XErrorEvent *e) { return 0; }
 static void quiet(void) { previous = XSetErrorHandler(ignore); }
 static void loud(void) { XSync(display, False); XSetErrorHandler(previous); }
+
+/* Refused (and passed over) where a compositing window manager already keeps the pictures. */
+__attribute__((constructor)) static void redirect(void)
+{
+    int event, error;
+    if (X() && XCompositeQueryExtension(display, &event, &error)) {
+        quiet();
+        XCompositeRedirectSubwindows(display, DefaultRootWindow(display), CompositeRedirectAutomatic);
+        loud();
+    }
+}
 
 /* The window's ancestor just below the root, i.e. the top-level window. */
 static Window top_level(Window w)
