@@ -499,7 +499,7 @@ namespace DraleLix.WinForms
             public RenderedDocument? Document { get; set; }
 
             /// <summary>Pixels per PDF point, from the monitor's reported DPI.</summary>
-            private float PixelsPerPoint => DeviceDpi / 72f;
+            private float PixelsPerPoint => Dpi.Of(this) / 72f;
 
             /// <summary>The zoom that ZoomMode <c>PageWidth</c> and <c>WholePage</c> work out to.</summary>
             public float EffectiveZoom

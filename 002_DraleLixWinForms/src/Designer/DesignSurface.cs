@@ -98,7 +98,7 @@ public sealed class DesignSurface : ScrollableControl
     /// Points are 1/72 inch. Example: at 96 DPI and zoom 1, one point is 1.333 px; at 144 DPI and
     /// zoom 2, it is 4 px.
     /// </summary>
-    private float PixelsPerPoint => _zoom * DeviceDpi / 72f;
+    private float PixelsPerPoint => _zoom * Dpi.Of(this) / 72f;
 
     // ---- selection ----------------------------------------------------------
 

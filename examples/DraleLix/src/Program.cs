@@ -6,6 +6,7 @@ using DraleLix.Layout;
 using DraleLix.Model;
 using DraleLix.Serialization;
 using DraleLix.Templates;
+using DraleLix.WinForms;
 
 namespace DraleLix.Example;
 
@@ -13,22 +14,39 @@ namespace DraleLix.Example;
 /// Runs a report over the rows of a CSV file and writes it as PDF:
 /// DraleLix.Example ROWS.csv [REPORT.srpt] [OUT.pdf]. Without a report file it builds a plain
 /// one: the standard header, one column per CSV column, and the row count at the end.
+/// --view shows the report in the viewer instead; --design opens the report file (the plain one,
+/// written beside the CSV, when none is named) in the designer, with the rows as its data.
 /// </summary>
 internal static class Program
 {
+    [STAThread]
     private static int Main(string[] args)
     {
         var csv = args.FirstOrDefault(a => a.EndsWith(".csv", StringComparison.OrdinalIgnoreCase));
         if (csv == null)
         {
-            Console.Error.WriteLine("Usage: DraleLix.Example ROWS.csv [REPORT.srpt] [OUT.pdf]");
+            Console.Error.WriteLine("Usage: DraleLix.Example ROWS.csv [REPORT.srpt] [OUT.pdf | --view | --design]");
             return 2;
         }
         var reportFile = args.FirstOrDefault(ReportSerializer.IsReportFile);
         var output = args.FirstOrDefault(a => a.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) ?? Path.ChangeExtension(csv, ".pdf");
 
         var data = ReadCsv(csv);
+        if (args.Contains("--design"))
+        {
+            reportFile ??= Path.ChangeExtension(csv, ".srpt");
+            if (!File.Exists(reportFile)) ReportSerializer.Save(Build(Path.GetFileNameWithoutExtension(csv), data.Fields), reportFile);
+            using var designer = new ReportDesignerForm { DataSource = data };
+            designer.OpenFile(reportFile);
+            designer.ShowDialog();
+            return 0;
+        }
         var report = reportFile != null ? ReportSerializer.Load(reportFile) : Build(Path.GetFileNameWithoutExtension(csv), data.Fields);
+        if (args.Contains("--view"))
+        {
+            ReportViewerForm.ShowReport(report, data);
+            return 0;
+        }
         var document = new ReportEngine().Run(report, data);
         PdfExporter.Export(document, output);
         Console.WriteLine($"{data.Rows.Count} rows, {document.Pages.Count} page(s): {output}");
