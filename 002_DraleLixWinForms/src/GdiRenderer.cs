@@ -29,6 +29,29 @@ public static class GdiRenderer
 
     public static void DrawItems(Graphics g, IEnumerable<PageItem> items, float pixelSize)
     {
+        // A page unit of a fixed length goes into the transform, as pixels: libgdiplus (Mono) places
+        // and sizes text wrongly under such a unit (the Office's 110-dpi picture uses Point).
+        float perInch = g.PageUnit switch
+        {
+            GraphicsUnit.Point => 72f, GraphicsUnit.Inch => 1f, GraphicsUnit.Document => 300f, GraphicsUnit.Millimeter => 25.4f, _ => 0f,
+        };
+        if (perInch == 0f)
+        {
+            Draw(g, items, pixelSize);
+            return;
+        }
+        var (unit, pageScale, transform) = (g.PageUnit, g.PageScale, g.Transform);
+        var pixels = transform.Clone();
+        pixels.Scale(pageScale * g.DpiX / perInch, pageScale * g.DpiY / perInch, MatrixOrder.Append);
+        g.PageUnit = GraphicsUnit.Pixel;
+        g.PageScale = 1f;
+        g.Transform = pixels;
+        try { Draw(g, items, pixelSize); }
+        finally { (g.PageUnit, g.PageScale, g.Transform) = (unit, pageScale, transform); }
+    }
+
+    private static void Draw(Graphics g, IEnumerable<PageItem> items, float pixelSize)
+    {
         foreach (var item in items)
         {
             switch (item)
