@@ -18,7 +18,7 @@ public class StratumShellAddressBar : Control
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true),
      DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true),
      Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumType.AboutText;
+    public string About => StratumAbout.Stamp;
 
     public event EventHandler? FolderChanged;
     public event EventHandler? RefreshClicked;

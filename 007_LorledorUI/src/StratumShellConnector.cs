@@ -657,8 +657,8 @@ public class StratumShellConnector : Component
 				if (drive.IsReady)
 				{
 					FileSystem = drive.DriveFormat;
-					TotalSize = new StratumShellSize (drive.TotalSize, isDrive: true);
-					FreeSpace = new StratumShellSize (drive.TotalFreeSpace, isDrive: true);
+					TotalSize = new StratumShellSize (drive.TotalSize, inLargestUnit: true);
+					FreeSpace = new StratumShellSize (drive.TotalFreeSpace, inLargestUnit: true);
 					// Percent used, rounded to one decimal. Total 500 and free 125 give 100 × 375
 					// / 500 = 75.0. A zero total gives 0 rather than dividing by zero.
 					Used = ((drive.TotalSize != 0L) ? new double?(Math.Round ((100.0 * (double)(drive.TotalSize - drive.TotalFreeSpace)) / (double)drive.TotalSize, 1)) : ((double?)0.0));
@@ -673,7 +673,7 @@ public class StratumShellConnector : Component
 				FileSystem = string.Empty;
 			}
 
-			int iconIndex = item.IconIndex;
+			_ = item.IconIndex;
 		}
 
 		internal StratumShellItem Item

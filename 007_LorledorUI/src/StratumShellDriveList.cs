@@ -48,7 +48,7 @@ public class StratumShellDriveList : Control
     DesignerSerializationVisibility.Hidden)]
   [ReadOnly(true)]
   [Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-  public string About => global::Lorledor.UI.Name.About;
+  public string About => StratumAbout.Stamp;
 
   /*
    * Events

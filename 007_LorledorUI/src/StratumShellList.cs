@@ -111,7 +111,7 @@ public class StratumShellList : Control
 
 	[Browsable(true), Category("Design"), ParenthesizePropertyName(true), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true)]
 	[Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-	public string About => Version.About;
+	public string About => StratumAbout.Stamp;
 
 	/// <summary>Raised when the folder being shown is replaced by a different one.</summary>
 	public event EventHandler? FolderChanged;
@@ -267,7 +267,7 @@ public class StratumShellList : Control
 	/// <summary>A file's name is matched against these patterns before a file is shown; folders are not filtered, and an empty filter matches everything.</summary>
 	[Category("Shell"), DefaultValue("")]
 	[Description("Only files matching these patterns, such as *.pdf;*.dwg.")]
-	public string FileFilter { get=>fileFilter; set { fileFilter=value??string.Empty; string[] patterns=fileFilter.Split(';',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries); filterRegex=patterns.Length>0 ? new Regex("^(?:"+string.Join("|",patterns.Select(p=>Regex.Escape(p).Replace(@"\*",".*").Replace(@"\?",".")))+")$",RegexOptions.IgnoreCase) : null; ReadFolder(true); } }
+	public string FileFilter { get=>fileFilter; set { fileFilter=value??string.Empty; string[] patterns=fileFilter.Split(';',StringSplitOptions.RemoveEmptyEntries).Select(p=>p.Trim()).Where(p=>p.Length>0).ToArray(); filterRegex=patterns.Length>0 ? new Regex("^(?:"+string.Join("|",patterns.Select(p=>Regex.Escape(p).Replace(@"\*",".*").Replace(@"\?",".")))+")$",RegexOptions.IgnoreCase) : null; ReadFolder(true); } }
 
 	/// <summary>The folder opened first; empty for This PC.</summary>
 	[Category("Shell"), DefaultValue("")]

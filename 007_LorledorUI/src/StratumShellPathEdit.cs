@@ -32,7 +32,7 @@ public class StratumShellPathEdit : StratumButtonEdit
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true)]
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true)]
     [Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumWinControl.AboutText;
+    public string About => StratumAbout.Stamp;
 
     public StratumShellPathEdit()
     {

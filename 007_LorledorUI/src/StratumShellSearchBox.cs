@@ -454,9 +454,8 @@ public class StratumShellSearchBox : StratumButtonEdit
         if (text.IndexOfAny(new char[2] { '*', '?' }) >= 0)
         {
             // The text is escaped first so every character except the wildcards matches literally.
-            // The wildcards are swapped in after escaping. NonBacktracking keeps matching linear
-            // in the length of the name.
-            Regex regex = new Regex(Module1.ʘ(169) + Regex.Escape(text).Replace(Module1.ʘ(93), Module1.ʘ(94)).Replace(Module1.ʘ(95), Module1.ʘ(96)) + Module1.ʘ(170), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
+            // The wildcards are swapped in after escaping (net48's Regex has no NonBacktracking).
+            Regex regex = new Regex(Module1.ʘ(169) + Regex.Escape(text).Replace(Module1.ʘ(93), Module1.ʘ(94)).Replace(Module1.ʘ(95), Module1.ʘ(96)) + Module1.ʘ(170), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             return (string name) => regex.IsMatch(name);
         }
         // Without wildcards this is a plain substring test, case-insensitive under the current

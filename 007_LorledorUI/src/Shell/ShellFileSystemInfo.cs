@@ -123,17 +123,17 @@ public sealed class StratumShellRow
     if (!readDetails)
     {
       // Without details, text columns are empty rather than null; dates and sizes stay null.
-      Type = string.Empty;
+      TypeName = string.Empty;
       Attributes = string.Empty;
-      Folder = string.Empty;
+      Path = string.Empty;
 
       return;
     }
 
-    Type = item.TypeName;
+    TypeName = item.TypeName;
 
-    DateModified = item.DateModified;
-    DateCreated = item.DateCreated;
+    DateText = item.DateModified;
+    CreatedText = item.DateCreated;
     DateAccessed = item.DateAccessed;
 
     if (item.Size is {} size && !folder)
@@ -142,7 +142,7 @@ public sealed class StratumShellRow
     Attributes = item.FileAttributes is { } attribute ? FormatAttributes(attribute) : string.Empty;
 
     // A virtual parent has no disk path, so its display name is shown.
-    Folder = item.Parent?.FileSystemPath ?? item.Parent?.DisplayName ?? string.Empty;
+    Path = item.Parent?.FileSystemPath ?? item.Parent?.DisplayName ?? string.Empty;
 
     if (item.IsDrive)
     {
@@ -173,24 +173,29 @@ public sealed class StratumShellRow
 
   public StratumShellName Name { get; }
 
-  public DateTime? DateModified { get; }
+  public DateTime? DateText { get; }
 
-  public string Type { get; }
+  public string TypeName { get; }
 
   public StratumShellSize? Size { get; }
 
-  public DateTime? DateCreated { get; }
+  public DateTime? CreatedText { get; }
 
   public DateTime? DateAccessed { get; }
 
   public string Attributes { get; }
 
   /// <summary>The item's parent folder: its disk path, else its display name.</summary>
-  public string Folder { get; }
+  public string Path { get; }
 
   public StratumShellSize? TotalSize { get; }
 
   public StratumShellSize? FreeSpace { get; }
+
+  /// <summary>A picture's size in pixels; no row reads one, so these stay empty.</summary>
+  public int? Width { get; }
+
+  public int? Height { get; }
 
   /// <summary>The attribute letters, as Explorer shows them (R, H, S, A, C, E, O).</summary>
   private static string FormatAttributes(System.IO.FileAttributes attributes)

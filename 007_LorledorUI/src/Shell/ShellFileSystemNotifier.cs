@@ -510,7 +510,7 @@ public sealed partial class StratumShellNotifier : Component
   /// </summary>
   private void Raise(nint info, nint events)
   {
-    var locked = ShellNative.SHChangeNotification_Lock(info, (uint)events.ToInt64(), out var pidlArray, out var notify);
+    var locked = ShellNative.SHChangeNotification_Lock(info, (uint)(long)events, out var pidlArray, out var notify);
 
     // A zero lock means no notification data, and there is nothing to unlock.
     if (locked == 0)
@@ -528,8 +528,8 @@ public sealed partial class StratumShellNotifier : Component
       {
         // Two PIDLs follow each other. The second is the new place for a rename, and is often zero
         // otherwise.
-        var first = Marshal.ReadIntPtr(pidlArray);
-        var second = Marshal.ReadIntPtr(pidlArray, IntPtr.Size);
+        nint first = Marshal.ReadIntPtr(pidlArray);
+        nint second = Marshal.ReadIntPtr(pidlArray, IntPtr.Size);
 
         if (first != 0)
           item = Shell(first);

@@ -431,7 +431,7 @@ internal sealed class ShellIconView : Control
                 const TextFormatFlags wrap = TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
                 var line = TextLine;
                 TextRenderer.DrawText(gfx, row.Name.Text, Font, new Rectangle(text.X, text.Y, text.Width, line), color, wrap);
-                TextRenderer.DrawText(gfx, row.Type, Font, new Rectangle(text.X, text.Y + line, text.Width, line), StratumTheme.DisabledText, wrap);
+                TextRenderer.DrawText(gfx, row.TypeName, Font, new Rectangle(text.X, text.Y + line, text.Width, line), StratumTheme.DisabledText, wrap);
                 // Items with a size show it; otherwise free-of-total space when known, else an
                 // empty line.
                 var detail = row.Size?.ToString() ?? (row.FreeSpace == null ? string.Empty : row.FreeSpace + " of " + row.TotalSize);

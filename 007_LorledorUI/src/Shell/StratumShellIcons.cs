@@ -35,12 +35,12 @@ public static class StratumShellIcons
         var list = UnevictableLists.GetOrAdd(key.size, s =>
         {
             var riid = ShellNative.IID_IImageList;
-            return ShellNative.SHGetImageList(s, ref riid, out var r) == 0 ? r : nint.Zero;
+            return ShellNative.SHGetImageList(s, ref riid, out var r) == 0 ? r : 0;
         });
-        if (list == nint.Zero) return null;
+        if (list == 0) return null;
         // The overlay index goes into the flag bits from 8 upward; overlay 0 adds nothing.
         var hicon = ShellNative.ImageList_GetIcon(list, key.index, 1 | (key.overlay << 8));
-        if (hicon == nint.Zero) return null;
+        if (hicon == 0) return null;
         // ToBitmap makes an independent copy, so the handle can be destroyed in finally straight
         // after.
         try { using var icon = SysIcon.FromHandle(hicon); return icon.ToBitmap(); } // 32bpp ARGB, independent of the handle

@@ -541,7 +541,7 @@ public static class StratumShellMenu
             // With MF_POPUP, the submenu handle takes the ID slot, and the entry itself is never
             // returned as a command.
             ShellNative.InsertMenu(hMenu, position++, flags | ShellNative.MF_POPUP,
-                unchecked((UIntPtr)submenu.ToInt64()), item.Text);
+                unchecked((UIntPtr)(long)submenu), item.Text);
             return;
         }
 

@@ -295,7 +295,7 @@ public static class StratumShellThumbnails
         {
             var flags = 0 | (thumbnailOnly ? ShellNative.SIIGBF.SIIGBF_THUMBNAILONLY : 0);
             // The HBITMAP belongs to this caller and is deleted after copying.
-            if (factory.GetImage(new ShellNative.SIZE(size, size), flags, out var hbitmap) != 0 || hbitmap == nint.Zero) return null;
+            if (factory.GetImage(new ShellNative.SIZE(size, size), flags, out var hbitmap) != 0 || hbitmap == 0) return null;
             try { return FromHbitmap(hbitmap); }
             finally { ShellNative.DeleteObject(hbitmap); }
         }
@@ -315,7 +315,7 @@ public static class StratumShellThumbnails
         var header = new ShellNative.BITMAPINFOHEADER { biSize = 40, biWidth = width, biHeight = -height, biPlanes = 1, biBitCount = 32 };
         var copy = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
         var data = copy.LockBits(new Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-        var dc = ShellNative.GetDC(nint.Zero);
+        var dc = ShellNative.GetDC(0);
         var ownershipHandedOff = false;
         try
         {
@@ -336,7 +336,7 @@ public static class StratumShellThumbnails
         }
         finally
         {
-            ShellNative.ReleaseDC(nint.Zero, dc);
+            ShellNative.ReleaseDC(0, dc);
             copy.UnlockBits(data);
             if (!ownershipHandedOff) copy.Dispose();
         }

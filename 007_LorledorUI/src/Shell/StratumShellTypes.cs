@@ -1,7 +1,7 @@
 namespace Lorledor.UI.Shell
 {
     /// <summary>Icon size requested from the shell.</summary>
-    public enum StratumShellIconSize { Small = 1, Large = 0, ExtraLarge = 2, Jumbo = 4 }
+    public enum StratumShellIconSize { Small = 1, Large = 0, ExtraLarge = 2, Jumbo = 4, Medium = Large }
     /// <summary>Well-known shell locations.</summary>
     public enum StratumShellFolder
     {
