@@ -89,7 +89,7 @@ public class StratumShellAddressBar : Control
     /// <summary>
     /// Converts 96-DPI pixels to device pixels. At 144 DPI, Scale(16) = 24.
     /// </summary>
-    private int Scale(int px) => (int)Math.Round(px * DeviceDpi / 96.0);
+    private int Scale(int px) => (int)Math.Round(px * Dpi.Of(this) / 96.0);
     private int ArrowWidth => Scale(16);
 
     protected override void OnResize(EventArgs e)

@@ -36,7 +36,7 @@ public class StratumShellHistoryBar : Control {
     /// <summary>
     /// Example: an editor height of 20 at 144 DPI gives 20 * 1.2 * 1.5 = 36 pixels.
     /// </summary>
-    private int ButtonSize => (int)Math.Round(StratumTheme.EditorHeight * 1.2 * this.DeviceDpi / 96.0);
+    private int ButtonSize => (int)Math.Round(StratumTheme.EditorHeight * 1.2 * Dpi.Of(this) / 96.0);
 
     private readonly List<Shell.StratumShellItem> history = new();
     private int index = -1;

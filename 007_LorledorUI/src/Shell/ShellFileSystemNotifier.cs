@@ -573,7 +573,7 @@ public sealed partial class StratumShellNotifier : Component
       CreateHandle(new CreateParams
       {
         Caption = "Lorledor.UI.Shell.StratumShellNotifier.Receiver",
-        Parent = unchecked((nint)(-3)) // HWND_MESSAGE – a message-only window
+        Parent = Dpi.IsMono ? 0 : unchecked((nint)(-3)) // HWND_MESSAGE – a message-only window (Mono has none: a hidden top-level one there)
       });
     }
 

@@ -59,7 +59,7 @@ internal sealed class ShellIconView : Control
     /// <summary>
     /// 96 DPI is the unscaled base; at 144 DPI, Scale(48) is 72.
     /// </summary>
-    private int Scale(int px) => (int)Math.Round(px * DeviceDpi / 96.0);
+    private int Scale(int px) => (int)Math.Round(px * Dpi.Of(this) / 96.0);
 
     /// <summary>Edge of the glyph for the current mode.</summary>
     internal int IconPixels => Mode switch

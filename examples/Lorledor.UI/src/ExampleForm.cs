@@ -27,6 +27,7 @@ internal sealed partial class ExampleForm : StratumRibbonForm
         BuildViews(Area("Views"));
         BuildDocking(Area("Docking"));
         BuildGrid(Area("Grid"));
+        BuildShell(Area("Shell"));
         foreach (var page in Ribbon.Pages.ToList()) AddCommonGroups(page);
         StratumTitleBarItems.Add(Ribbon, "the example", () =>
         {
