@@ -250,12 +250,13 @@ public sealed partial class StratumShellNotifier : Component
     // the receiver window on this thread.
     context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
 
-    // A hidden message-only window receives the shell's notifications
-    receiver = new Receiver(this);
+    // A hidden message-only window receives the shell's notifications (Mono has no message-only windows, and its
+    // NativeWindow can't be destroyed: none there, where no shell notifies anyway)
+    receiver = Dpi.IsMono ? null : new Receiver(this);
 
     // Settings are copied here, so the background work uses the values from this start. A later
     // change restarts anyway.
-    var receiverHandle = receiver.Handle;
+    var receiverHandle = receiver?.Handle ?? IntPtr.Zero;
     var folderItem = folder ?? StratumShellItem.Desktop;
     var useRecursion = recursive;
     var watchDisk = fileSystemLevel;
@@ -573,7 +574,7 @@ public sealed partial class StratumShellNotifier : Component
       CreateHandle(new CreateParams
       {
         Caption = "Lorledor.UI.Shell.StratumShellNotifier.Receiver",
-        Parent = Dpi.IsMono ? 0 : unchecked((nint)(-3)) // HWND_MESSAGE – a message-only window (Mono has none: a hidden top-level one there)
+        Parent = unchecked((nint)(-3)) // HWND_MESSAGE – a message-only window
       });
     }
 
