@@ -102,18 +102,31 @@ public sealed class ShellTests : IDisposable
     {
         UiThread.Run(() =>
         {
-            using var notifier = new StratumShellNotifier { Folder = Item(root) };
-            var changes = new List<StratumShellChangeEventArgs>();
-            notifier.Changed += (_, e) => changes.Add(e);
-            notifier.Start();
-            // A slow disk is watched from the thread pool: a moment for that.
-            Until(() => false, 0.5);
-            var written = Path.Combine(root, "new.txt");
-            File.WriteAllText(written, "hours");
-            Until(() => changes.Any(c => c.Change == StratumShellChange.ItemCreated));
-            var created = Assert.Single(changes, c => c.Change == StratumShellChange.ItemCreated);
-            Assert.Equal(written, created.Path);
-            Assert.Equal("new.txt", created.Item?.DisplayName);
+            // Changes come through the starting thread's context. Mono's Windows Forms context posts to one
+            // control made on whichever thread first needed it, maybe another test's; the plain context
+            // delivers them on the thread pool instead.
+            var before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            try
+            {
+                using var notifier = new StratumShellNotifier { Folder = Item(root) };
+                var changes = new List<StratumShellChangeEventArgs>();
+                notifier.Changed += (_, e) => { lock (changes) changes.Add(e); };
+                notifier.Start();
+                // A disk that may be slow is watched from the thread pool: the file is written once it is.
+                var watching = typeof(StratumShellNotifier).GetProperty("WatchingDisk", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+                Until(() => (bool)watching.GetValue(notifier)!);
+                var written = Path.Combine(root, "new.txt");
+                File.WriteAllText(written, "hours");
+                Until(() => { lock (changes) return changes.Any(c => c.Change == StratumShellChange.ItemCreated); });
+                var created = Assert.Single(changes, c => c.Change == StratumShellChange.ItemCreated);
+                Assert.Equal(written, created.Path);
+                Assert.Equal("new.txt", created.Item?.DisplayName);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(before);
+            }
         });
     }
 
