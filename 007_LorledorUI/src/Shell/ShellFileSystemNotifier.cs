@@ -250,12 +250,13 @@ public sealed partial class StratumShellNotifier : Component
     // the receiver window on this thread.
     context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
 
-    // A hidden message-only window receives the shell's notifications
-    receiver = new Receiver(this);
+    // A hidden message-only window receives the shell's notifications (Mono has no message-only windows, and its
+    // NativeWindow can't be destroyed: none there, where no shell notifies anyway)
+    receiver = Dpi.IsMono ? null : new Receiver(this);
 
     // Settings are copied here, so the background work uses the values from this start. A later
     // change restarts anyway.
-    var receiverHandle = receiver.Handle;
+    var receiverHandle = receiver?.Handle ?? IntPtr.Zero;
     var folderItem = folder ?? StratumShellItem.Desktop;
     var useRecursion = recursive;
     var watchDisk = fileSystemLevel;
@@ -510,7 +511,7 @@ public sealed partial class StratumShellNotifier : Component
   /// </summary>
   private void Raise(nint info, nint events)
   {
-    var locked = ShellNative.SHChangeNotification_Lock(info, (uint)events.ToInt64(), out var pidlArray, out var notify);
+    var locked = ShellNative.SHChangeNotification_Lock(info, (uint)(long)events, out var pidlArray, out var notify);
 
     // A zero lock means no notification data, and there is nothing to unlock.
     if (locked == 0)
@@ -528,8 +529,8 @@ public sealed partial class StratumShellNotifier : Component
       {
         // Two PIDLs follow each other. The second is the new place for a rename, and is often zero
         // otherwise.
-        var first = Marshal.ReadIntPtr(pidlArray);
-        var second = Marshal.ReadIntPtr(pidlArray, IntPtr.Size);
+        nint first = Marshal.ReadIntPtr(pidlArray);
+        nint second = Marshal.ReadIntPtr(pidlArray, IntPtr.Size);
 
         if (first != 0)
           item = Shell(first);

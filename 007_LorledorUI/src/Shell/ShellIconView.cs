@@ -59,7 +59,7 @@ internal sealed class ShellIconView : Control
     /// <summary>
     /// 96 DPI is the unscaled base; at 144 DPI, Scale(48) is 72.
     /// </summary>
-    private int Scale(int px) => (int)Math.Round(px * DeviceDpi / 96.0);
+    private int Scale(int px) => (int)Math.Round(px * Dpi.Of(this) / 96.0);
 
     /// <summary>Edge of the glyph for the current mode.</summary>
     internal int IconPixels => Mode switch
@@ -431,7 +431,7 @@ internal sealed class ShellIconView : Control
                 const TextFormatFlags wrap = TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
                 var line = TextLine;
                 TextRenderer.DrawText(gfx, row.Name.Text, Font, new Rectangle(text.X, text.Y, text.Width, line), color, wrap);
-                TextRenderer.DrawText(gfx, row.Type, Font, new Rectangle(text.X, text.Y + line, text.Width, line), StratumTheme.DisabledText, wrap);
+                TextRenderer.DrawText(gfx, row.TypeName, Font, new Rectangle(text.X, text.Y + line, text.Width, line), StratumTheme.DisabledText, wrap);
                 // Items with a size show it; otherwise free-of-total space when known, else an
                 // empty line.
                 var detail = row.Size?.ToString() ?? (row.FreeSpace == null ? string.Empty : row.FreeSpace + " of " + row.TotalSize);
