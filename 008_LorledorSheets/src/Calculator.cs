@@ -358,7 +358,7 @@ internal sealed class Calculator
             case "ROUNDUP":
                 return Round(eager, MidpointRounding.AwayFromZero, up: true);
             case "ROUNDDOWN":
-                return Round(eager, MidpointRounding.ToZero);
+                return Round(eager, ToZero);
             case "INT":
                 return Num1(eager, Math.Floor);
             case "ABS":
@@ -667,6 +667,9 @@ internal sealed class Calculator
         return double.IsFinite(result) ? result : CellError.Num;
     }
 
+    // MidpointRounding.ToZero of .NET Core; net48 lacks it, so ROUNDDOWN truncates below.
+    private const MidpointRounding ToZero = (MidpointRounding)2;
+
     private object Round(List<object> values, MidpointRounding mode, bool up = false)
     {
         if (values.Count is < 1 or > 2)
@@ -704,7 +707,7 @@ internal sealed class Calculator
         // ROUNDUP: any fraction away from zero.
         var scaledD = (decimal)scaled;
         // ROUNDUP(-1.21,1) scales to -12.1, floors to -13 and returns -1.3.
-        var rounded = (double)(up ? scaledD < 0 ? Math.Floor(scaledD) : Math.Ceiling(scaledD) : Math.Round(scaledD, 0, mode));
+        var rounded = (double)(up ? scaledD < 0 ? Math.Floor(scaledD) : Math.Ceiling(scaledD) : mode == ToZero ? Math.Truncate(scaledD) : Math.Round(scaledD, 0, mode));
         var result = rounded / factor;
         return double.IsFinite(result) ? result : CellError.Num;
     }

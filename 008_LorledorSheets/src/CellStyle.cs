@@ -52,9 +52,9 @@ public sealed record CellStyle
     /// <summary>The cell's background; null leaves no fill.</summary>
     public Color? Fill { get; init; }
 
-    public HAlign HAlign { get; init; } = HAlign.Inherit;
+    public HAlign HAlign { get; init; } = HAlign.General;
 
-    public VAlign VAlign { get; init; } = VAlign.Inherit;
+    public VAlign VAlign { get; init; } = VAlign.Bottom;
 
     /// <summary>Wraps the cell's text onto several lines instead of letting it run into its neighbors.</summary>
     public bool Wrap { get; init; }

@@ -13,7 +13,7 @@ namespace Lorledor.Sheets;
 
 internal abstract record FormulaNode;
 internal sealed record NumberNode(double Value) : FormulaNode;
-internal sealed record StringNode(string Value) : FormulaNode;
+internal sealed record TextNode(string Value) : FormulaNode;
 internal sealed record BoolNode(bool Value) : FormulaNode;
 internal sealed record ErrorNode(CellError Error) : FormulaNode;
 /// <summary>

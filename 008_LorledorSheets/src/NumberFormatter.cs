@@ -46,11 +46,11 @@ public static class NumberFormatter
                 {
                     // With four sections the text section wins even when it has no '@', in which
                     // case the text itself is not shown.
-                    return Literal(sections[3].Code).Replace("\x1", s, StringComparison.Ordinal);
+                    return Literal(sections[3].Code).Replace("\x1", s);
                 }
                 if (sections.Length == 1 && sections[0].Code.Contains('@'))
                 {
-                    return Literal(sections[0].Code).Replace("\x1", s, StringComparison.Ordinal);
+                    return Literal(sections[0].Code).Replace("\x1", s);
                 }
                 // With two or three sections, or one section without '@', the text is returned
                 // untouched.

@@ -86,7 +86,7 @@ internal sealed class SheetMenu
     }
 
     /// <summary>A heading, a bold row with no action, which the search and the Enter key pass over.</summary>
-    public void Heading(string text, string? icon)
+    public void Heading(string text, string? icon = null)
     {
         var heading = new ToolStripMenuItem(text, Icon(icon))
         {

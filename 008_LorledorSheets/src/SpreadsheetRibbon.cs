@@ -51,10 +51,10 @@ public static class SpreadsheetRibbon
 		StratumRibbonButton autoFit = editing.AddButton ("AutoFit", null, true);
 		autoFit.ImageName = "grid-column-fit-to-content";
 		autoFit.ToolTip = "Fits the selected columns or rows to what is in them.";
-		// horizontal: true fits column widths, false fits row heights.
+		// columns: true fits column widths, false fits row heights.
 		autoFit.DropDown = Menu (
-			("AutoFit Column Width", () => view.AutoFitSelection (horizontal: true)),
-			("AutoFit Row Height", () => view.AutoFitSelection (horizontal: false)));
+			("AutoFit Column Width", () => view.AutoFitSelection (columns: true)),
+			("AutoFit Row Height", () => view.AutoFitSelection (columns: false)));
 
 		StratumRibbonGroup filter = page.AddGroup ("Sort & Filter");
 		StratumRibbonButton filterButton = filter.AddButton ("Filter", (s, e) => view.ToggleFilter (), true);

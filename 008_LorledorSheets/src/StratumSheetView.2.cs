@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Globalization;
-using DraleLix.Core;
 using Lorledor.UI;
 using System.Drawing.Drawing2D;
 

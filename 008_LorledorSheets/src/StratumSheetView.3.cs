@@ -368,7 +368,7 @@ public partial class StratumSheetView : Control {
 			int wanted = _splitStartWidth - (e.X - _splitStartMouse);
 			// Stored in 96-DPI units. At 144 DPI, a start width of 200 px and a drag 30 px left
 			// gives 230 px, stored as 153.
-			ScrollBarWidth = (int)Math.Round(Math.Clamp(wanted, S(MinScrollBarWidth), widest) * 96f / DeviceDpi);
+			ScrollBarWidth = (int)Math.Round(Math.Clamp(wanted, S(MinScrollBarWidth), widest) * 96f / Dpi.Of(this));
 			return;
 		}
 		// Over the handle the cursor shows it can be dragged.

@@ -2,7 +2,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Lorledor.UI;
-using DraleLix.Core;
 
 namespace Lorledor.Sheets;
 
@@ -293,7 +292,7 @@ public partial class StratumSheetView: Control
 		// left of the grid anchors to the first visible cell. Its negative offset is then clamped
 		// to zero.
 		var origin = new Point(Math.Max(area.Left, d.Now.Left), Math.Max(area.Top, d.Now.Top));
-		if (CellAt(origin, allowFormulaTarget: true) is not { } cell)
+		if (CellAt(origin, clamp: true) is not { } cell)
 		{
 			Invalidate();
 			return;
@@ -321,7 +320,7 @@ public partial class StratumSheetView: Control
 		Guard(() =>
 		{
 			if (inCell)
-				added = s.AddPictureInCell(data, CellRange.Of(at), SheetPictureEffects.Fill, name);
+				added = s.AddPictureInCell(data, CellRange.Of(at), name: name);
 			else
 				_book.Batch(() =>                                   // put in at its natural size, then scaled down if that would not fit the visible part of the sheet
 				{
@@ -391,7 +390,7 @@ public partial class StratumSheetView: Control
 	{
 		if (_readOnly || SelectedObject is not { } p)
 			return false;
-		_ = Sheet.RemoveObject(p);
+		Sheet.RemoveObject(p);
 		_pictureName = null;
 		Invalidate();
 		return true;
@@ -482,21 +481,21 @@ public partial class StratumSheetView: Control
 			// cells but below the top is the row header strip. The corner box is neither.
 			var over = at.Y < area.Top && at.X >= area.Left;
 			var down = at.X < area.Left && at.Y >= area.Top;
-			if (over && CellAt(new Point(at.X, area.Top), allowFormulaTarget: true) is { } c)
+			if (over && CellAt(new Point(at.X, area.Top), clamp: true) is { } c)
 			{
 				if (sel.Top != 0 || sel.Bottom != 1048575 || c.Column < sel.Left || c.Column > sel.Right)   // right-clicking a column letter selects that whole column, the way Excel's column header does, so what the menu commands act on is what is shown selected (and one already selected is left alone)
 					s.Select(new CellRange(0, c.Column, 1048575, c.Column), new CellAddress(TopLeft.Item1, c.Column));
 				ShowHeaderMenu(s, columns: true, at);
 				return;
 			}
-			if (down && CellAt(new Point(area.Left, at.Y), allowFormulaTarget: true) is { } r)
+			if (down && CellAt(new Point(area.Left, at.Y), clamp: true) is { } r)
 			{
 				if (sel.Left != 0 || sel.Right != 16383 || r.Row < sel.Top || r.Row > sel.Bottom)    // and a row header, likewise, selects that whole row
 					s.Select(new CellRange(r.Row, 0, r.Row, 16383), new CellAddress(r.Row, TopLeft.Item2));
 				ShowHeaderMenu(s, columns: false, at);
 				return;
 			}
-			if (CellAt(at, allowFormulaTarget: false) is { } here && !s.Selection.Contains(here))              // a right-click inside the selection leaves it, as Excel does, so the commands act on what was marked rather than one cell of it
+			if (CellAt(at, clamp: false) is { } here && !s.Selection.Contains(here))              // a right-click inside the selection leaves it, as Excel does, so the commands act on what was marked rather than one cell of it
 			{
 				_anchor = here;                     // the same as a plain click would: a shift-extend made later grows the right-clicked-into-place selection, not a stale one
 				s.Select(Expand(CellRange.Of(here)), here);

@@ -181,20 +181,20 @@ public partial class StratumSheetView : Control
       var clip = ClipboardText();
       // The mark is used only while its sheet is still in the book and the clipboard text is
       // unchanged. A null clip means there is no system clipboard text to compare against.
-      if (_marked is { } m && _book != null && _book.Sheets.Contains(m.From)
-          && (clip == null || clip == m.Clipboard))    // the clipboard still holds the marked cells
+      if (_marked is { } m && _book != null && _book.Sheets.Contains(m.Sheet)
+          && (clip == null || clip == m.Text))    // the clipboard still holds the marked cells
       {
         var to = s.Selection.TopLeft;
         Guard(() =>
         {
           // A cut pastes only once, because its mark is dropped afterwards.
-          if (m.Cut) { s.PasteCut(m.From, m.FromRange, to); _marked = null; }
-          else s.PasteCopy(m.From, m.FromRange, to);
+          if (m.Cut) { s.PasteCut(m.Sheet, m.Range, to); _marked = null; }
+          else s.PasteCopy(m.Sheet, m.Range, to);
           // The pasted block is clamped to the last row and column indexes. Ten rows pasted at row
           // 1,048,570 end at 1,048,575.
           var dest = new CellRange(to.Row, to.Column,
-            Math.Min(1_048_575, to.Row + m.FromRange.RowCount - 1),
-            Math.Min(16_383, to.Column + m.FromRange.ColumnCount - 1));
+            Math.Min(1_048_575, to.Row + m.Range.RowCount - 1),
+            Math.Min(16_383, to.Column + m.Range.ColumnCount - 1));
           s.Select(dest, to);
         });
         Invalidate(); return;
@@ -235,7 +235,7 @@ public partial class StratumSheetView : Control
     // The parts of the tab strip.
     internal enum TabPart { None, Previous, Next, Tab, More, Add, Menu }
 
-    sealed record TabLayout(List<(Rectangle Rect, int SheetIndex)> Tabs, Rectangle More, Rectangle Add,
+    sealed record TabLayout(List<(Rectangle Box, int Index)> Tabs, Rectangle More, Rectangle Add,
                             Rectangle Menu, bool Overflow);
     #endregion
 

@@ -468,7 +468,7 @@ public partial class StratumSheetView
 		CellRange? area = Sheet?.FilterRange;
 		if (Sheet is not { } s || area is not { } f || _readOnly) return;
 		// One workbook change for the sort and the refilter together.
-		Guard(() => s.Workbook.Batch(() => { s.Sort(f, column, descending); s.ReapplyFilter(); }));
+		Guard(() => s.Workbook.Batch(() => { s.Sort(f, column, descending, hasHeader: true); s.ReapplyFilter(); }));
 		Invalidate();
 	}
 

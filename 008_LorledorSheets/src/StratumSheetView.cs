@@ -8,7 +8,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using DraleLix.Core.Maths;
 using Lorledor.UI;
 
 /// <summary>
@@ -65,7 +64,7 @@ public partial class StratumSheetView : Control
    (CellAddress Anchor, CellAddress To, Point Pointer)? _borderDrag;
    CellAddress? _anchorEnd;
 
-   (Worksheet Sheet, CellRange Range, CellRange Anchor, bool Columns, string Header)? _marked;
+   (Worksheet Sheet, CellRange Range, CellRange Source, bool Cut, string Text)? _marked;
    public StratumSheetView()
       {
       SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint
@@ -268,7 +267,7 @@ public partial class StratumSheetView : Control
    // ---------------------------------------------------------------- geometry & DPI
 
    /// <summary>Logical size to pixels - the sheet inherits the host's scaling, so nothing in the host has to do it.</summary>
-   float DpiScale => DeviceDpi / 96f;
+   float DpiScale => Dpi.Of(this) / 96f;
 
    /// <summary>
    /// S scales chrome by DPI alone. Z below also applies the zoom and is used for cells and

@@ -1,4 +1,3 @@
-using DraleLix.Foundation;
 
 namespace Lorledor.Sheets;
 
@@ -188,6 +187,15 @@ public sealed class Workbook
 
         return null;
     }
+
+    /// <summary>
+    /// Why a sheet cannot be given <paramref name="name"/>, or null if it can: the rule of
+    /// <see cref="WhyNotSheetName"/>, and no other sheet than <paramref name="renaming"/> may
+    /// have it already (the same rule as <see cref="RenameSheet"/>).
+    /// </summary>
+    public string? NameError(string name, Worksheet? renaming) =>
+        WhyNotSheetName(name) ?? (this[name] is { } taken && !ReferenceEquals(taken, renaming)
+            ? $"There is already a sheet called \"{name}\"." : null);
 
     /// <summary>Adds a new, empty sheet with the given name; the active sheet stays the same.</summary>
     public Worksheet AddSheet(string name, int index = -1)
@@ -523,7 +531,7 @@ public sealed class Workbook
     /// a <see cref="Batch"/> is open are held back until it closes, so the whole batch raises
     /// one change and undoes as one.
     /// </summary>
-    internal void Record(Worksheet? sheet, CellRange? range, Action undo, Action redo, bool contents)
+    internal void Record(Worksheet? sheet, CellRange? range, Action undo, Action redo, bool contents = true)
     {
         // The calculator is invalidated even while loading, because loaded contents need
         // recalculating too.

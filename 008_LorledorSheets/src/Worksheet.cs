@@ -1558,7 +1558,7 @@ public sealed class Worksheet
     private void RecordCharts(List<SheetChart> before)
     {
         var after = _charts.ToList();
-        Workbook.Record(this, null, () => SetCharts(before), () => SetCharts(after), repaint: false);
+        Workbook.Record(this, null, () => SetCharts(before), () => SetCharts(after), contents: false);
     }
 
     private void SetCharts(List<SheetChart> charts)
@@ -1974,7 +1974,7 @@ public sealed class Worksheet
         change();
         var after = (_filterRange, CopyCriteria(_filterCriteria), new Dictionary<int, TextCondition>(_filterConditions), new HashSet<int>(_filteredRows));
         // no repaint of its own: the filter's rows are redrawn by the view
-        Workbook.Record(this, null, () => SetFilter(before), () => SetFilter(after), repaint: false);
+        Workbook.Record(this, null, () => SetFilter(before), () => SetFilter(after), contents: false);
     }
 
     /// <summary>
@@ -2343,7 +2343,7 @@ public sealed class Worksheet
             return shifted;
         }
 
-        HashSet<int> MappedSet(IReadOnlySet<int> set, bool moves)
+        HashSet<int> MappedSet(ISet<int> set, bool moves)
         {
             if (!moves) return new HashSet<int>(set);
             var shifted = new HashSet<int>();
@@ -2621,7 +2621,7 @@ public sealed class Worksheet
     private void RecordPictures(List<SheetPicture> before)
     {
         var after = _pictures.ToList();
-        Workbook.Record(this, null, () => SetPictures(before), () => SetPictures(after), repaint: false);
+        Workbook.Record(this, null, () => SetPictures(before), () => SetPictures(after), contents: false);
     }
 
     private void SetPictures(List<SheetPicture> pictures)
@@ -2658,7 +2658,7 @@ public sealed class Worksheet
         _merges.RemoveAll(m => m.Intersects(range));
         _merges.Add(range);
         var after = _merges.ToList();
-        Workbook.Record(this, range, () => SetMerges(before), () => SetMerges(after), repaint: false);
+        Workbook.Record(this, range, () => SetMerges(before), () => SetMerges(after), contents: false);
     }
 
     /// <summary>Merges the cells a range names, in A1.</summary>
@@ -2671,7 +2671,7 @@ public sealed class Worksheet
         // With no merge touched, nothing is recorded.
         if (_merges.RemoveAll(m => m.Intersects(range)) == 0) return;
         var after = _merges.ToList();
-        Workbook.Record(this, range, () => SetMerges(before), () => SetMerges(after), repaint: false);
+        Workbook.Record(this, range, () => SetMerges(before), () => SetMerges(after), contents: false);
     }
 
     private void SetMerges(List<CellRange> merges)
@@ -2765,7 +2765,7 @@ public sealed class Worksheet
                 if (old.Hidden) hidden.Add(i);
                 else hidden.Remove(i);
             }
-        }, Apply, repaint: false);
+        }, Apply, contents: false);
     }
 
     private void SetHidden(int first, int last, bool hide, int max, HashSet<int> hidden, string what)
@@ -2782,7 +2782,7 @@ public sealed class Worksheet
         }
 
         Apply(hide);
-        Workbook.Record(this, null, () => Apply(!hide), () => Apply(hide), repaint: false);
+        Workbook.Record(this, null, () => Apply(!hide), () => Apply(hide), contents: false);
     }
 
     private static void Restore(Dictionary<int, int> map, int key, int? value)
@@ -2824,7 +2824,7 @@ public sealed class Worksheet
         _frozenRows = Math.Clamp(rows, 0, 1_000);
         _frozenColumns = Math.Clamp(columns, 0, 100);
         var after = (_frozenRows, _frozenColumns);
-        Workbook.Record(this, null, () => (_frozenRows, _frozenColumns) = before, () => (_frozenRows, _frozenColumns) = after, repaint: false);
+        Workbook.Record(this, null, () => (_frozenRows, _frozenColumns) = before, () => (_frozenRows, _frozenColumns) = after, contents: false);
     }
 
     #endregion
@@ -2838,7 +2838,7 @@ public sealed class Worksheet
             // Compared by presence and ARGB, so the same colour given again records nothing.
             if (before.HasValue == value.HasValue && before.GetValueOrDefault().ToArgb() == value.GetValueOrDefault().ToArgb()) return;
             _tabColor = value;
-            Workbook.Record(this, null, () => _tabColor = before, () => _tabColor = value, repaint: false);
+            Workbook.Record(this, null, () => _tabColor = before, () => _tabColor = value, contents: false);
         }
     }
 
@@ -2855,7 +2855,7 @@ public sealed class Worksheet
             // Compared with Equals, so the same setup given again records nothing.
             if (Equals(before, value)) return;
             _pageSetup = value;
-            Workbook.Record(this, null, () => _pageSetup = before, () => _pageSetup = value, repaint: false);
+            Workbook.Record(this, null, () => _pageSetup = before, () => _pageSetup = value, contents: false);
         }
     }
 

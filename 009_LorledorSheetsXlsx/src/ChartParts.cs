@@ -296,13 +296,13 @@ internal static class ChartParts
         // Группа по типу диаграммы; оси 50001 и 50002, у круговой и кольцевой осей нет.
         XElement group = chart.Kind switch
         {
-            ChartKind.Bar or ChartKind.StackedBar or ChartKind.Column => new XElement(C + "barChart",
+            ChartKind.Bar or ChartKind.StackedColumn or ChartKind.Column => new XElement(C + "barChart",
                 new XElement(C + "barDir", new XAttribute("val", chart.Kind == ChartKind.Bar ? "bar" : "col")),
-                new XElement(C + "grouping", new XAttribute("val", chart.Kind == ChartKind.StackedBar ? "stacked" : "clustered")),
+                new XElement(C + "grouping", new XAttribute("val", chart.Kind == ChartKind.StackedColumn ? "stacked" : "clustered")),
                 new XElement(C + "varyColors", new XAttribute("val", 0)),
                 sers,
                 new XElement(C + "gapWidth", new XAttribute("val", 150)),
-                chart.Kind == ChartKind.StackedBar ? new XElement(C + "overlap", new XAttribute("val", 100)) : null,
+                chart.Kind == ChartKind.StackedColumn ? new XElement(C + "overlap", new XAttribute("val", 100)) : null,
                 new XElement(C + "axId", new XAttribute("val", 50001)),
                 new XElement(C + "axId", new XAttribute("val", 50002))),
             ChartKind.Line => new XElement(C + "lineChart",
@@ -463,7 +463,7 @@ internal static class ChartParts
         {
             "barChart" when group.Element(C + "barDir")?.Attribute("val")?.Value == "bar" => ChartKind.Bar,
             "barChart" or "bar3DChart" when group.Element(C + "grouping")?.Attribute("val")?.Value
-                is "stacked" or "percentStacked" => ChartKind.StackedBar,
+                is "stacked" or "percentStacked" => ChartKind.StackedColumn,
             "barChart" or "bar3DChart" => ChartKind.Column,
             "lineChart" or "line3DChart" => ChartKind.Line,
             "areaChart" or "area3DChart" => ChartKind.Area,

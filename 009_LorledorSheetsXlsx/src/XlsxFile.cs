@@ -225,7 +225,7 @@ public static class XlsxFile
     private static string ErrorCode(XLError code) => code switch
     {
         XLError.DivisionByZero => "#DIV/0!",
-        XLError.IncorrectValue => "#VALUE!",
+        XLError.IncompatibleValue => "#VALUE!",
         XLError.CellReference  => "#REF!",
         XLError.NameNotRecognized => "#NAME?",
         XLError.NumberInvalid     => "#NUM!",
@@ -267,7 +267,7 @@ public static class XlsxFile
                 XLAlignmentHorizontalValues.Left      => HAlign.Left,
                 _ => HAlign.General,
             },
-            VAlign = align.Vertical == XLAlignmentVerticalValues.Center ? VAlign.Middle
+            VAlign = align.Vertical == XLAlignmentVerticalValues.Center ? VAlign.Center
                    : align.Vertical == XLAlignmentVerticalValues.Top ? VAlign.Top : VAlign.Bottom,
             Wrap = align.WrapText,
             Indent = Math.Max(0, align.Indent),
@@ -285,7 +285,7 @@ public static class XlsxFile
             {
                 XLBorderStyleValues.None             => LineStyle.None,
                 XLBorderStyleValues.Thin             => LineStyle.Thin,
-                XLBorderStyleValues.Hair             => LineStyle.Hairline,
+                XLBorderStyleValues.Hair             => LineStyle.Hair,
                 XLBorderStyleValues.Medium or XLBorderStyleValues.MediumDashDot
                     or XLBorderStyleValues.MediumDashDotDot or XLBorderStyleValues.MediumDashed => LineStyle.Medium,
                 XLBorderStyleValues.Thick            => LineStyle.Thick,
@@ -553,7 +553,7 @@ public static class XlsxFile
         "#NUM!"                                  => XLError.NumberInvalid,
         "#N/A"                                   => XLError.NoValueAvailable,
         "#NULL!"                                 => XLError.NullValue,
-        _                                        => XLError.IncorrectValue,
+        _                                        => XLError.IncompatibleValue,
     };
 
     /// <summary>
@@ -613,7 +613,7 @@ public static class XlsxFile
             HAlign.Right  => XLAlignmentHorizontalValues.Right,  _ => XLAlignmentHorizontalValues.General,
         };
         // Bottom is left unwritten and stays at ClosedXML's own default.
-        if (s.VAlign != VAlign.Bottom) x.Alignment.Vertical = s.VAlign == VAlign.Middle ? XLAlignmentVerticalValues.Center : XLAlignmentVerticalValues.Top;
+        if (s.VAlign != VAlign.Bottom) x.Alignment.Vertical = s.VAlign == VAlign.Center ? XLAlignmentVerticalValues.Center : XLAlignmentVerticalValues.Top;
         if (s.Wrap) x.Alignment.WrapText = true;
         if (s.Indent > 0) x.Alignment.Indent = s.Indent;
         // "General" is left unwritten; any other format text is written as it stands.
@@ -632,7 +632,7 @@ public static class XlsxFile
         if (!line.IsVisible) return;
         style(line.Style switch
         {
-            LineStyle.Hairline => XLBorderStyleValues.Hair,
+            LineStyle.Hair => XLBorderStyleValues.Hair,
             LineStyle.Dashed   => XLBorderStyleValues.Dashed,
             LineStyle.Dotted   => XLBorderStyleValues.Dotted,
             LineStyle.Medium   => XLBorderStyleValues.Medium,
