@@ -242,6 +242,13 @@ public partial class StratumSheetView : Control
         {
             flags |= TextFormatFlags.SingleLine;
             int width = TextRenderer.MeasureText(g, text, font, Size.Empty, flags).Width;
+            // A General number that does not fit loses decimals first, as Excel shows 1/3 as 0.3333 in a narrow cell.
+            if (value is double d && width > box.Width && st.NumberFormat == "General" && text.IndexOf('.') is var dot and > 0 && !text.Contains('E'))
+                for (int decimals = Math.Min(15, text.Length - dot - 2); decimals >= 0 && width > box.Width; decimals--)
+                {
+                    text = NumberFormatter.General(Math.Round(d, decimals));
+                    width = TextRenderer.MeasureText(g, text, font, Size.Empty, flags).Width;
+                }
             // A number that does not fit shows as many # as the cell holds.
             if (value is double && width > box.Width)
             {
