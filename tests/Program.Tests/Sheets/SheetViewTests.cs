@@ -117,6 +117,40 @@ public sealed class SheetViewTests
     }
 
     [Fact]
+    public void APictureInserted_IsDrawnOverItsCells_AndStaysThroughAnXlsxSaveAndOpen()
+    {
+        byte[] png;
+        using (var red = new Bitmap(60, 40))
+        using (var g = Graphics.FromImage(red))
+        using (var stream = new MemoryStream())
+        {
+            g.Clear(Color.FromArgb(220, 20, 20));
+            red.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+            png = stream.ToArray();
+        }
+        var path = Path.Combine(Path.GetTempPath(), $"sheets-{Guid.NewGuid():N}-picture.xlsx");
+        UiThread.Run(() =>
+        {
+            var book = Workbook.CreateNew();
+            using var view = new View(book);
+            book.ActiveSheet!.Select(CellRange.Parse("B2"), CellAddress.Parse("B2"));
+            var picture = view.InsertPicture(png, inCell: false);
+            Assert.Equal((60, 40), (picture.Width, picture.Height));
+            var cell = (Rectangle)view.Call("ScreenRect", CellRange.Parse("B2"))!;
+            using var painted = view.Paint();
+            var inside = painted.GetPixel(cell.Left + 30, cell.Top + 20);
+            Assert.True(inside.R > 200 && inside.G < 60, inside.ToString());
+            Lorledor.Sheets.Xlsx.XlsxFile.Save(book, path);
+        });
+        try
+        {
+            var again = Assert.Single(Lorledor.Sheets.Xlsx.XlsxFile.Load(path).Sheets[0].Pictures);
+            Assert.Equal((CellAddress.Parse("B2"), 60, 40), (again.Cell, again.Width, again.Height));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void TheTabStrip_AddsRenamesMovesAndHidesSheets_AndAClickOnATabActivatesIt()
     {
         UiThread.Run(() =>
