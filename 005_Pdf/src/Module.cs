@@ -3,6 +3,16 @@ internal class Module {
 	internal static int[] offsets;
 	internal static string[] cache;
 
+	// The table's data is not part of this source tree: it stands empty, every offset 0, so each
+	// index up to the highest one Program asks for (79) reads as an empty string.
+	static Module() {
+		encodedChars = [];
+		offsets = new int[81];
+		cache = new string[80];
+	}
+
+	internal static string ʘ(int index) => GetString(index);
+
 	internal static string GetString(int index) {
 		int start, length;
 		char[] chars;

@@ -15,6 +15,8 @@ internal static class Module1
 
     internal static string ʘ(int index) => GetString(index);
 
+    internal static Module1Texts I18n() => new();
+
     internal static string GetString(int index)
     {
         string text;
@@ -53,4 +55,19 @@ internal static class Module1
 internal static class StratumStrings
 {
     internal static string Get(int index) => Module1.GetString(index);
+}
+
+/// <summary>The same string table as <see cref="Module1"/>, under the name StratumPdf.8.cs uses.</summary>
+internal static class StringTable
+{
+    internal static string Get(int index) => Module1.GetString(index);
+}
+
+/// <summary>The close dialog's texts (<see cref="Module1.I18n"/>), from the same table: empty.</summary>
+internal sealed class Module1Texts
+{
+    internal string PdfStopInterrupt => string.Empty;
+    internal string PdfSaveAndStop => string.Empty;
+    internal string PdfDiscard => string.Empty;
+    internal string Cancel => string.Empty;
 }

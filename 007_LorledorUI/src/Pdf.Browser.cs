@@ -67,6 +67,6 @@ public sealed partial class StratumPdfCompare : Control
         e.Graphics.Clear(StratumTheme.WindowBack);
         // Visible only where the browser does not cover the control: before it exists, in the
         // designer, or after startup fails.
-        TextRenderer.DrawText(e.Graphics, Problem ?? StratumPdf.Text.NoPreview, StratumTheme.Font, ClientRectangle, StratumTheme.DisabledText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+        TextRenderer.DrawText(e.Graphics, Problem ?? StratumPdf.Texts.NoPreview, StratumTheme.Font, ClientRectangle, StratumTheme.DisabledText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
         }
     }

@@ -19,7 +19,7 @@ public partial class StratumPdf
             {
                 // Pages are 1-based and checked one entry at a time, so files written before an
                 // out-of-range entry stay on disk.
-                if (page < 1 || page > PageCount) return Handle($"Pages are out of range. The document has {PageCount} pages.");
+                if (page < 1 || page > PageCount) return Fail($"Pages are out of range. The document has {PageCount} pages.");
                 var target = Path.Combine(folder, PdfSheetNames.SafeFileName(name) + ".pdf");
                 // Writing to a ".part" file and then moving it means the target never holds a
                 // half-written PDF, and an existing file of that name is replaced.
@@ -32,22 +32,22 @@ public partial class StratumPdf
         }
         catch (Exception ex)
         {
-            return Handle(ex.Message);
+            return Fail(ex.Message);
         }
     }
     public async Task<string> LoadAsync(string path, bool visibleOnly = false)
     {
         try
         {
-            if (!await StartAsync()) return buf;
+            if (!await StartAsync()) return problem;
             var jsRequest = JsonSerializer.Serialize(new Request<string>(visibleOnly ? "visible" : "split"));
-            var pdf = await GetRawBytesAsync("pdf", ",\"options\":" + jsRequest);
+            var pdf = await InvokeBinaryAsync("pdf", ",\"options\":" + jsRequest);
             await File.WriteAllBytesAsync(path, pdf);
             return null;
         }
         catch (Exception ex)
         {
-            return Handle(ex.Message);
+            return Fail(ex.Message);
         }
     }
     public async Task<string> SaveAsync(IEnumerable<int> pages, string path)
@@ -58,25 +58,25 @@ public partial class StratumPdf
             // An empty list is rejected as out of range, and nothing is written unless every page
             // is valid.
             if (pageList.Count == 0 || pageList.Any(p => p < 1 || p > PageCount))
-                return Handle($"Pages are out of range. The document has {PageCount} pages.");
+                return Fail($"Pages are out of range. The document has {PageCount} pages.");
             var pdf = await GetPdfAsync(pageList);
             await File.WriteAllBytesAsync(path, pdf);
             return null;
         }
         catch (Exception ex)
         {
-            return Handle(ex.Message);
+            return Fail(ex.Message);
         }
     }
 
     public async Task ShowAssistantAsync(string key, string id, bool open = false)
     {
         if (await StartAsync())
-            await Call($"showAssistant({JsArg(key)},{JsArg(id)},{JsArg(open)})");
+            await Call($"showAssistant({JString(key)},{JString(id)},{JsBool(open)})");
     }
     public async Task<int> AnchorAsync(string text)
     {
-        var value = await Call($"anchor({JsArg(text)})");
+        var value = await Call($"anchor({JString(text)})");
         // Any reply that is not an integer gives 0.
         return int.TryParse(value, out var page) ? page : 0;
     }
@@ -100,16 +100,16 @@ public partial class StratumPdf
     }
     public async Task<IReadOnlyList<PdfTextPage>> GetTextAsync(bool pictures = false)
     {
-        if (!await StartAsync()) throw new InvalidOperationException(buf);
-        var raw = await GetRawBytesAsync("text", pictures ? "for" : null);
+        if (!await StartAsync()) throw new InvalidOperationException(problem);
+        var raw = await InvokeBinaryAsync("text", pictures ? "for" : null);
         return JsonSerializer.Deserialize<List<PdfTextPage>>(raw) ?? new();
     }
 
     public async Task<byte[]> GetPdfAsync(IEnumerable<int> pages = null)
     {
-        if (!await StartAsync()) throw new InvalidOperationException(buf);
+        if (!await StartAsync()) throw new InvalidOperationException(problem);
         // Pages go to the script 0-based, so pages 1 and 3 are sent as [0,2]; null sends no page
         // list.
-        return await GetRawBytesAsync("pdf", pages == null ? null : JsonSerializer.Serialize(pages.Select(p => p - 1)));
+        return await InvokeBinaryAsync("pdf", pages == null ? null : JsonSerializer.Serialize(pages.Select(p => p - 1)));
     }
 }

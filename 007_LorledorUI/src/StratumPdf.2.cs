@@ -23,14 +23,14 @@ public partial class StratumPdf : Control
 			// This counts State messages per clock second. The count includes the message that
 			// starts a new second, so 30 in one second and one in the next traces "[31/sec]". A
 			// lone message in a second is not traced.
-			buu++;
+			stateCount++;
 			
 			var second = Environment.TickCount64 / 1000;
-			if (second != buv)
+			if (second != stateSecond)
 			{
-				if (buu > 1) Trace($"[{buu}/sec]");
-				buv = second;
-				buu = 0;
+				if (stateCount > 1) Trace($"[{stateCount}/sec]");
+				stateSecond = second;
+				stateCount = 0;
 			}}
 		// State is left to the per-second tally above. Keys are cut to six characters, and
 		// Math.Min keeps shorter keys whole.
@@ -39,17 +39,17 @@ public partial class StratumPdf : Control
 		switch (action)
 		{
 			case "Ready":
-				bua.TrySetResult(true);
-				ApplyPageColours();
+				readySource.TrySetResult(true);
+				_ = ApplyViewerColoursAsync();
 				UpdateLayerPaneAsync();
 				break;
 
 			case "State":
 				var pages = root.GetProperty("Count").GetInt32();
-				if (pages != PageCount) buk++;
+				if (pages != PageCount) documentGeneration++;
 				PageCount = pages;
-				bul = root.GetProperty("Page").GetInt32();
-				bum = root.GetProperty("ModelRevision").GetInt32();
+				currentPage = root.GetProperty("Page").GetInt32();
+				modelRevision = root.GetProperty("ModelRevision").GetInt32();
 				IsModified = root.GetProperty("IsModified").GetBoolean();
 				Tool = root.GetProperty("Tool").GetString() ?? "";
 				CanUndo = root.GetProperty("CanUndo").GetBoolean();
@@ -76,55 +76,55 @@ public partial class StratumPdf : Control
 				LayerCount = root.GetProperty("LayerCount").GetInt32();
 				// With NativePanels on, the page's values for panel visibility and side are
 				// ignored.
-				if (!ʘǀǁ)
+				if (!nativePanels)
 				{
 					PanelShown = root.GetProperty("PanelShown").GetBoolean();
 					Side = root.GetProperty("Side").GetString() ?? "right";
 				}
 				SelectedComment = root.GetProperty("SelectedComment").GetString() ?? "";
 				Instruction = root.GetProperty("Instruction").GetString() ?? "";
-				// buo is raised only after every property is updated, so handlers see one
+				// stateChanged is raised only after every property is updated, so handlers see one
 				// consistent set of values.
-				buo?.Invoke(this, EventArgs.Empty);
+				stateChanged?.Invoke(this, EventArgs.Empty);
 				break;
 
 			case "Closed":
-				FilePath = buh;
+				FilePath = pendingPath;
 				if (FilePath != null && KeepRecent) StratumPdfRecent.Note(FilePath);
-				buf = null;
-				buk++;
+				problem = null;
+				documentGeneration++;
 				PageCount = root.GetProperty("Count").GetInt32();
 				IsEncrypted = root.GetProperty("IsEncrypted").GetBoolean();
-				bub?.TrySetResult(null);
-				bun?.Invoke(this, EventArgs.Empty);
+				openCompletion?.TrySetResult(null);
+				documentOpened?.Invoke(this, EventArgs.Empty);
 				break;
 
 			case "Opened":
 				var path = root.GetProperty("message").GetString() ?? "";
-				buf = path;
-				// TrySetResult is false when bub is null or already completed, so only the first
-				// Opened for a pending open raises bun. buf is set either way.
-				if (bub?.TrySetResult(path) != true) break;
-				bun?.Invoke(this, EventArgs.Empty);
+				problem = path;
+				// TrySetResult is false when openCompletion is null or already completed, so only the first
+				// Opened for a pending open raises documentOpened. problem is set either way.
+				if (openCompletion?.TrySetResult(path) != true) break;
+				documentOpened?.Invoke(this, EventArgs.Empty);
 				break;
 
 			case "Rendered":
 				var renderKey = root.GetProperty("key").GetString() ?? "";
 				// The task completes with the bytes stored under the key, or with an empty array
 				// when none were stored.
-				if (bud.TryGetValue(renderKey, out var pageRendered))
-					pageRendered.TrySetResult(bue.TryRemove(renderKey, out var bytes) ? bytes : []);
+				if (pendingBytes.TryGetValue(renderKey, out var pageRendered))
+					pageRendered.TrySetResult(receivedChunks.TryRemove(renderKey, out var bytes) ? bytes : []);
 				break;
 
 			case "renderFailed":
 				var failedKey = root.GetProperty("key").GetString() ?? "";
-				if (bud.TryGetValue(failedKey, out var failedPage))
+				if (pendingBytes.TryGetValue(failedKey, out var failedPage))
 					failedPage.TrySetException(new InvalidOperationException(root.GetProperty("message").GetString()));
 				break;
 
 			case "Layers":
 				var layerKey = root.GetProperty("key").GetString() ?? "";
-				if (but.TryGetValue(layerKey, out var layers)) {
+				if (pendingReplies.TryGetValue(layerKey, out var layers)) {
 					// A Layers reply that carries an "Opened" property is a failure, and its text
 					// becomes the exception message.
 					if (root.TryGetProperty("Opened", out var failure))
@@ -136,9 +136,9 @@ public partial class StratumPdf : Control
 
 			case "Failed":
 				var failedName = root.GetProperty("name").GetString() ?? "";
-				// bui is read when the queued call runs on the UI thread, not when the message
+				// disposed is read when the queued call runs on the UI thread, not when the message
 				// arrives.
-				BeginInvoke(new Action(() => { if (!bui) Fail(failedName); }));
+				BeginInvoke(new Action(() => { if (!disposed) Fail(failedName); }));
 				break;
 
 			case "right":
@@ -179,21 +179,21 @@ public partial class StratumPdf : Control
 				// Only a JSON true sets inPlace; a missing property or any other value means
 				// false.
 				var inPlace = root.TryGetProperty("inPlace", out var placeElement) && placeElement.ValueKind == JsonValueKind.True;
-				BeginInvoke(new Action(() => { if (!bui) PasteAsync(inPlace); }));
+				BeginInvoke(new Action(() => { if (!disposed) PasteAsync(inPlace); }));
 				break;
 
 			case "locked":
 				var what = root.GetProperty("what").GetString() ?? "another Stratum control";
-				BeginInvoke(new Action(() => bur?.Invoke(this, new StratumPdfLockedEventArgs(what))));
+				BeginInvoke(new Action(() => featureLocked?.Invoke(this, new StratumPdfLockedEventArgs(what))));
 				break;
 		}
 	}
 
 	public event EventHandler<StratumPdfCompareForm>? CompareOpened {
-		// This add retries the combine until no other thread has replaced buw between the read and
+		// This add retries the combine until no other thread has replaced compareOpened between the read and
 		// the swap. The other events use the same pattern.
-		add { System.EventHandler<StratumPdfCompareForm>? handler = buw, little; do { little = handler; System.EventHandler<StratumPdfCompareForm>? combined = (System.EventHandler<StratumPdfCompareForm>?)Delegate.Combine(little, value); handler = Interlocked.CompareExchange(ref buw, combined, little); } while (!ReferenceEquals(handler, little)); }
-		remove { System.EventHandler<StratumPdfCompareForm>? handler = buw, little; do { little = handler; System.EventHandler<StratumPdfCompareForm>? combined = (System.EventHandler<StratumPdfCompareForm>?)Delegate.Remove(little, value); handler = Interlocked.CompareExchange(ref buw, combined, little); } while (!ReferenceEquals(handler, little)); }
+		add { System.EventHandler<StratumPdfCompareForm>? handler = compareOpened, little; do { little = handler; System.EventHandler<StratumPdfCompareForm>? combined = (System.EventHandler<StratumPdfCompareForm>?)Delegate.Combine(little, value); handler = Interlocked.CompareExchange(ref compareOpened, combined, little); } while (!ReferenceEquals(handler, little)); }
+		remove { System.EventHandler<StratumPdfCompareForm>? handler = compareOpened, little; do { little = handler; System.EventHandler<StratumPdfCompareForm>? combined = (System.EventHandler<StratumPdfCompareForm>?)Delegate.Remove(little, value); handler = Interlocked.CompareExchange(ref compareOpened, combined, little); } while (!ReferenceEquals(handler, little)); }
 	}
 
 	/// <summary>
@@ -212,9 +212,9 @@ public partial class StratumPdf : Control
 	}
 
 	private void Note(string text) => Script($"showNotification({JString(text)});");
-	private string WrapResult(string script) { buf = script; Invalidate(); return script; }
+	private string WrapResult(string script) { problem = script; Invalidate(); return script; }
 
-	private void OnThemeChanged(object? sender, EventArgs e) { if (bty != null) bty.DefaultBackgroundColor = StratumTheme.WindowBack; ApplyPageColours(); Invalidate(); }
+	private void OnThemeChanged(object? sender, EventArgs e) { if (webView != null) webView.DefaultBackgroundColor = StratumTheme.WindowBack; _ = ApplyViewerColoursAsync(); Invalidate(); }
 
 	public static IReadOnlyDictionary<string, string> PageColours(StratumPalette p)
 	{
@@ -247,21 +247,21 @@ public partial class StratumPdf : Control
 	protected override void OnPaint(PaintEventArgs e)
 	{
 		e.Graphics.Clear(StratumTheme.WindowBack);
-		var message = buf ?? (!IsDesignMode ? "Click the Capture icon to take a photo or scan a document." : nameof(StratumPdf) + (buy == null ? "" : $" - document: {Path.GetFileName(buy)}"));
+		var message = problem ?? (!IsDesignMode ? "Click the Capture icon to take a photo or scan a document." : nameof(StratumPdf) + (documentPath == null ? "" : $" - document: {Path.GetFileName(documentPath)}"));
 		// The margin is 16 logical pixels, which is 24 device pixels at 150% scaling.
 		var area = ClientRectangle; area.Inflate(-LogicalToDeviceUnits(16), -LogicalToDeviceUnits(16));
-		TextRenderer.DrawText(e.Graphics, message, StratumTheme.Font, area, buf != null ? StratumTheme.Text : StratumTheme.DisabledText, TextFormatFlags.WordBreak | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
+		TextRenderer.DrawText(e.Graphics, message, StratumTheme.Font, area, problem != null ? StratumTheme.Text : StratumTheme.DisabledText, TextFormatFlags.WordBreak | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
 		if (IsDesignMode) DrawTasksBadge(e.Graphics);
 	}
 
 	[DefaultValue((string?)null), Category("Behavior")]
 	public string? DocumentPath {
-		get => buy;
+		get => documentPath;
 		set {
 			// Blank text is stored as null. At run time the document opens only once the handle
 			// exists and MayReplaceDocument agrees; a refused path is still stored.
-			buy = string.IsNullOrWhiteSpace(value) ? null : value;
-			if (!IsDesignMode && IsHandleCreated && buy != null && MayReplaceDocument()) OpenAsync(buy);
+			documentPath = string.IsNullOrWhiteSpace(value) ? null : value;
+			if (!IsDesignMode && IsHandleCreated && documentPath != null && MayReplaceDocument()) OpenAsync(documentPath);
 			if (IsDesignMode) Invalidate();
 		}
 	}
@@ -270,7 +270,7 @@ public partial class StratumPdf : Control
 		get => base.Site;
 		// The old selection service is unhooked before the site changes, so a re-sited control is
 		// not subscribed twice.
-		set { if (bux != null) bux.SelectionChanged -= OnSelectionChanged; base.Site = value; bux = StratumDesign.Selection(value); if (bux != null) bux.SelectionChanged += OnSelectionChanged; }
+		set { if (selectionService != null) selectionService.SelectionChanged -= OnSelectionChanged; base.Site = value; selectionService = StratumDesign.Selection(value); if (selectionService != null) selectionService.SelectionChanged += OnSelectionChanged; }
 	}
 
 	internal Rectangle TasksArrowBox {
@@ -281,7 +281,7 @@ public partial class StratumPdf : Control
 
 	private void OnSelectionChanged(object? sender, EventArgs e)
 	{
-		if (bux?.PrimarySelection != (object)this) return;
+		if (selectionService?.PrimarySelection != (object)this) return;
 		var client = PointToClient(Control.MousePosition);
 		if (TasksArrowBox.Contains(client)) OpenTasks();
 	}
@@ -297,8 +297,8 @@ public partial class StratumPdf : Control
 	private void OpenTasks()
 	{
 		// BeginInvoke needs a handle, so without one the tasks open at once.
-		if (IsHandleCreated) BeginInvoke(new Action(OpenDesignTasks));
-		else OpenDesignTasks();
+		if (IsHandleCreated) BeginInvoke(new Action(ShowTasks));
+		else ShowTasks();
 	}
 
 	private void DrawTasksBadge(Graphics graphics)
@@ -347,18 +347,18 @@ public partial class StratumPdf : Control
 	}
 
 	[DefaultValue(false), Category("Behavior")]
-	public bool NativePanels { get => ʘǀǁ; set { ʘǀǁ = value; UpdateLayerPaneAsync(); } }
+	public bool NativePanels { get => nativePanels; set { nativePanels = value; UpdateLayerPaneAsync(); } }
 
 	internal LayerPaneModel LayerPane { get; private set; }
 	internal BookmarkModel Bookmarks { get; private set; }
 
 	public event EventHandler BookmarksChanged {
-		add { System.EventHandler? handler = ǀǁǁ, little; do { little = handler; System.EventHandler? combined = (System.EventHandler?)Delegate.Combine(little, value); handler = Interlocked.CompareExchange(ref ǀǁǁ, combined, little); } while (!ReferenceEquals(handler, little)); }
-		remove { System.EventHandler? handler = ǀǁǁ, little; do { little = handler; System.EventHandler? combined = (System.EventHandler?)Delegate.Remove(little, value); handler = Interlocked.CompareExchange(ref ǀǁǁ, combined, little); } while (!ReferenceEquals(handler, little)); }
+		add { System.EventHandler? handler = bookmarksChanged, little; do { little = handler; System.EventHandler? combined = (System.EventHandler?)Delegate.Combine(little, value); handler = Interlocked.CompareExchange(ref bookmarksChanged, combined, little); } while (!ReferenceEquals(handler, little)); }
+		remove { System.EventHandler? handler = bookmarksChanged, little; do { little = handler; System.EventHandler? combined = (System.EventHandler?)Delegate.Remove(little, value); handler = Interlocked.CompareExchange(ref bookmarksChanged, combined, little); } while (!ReferenceEquals(handler, little)); }
 	}
 
 	public event EventHandler<StratumPdfPanelEventArgs> BookmarkRenameRequested {
-		add { System.EventHandler<StratumPdfPanelEventArgs>? handler = ǁǁǁ, little; do { little = handler; System.EventHandler<StratumPdfPanelEventArgs>? combined = (System.EventHandler<StratumPdfPanelEventArgs>?)Delegate.Combine(little, value); handler = Interlocked.CompareExchange(ref ǁǁǁ, combined, little); } while (!ReferenceEquals(handler, little)); }
-		remove { System.EventHandler<StratumPdfPanelEventArgs>? handler = ǁǁǁ, little; do { little = handler; System.EventHandler<StratumPdfPanelEventArgs>? combined = (System.EventHandler<StratumPdfPanelEventArgs>?)Delegate.Remove(little, value); handler = Interlocked.CompareExchange(ref ǁǁǁ, combined, little); } while (!ReferenceEquals(handler, little)); }
+		add { System.EventHandler<StratumPdfPanelEventArgs>? handler = bookmarkRenameRequested, little; do { little = handler; System.EventHandler<StratumPdfPanelEventArgs>? combined = (System.EventHandler<StratumPdfPanelEventArgs>?)Delegate.Combine(little, value); handler = Interlocked.CompareExchange(ref bookmarkRenameRequested, combined, little); } while (!ReferenceEquals(handler, little)); }
+		remove { System.EventHandler<StratumPdfPanelEventArgs>? handler = bookmarkRenameRequested, little; do { little = handler; System.EventHandler<StratumPdfPanelEventArgs>? combined = (System.EventHandler<StratumPdfPanelEventArgs>?)Delegate.Remove(little, value); handler = Interlocked.CompareExchange(ref bookmarkRenameRequested, combined, little); } while (!ReferenceEquals(handler, little)); }
 	}
 }

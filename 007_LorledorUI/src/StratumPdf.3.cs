@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Lorledor.UI.Module1;
+using static Module1;
 
 namespace Lorledor.UI;
 
@@ -43,35 +43,35 @@ public partial class StratumPdf : Control
     #region Reading
     public event EventHandler? CommentsChanged
     {
-        add => ǂǁǁ += value;
-        remove => ǂǁǁ -= value;
+        add => commentsChanged += value;
+        remove => commentsChanged -= value;
     }
     public event EventHandler? PagesChanged
     {
-        add => ǃǁǁ += value;
-        remove => ǃǁǁ -= value;
+        add => pagesChanged += value;
+        remove => pagesChanged -= value;
     }
     public event EventHandler? LayerPaneChanged
     {
-        add => ʘǁǁ += value;
-        remove => ʘǁǁ -= value;
+        add => layersChanged += value;
+        remove => layersChanged -= value;
     }
     public event EventHandler<StratumPdfPanelEventArgs>? LayerRenameRequested
     {
-        add => ǀǂǁ += value;
-        remove => ǀǂǁ -= value;
+        add => layerRenameRequested += value;
+        remove => layerRenameRequested -= value;
     }
     public event EventHandler<StratumPdfPanelEventArgs>? PanelRequested
     {
-        add => ǁǂǁ += value;
-        remove => ǁǂǁ -= value;
+        add => panelRequested += value;
+        remove => panelRequested -= value;
     }
 
     internal void RequestPanel(string which)
     {
-        // When ʘǀǁ is set, the host receives the panel request; otherwise the name is run in the
+        // When nativePanels is set, the host receives the panel request; otherwise the name is run in the
         // page as a command.
-        if (ʘǀǁ) ǁǂǁ?.Invoke(this, new(which));
+        if (nativePanels) panelRequested?.Invoke(this, new(which));
         else _ = RunAsync(which);
     }
 
@@ -81,7 +81,7 @@ public partial class StratumPdf : Control
         // Repeating the current state raises no event.
         if (PanelShown == shown && Side == side) return;
         (PanelShown, Side) = (shown, side);
-        buo?.Invoke(this, EventArgs.Empty);
+        stateChanged?.Invoke(this, EventArgs.Empty);
     }
     #endregion
 
@@ -101,37 +101,37 @@ public partial class StratumPdf : Control
                         System.Globalization.DateTimeStyles.RoundtripKind, out var d) ? d.ToLocalTime() : null,
                     r.GetProperty("subject").GetString() ?? "",
                     r.GetProperty("native").GetBoolean())).ToList();
-                ǂǁǁ?.Invoke(this, EventArgs.Empty);
+                commentsChanged?.Invoke(this, EventArgs.Empty);
                 return true;
 
             case "pages":
                 PageItems = value.GetProperty("pages").EnumerateArray().Select(p => new StratumPdfPageItem(
                     p.GetProperty("key").GetString() ?? "", p.GetProperty("id").GetString() ?? "",
                     p.GetProperty("page").GetInt32())).ToList();
-                ǃǁǁ?.Invoke(this, EventArgs.Empty);
+                pagesChanged?.Invoke(this, EventArgs.Empty);
                 return true;
 
             case "layers":
                 LayerPane = JsonSerializer.Deserialize<LayerPaneModel>(value, _json);
-                ʘǁǁ?.Invoke(this, EventArgs.Empty);
+                layersChanged?.Invoke(this, EventArgs.Empty);
                 return true;
 
             case "layer_rename":
-                ǀǂǁ?.Invoke(this, new(value.GetProperty("id").GetString() ?? ""));
+                layerRenameRequested?.Invoke(this, new(value.GetProperty("id").GetString() ?? ""));
                 return true;
 
             case "bookmarks":
                 Bookmarks = JsonSerializer.Deserialize<BookmarkModel>(value, _json);
-                ǀǁǁ?.Invoke(this, EventArgs.Empty);
+                bookmarksChanged?.Invoke(this, EventArgs.Empty);
                 return true;
 
             case "layer":
-                ǁǁǁ?.Invoke(this, new(value.GetProperty("id").GetString() ?? ""));
+                bookmarkRenameRequested?.Invoke(this, new(value.GetProperty("id").GetString() ?? ""));
                 return true;
 
             case "attach":
                 // A null path falls back to "pages".
-                ǁǂǁ?.Invoke(this, new(value.GetProperty("path").GetString() ?? "pages"));
+                panelRequested?.Invoke(this, new(value.GetProperty("path").GetString() ?? "pages"));
                 return true;
         }
         // Unknown names return false so the caller can handle them another way.
@@ -141,12 +141,12 @@ public partial class StratumPdf : Control
 
     #region Interface - what you do with it from outside
     public Task GoToCommentAsync(string key, string id, bool open = false) =>
-        Script($"viewer.goToComment({Str(key)}, {Str(id)}, {(open ? "true" : "false")})");
+        Script($"viewer.goToComment({JString(key)}, {JString(id)}, {(open ? "true" : "false")})");
     /// <summary>The pages whose extracted text matches a filter.</summary>
     public async Task<IReadOnlyList<string>> PagesMatchingAsync(string filter)
     {
         // Keys keep the page's order; null entries become empty strings.
-        var r = (await CallAsync($"viewer.pagesMatching({Str(filter)})")).EnumerateArray();
+        var r = (await CallAsync($"viewer.pagesMatching({JString(filter)})")).EnumerateArray();
         var keys = new List<string>();
         while (r.MoveNext())
             keys.Add(r.Current.GetString() ?? "");
@@ -155,19 +155,19 @@ public partial class StratumPdf : Control
 
     internal async Task<bool> LayerPaneAsync(string command, string id = "", object? arg = null)
     {
-        // Without ʘǀǁ, this reports success without touching the page.
-        if (!ʘǀǁ)
+        // Without nativePanels, this reports success without touching the page.
+        if (!nativePanels)
             return true;
-        return (await ScriptAsync($"viewer.layerPane({Str(command)}, {Str(id)}, {Json(arg)})")).GetBoolean();
+        return (await ScriptAsync($"viewer.layerPane({JString(command)}, {JString(id)}, {Json(arg)})")).GetBoolean();
     }
     internal async Task<bool> PaneActAsync(string action, string? value = null)
     {
-        if (!ʘǀǁ)
+        if (!nativePanels)
             return true;
-        return (await ScriptAsync($"viewer.act({Str(action)}, {Json(value)})")).GetBoolean();
+        return (await ScriptAsync($"viewer.act({JString(action)}, {Json(value)})")).GetBoolean();
     }
 
-    public Task RunAsync(string command) => Script(ʘ(985) + Str(command) + ʘ(264));
+    public Task RunAsync(string command) => Script(ʘ(985) + JString(command) + ʘ(264));
 
     public void PerformCommand(string name) => Execute(name);
 
@@ -191,7 +191,7 @@ public partial class StratumPdf : Control
         return Script(ʘ(986) + JsonSerializer.Serialize(look) + ʘ(264));
     }
 
-    public Task ToggleTextAsync(string look) => Script(ʘ(987) + Str(look) + ʘ(264));
+    public Task ToggleTextAsync(string look) => Script(ʘ(987) + JString(look) + ʘ(264));
 
     /// <summary>
     /// Invariant formatting keeps a comma decimal separator out of the script, so 1.5 never becomes
@@ -199,17 +199,17 @@ public partial class StratumPdf : Control
     /// </summary>
     public Task SetInkAsync(Color? colour = null, double? width = null) =>
         Script(string.Format(CultureInfo.InvariantCulture, ʘ(988),
-            colour.HasValue ? Str(Hex(colour.Value)) : ʘ(952),
+            colour.HasValue ? JString(Hex(colour.Value)) : ʘ(952),
             width.HasValue ? width.Value.ToString(CultureInfo.InvariantCulture) : ʘ(952)));
 
     public Task SetMeasureAsync(double scale, string unit) =>
-        Script(string.Format(CultureInfo.InvariantCulture, ʘ(989), scale, Str(unit)));
+        Script(string.Format(CultureInfo.InvariantCulture, ʘ(989), scale, JString(unit)));
 
     public Task<string> PlaceStampAsync(string word, Color colour) =>
         Call(ʘ(990) + JsonSerializer.Serialize(new { kind = ʘ(991), word, colour = Hex(colour) }) + ʘ(264));
 
     public Task<string> PlaceStampPictureAsync(string kept) =>
-        PlaceFileAsync(StratumPdfStampPictures.Use(kept), ʘ(991), StratumPdfStampPictures.NameOf(kept) + Path.GetExtension(kept));
+        ImportFileAsync(StratumPdfStampPictures.Use(kept), ʘ(991), StratumPdfStampPictures.NameOf(kept) + Path.GetExtension(kept));
 
     internal static string MimeOf(string path)
     {
@@ -243,10 +243,10 @@ public partial class StratumPdf : Control
     [Category("Behavior")]
     public StratumRibbon? Ribbon
     {
-        get => ʘǂǁ;
+        get => ribbon;
         set
         {
-            ʘǂǁ = value;
+            ribbon = value;
             // Before the handle exists, the ribbon is only stored; OnHandleCreated attaches it
             // later.
             if (!IsDesignMode && IsHandleCreated && value != null)
@@ -258,27 +258,27 @@ public partial class StratumPdf : Control
     [Category("Behavior")]
     public string? Author
     {
-        get => ǀǃǁ;
+        get => author;
         set
         {
-            ǀǃǁ = value;
-            PushAuthor();
+            author = value;
+            _ = SendViewerOptionsAsync();
         }
     }
 
     /// <summary>
     /// A null, empty or whitespace author falls back to the Windows user name.
     /// </summary>
-    internal string AuthorOrUser => !string.IsNullOrWhiteSpace(ǀǃǁ) ? ǀǃǁ : Environment.UserName;
+    internal string AuthorOrUser => !string.IsNullOrWhiteSpace(author) ? author : Environment.UserName;
 
     [Browsable(false)]
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public StratumPdfRibbon? RibbonCommands => ǃǂǁ;
+    public StratumPdfRibbon? RibbonCommands => pdfRibbon;
 
     public StratumPdfRibbon FillRibbon(StratumRibbon ribbon)
     {
         // Unlike the Ribbon setter, this attaches at once, whether or not the handle exists.
-        ʘǂǁ = ribbon;
+        ribbon = ribbon;
         return AttachRibbon(ribbon);
     }
 
@@ -286,23 +286,23 @@ public partial class StratumPdf : Control
 
     internal void ReleaseRibbon()
     {
-        ǃǂǁ?.Detach();
-        ǃǂǁ = null;
+        pdfRibbon?.Detach();
+        pdfRibbon = null;
     }
 
     private StratumPdfRibbon AttachRibbon(StratumRibbon ribbon)
     {
         // Assigning the same ribbon again keeps the current commands instead of detaching and
         // rebuilding them.
-        if (ReferenceEquals(ǃǂǁ?.Ribbon, ribbon))
-            return ǃǂǁ!;
-        ǃǂǁ?.Detach();
+        if (ReferenceEquals(pdfRibbon?.Ribbon, ribbon))
+            return pdfRibbon!;
+        pdfRibbon?.Detach();
         // Items are built only on an empty ribbon, so a ribbon the host has already filled keeps
         // its own items.
         if (!StratumPdfRibbon.HasItems(ribbon))
             StratumPdfRibbon.Build(ribbon, null, null);
-        ǃǂǁ = new StratumPdfRibbon(this, ribbon);
-        return ǃǂǁ;
+        pdfRibbon = new StratumPdfRibbon(this, ribbon);
+        return pdfRibbon;
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -312,13 +312,13 @@ public partial class StratumPdf : Control
             return;
         // When the host owns the ribbon, nothing is attached here. Otherwise the control's own
         // ribbon is used first, then the ribbon of a StratumRibbonForm parent.
-        var ribbon = RibbonByHost ? null : ʘǂǁ ?? (FindForm() as StratumRibbonForm)?.Ribbon;
+        var ribbon = RibbonByHost ? null : this.ribbon ?? (FindForm() as StratumRibbonForm)?.Ribbon;
         if (ribbon != null)
             AttachRibbon(ribbon);
-        // Reopens the file in buy only when nothing is loaded, nothing is unsaved and the file
+        // Reopens the file in documentPath only when nothing is loaded, nothing is unsaved and the file
         // still exists, so a recreated handle never replaces the user's work.
-        if (buy != null && PageCount == 0 && !IsModified && File.Exists(buy))
-            OpenAsync(buy);
+        if (documentPath != null && PageCount == 0 && !IsModified && File.Exists(documentPath))
+            OpenAsync(documentPath);
     }
     #endregion
 
@@ -331,12 +331,12 @@ public partial class StratumPdf : Control
             // While no engine is set, every read tries to load the optional ONNX assembly and run
             // its module constructor, which can set the engine. Any failure is swallowed, so the
             // value stays null and the next read tries again.
-            if (ǂǂǁ == null)
-                try { System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(Assembly.Load("StratumOnnxruntime").ManifestModule.ModuleHandle); }
+            if (ocr == null)
+                try { ModuleConstructor.Run(Assembly.Load("StratumOnnxruntime").ManifestModule.ModuleHandle); }
                 catch { }
-            return ǂǂǁ;
+            return ocr;
         }
-        set => ǂǂǁ = value;
+        set => ocr = value;
     }
 
     /// <summary>The page's size, and its text.</summary>

@@ -18,14 +18,14 @@ namespace Lorledor.UI
                 return Module1.GetString(55);
             }
             byte[] data = await File.ReadAllBytesAsync(path);
-            string key = AddBlob(data);
+            string key = RegisterPdf(data);
             try
             {
                 string result = await Call(string.Concat(
                     Module1.GetString(1045),
-                    JsString(Module1.GetString(866) + key),
+                    JString(Module1.GetString(866) + key),
                     Module1.GetString(475),
-                    JsString(name ?? Path.GetFileNameWithoutExtension(path)),
+                    JString(name ?? Path.GetFileNameWithoutExtension(path)),
                     Module1.GetString(264)));
                 return JsonSerializer.Deserialize<string>(result) ?? Module1.GetString(55);
             }
@@ -33,7 +33,7 @@ namespace Lorledor.UI
             {
                 // The blob entry lives only for the duration of the call, whether it succeeds or
                 // throws.
-                blobs.TryRemove(key, out _);
+                servedFiles.TryRemove(key, out _);
             }
         }
 
@@ -44,12 +44,12 @@ namespace Lorledor.UI
                 return 0;
             }
             byte[] data = await File.ReadAllBytesAsync(path);
-            string key = AddBlob(data);
+            string key = RegisterPdf(data);
             try
             {
                 string result = await Call(string.Concat(
                     Module1.GetString(1046),
-                    JsString(Module1.GetString(866) + key),
+                    JString(Module1.GetString(866) + key),
                     Module1.GetString(475),
                     JsBool(atEnd),
                     Module1.GetString(264)));
@@ -59,7 +59,7 @@ namespace Lorledor.UI
             }
             finally
             {
-                blobs.TryRemove(key, out _);
+                servedFiles.TryRemove(key, out _);
             }
         }
 
@@ -71,9 +71,9 @@ namespace Lorledor.UI
             }
             string result = await Call(string.Concat(
                 Module1.GetString(1047),
-                JsString(command),
+                JString(command),
                 Module1.GetString(475),
-                JsString(id),
+                JString(id),
                 Module1.GetString(475),
                 JsonSerializer.Serialize<object>(arg),
                 Module1.GetString(264)));
@@ -102,7 +102,7 @@ namespace Lorledor.UI
             }
             if (!await StartAsync())
             {
-                throw new InvalidOperationException(startError);
+                throw new InvalidOperationException(problem);
             }
 
             int words = 0;
@@ -124,12 +124,12 @@ namespace Lorledor.UI
                         list.Count.ToString(),
                         Module1.GetString(1052)));
 
-                    (double width, double height, string label) = await GetPageSizeAsync(page);
+                    (double width, double height, string label) = await PageTextAsync(page);
                     // Render at 300 dpi (300/72 ≈ 4.17 per point) unless the longer side would
                     // exceed MaxImageSize less a 16 pixel margin. With 612×792 points and
                     // MaxImageSize 2048, the scale is 2032/792 ≈ 2.57.
                     double scale = Math.Min(300.0 / 72.0, (ocr.MaxImageSize - 16) / Math.Max(width, height));
-                    byte[] image = await CallForBytesAsync(
+                    byte[] image = await InvokeBinaryAsync(
                         Module1.GetString(1053),
                         string.Format(CultureInfo.InvariantCulture, Module1.GetString(1054), page, scale));
 
@@ -146,7 +146,7 @@ namespace Lorledor.UI
                         continue;
                     }
 
-                    (double, double, string) now = await GetPageSizeAsync(page);
+                    (double, double, string) now = await PageTextAsync(page);
                     // A size change beyond half a unit means the word boxes, measured on the old
                     // render, no longer line up with the page.
                     if (Math.Abs(now.Item1 - width) > 0.5 || Math.Abs(now.Item2 - height) > 0.5)
@@ -163,7 +163,7 @@ namespace Lorledor.UI
                         page,
                         json,
                         scale,
-                        JsString(label)));
+                        JString(label)));
                     if (int.TryParse(result, out int added) && added > 0)
                     {
                         // Counts space-separated words in what recognition found, and only when

@@ -38,7 +38,7 @@ namespace Lorledor.UI {
 
     private async Task<string> LoadPdfAsync(byte[] pdf, string name, string path, string password) {
       if (!await StartAsync())
-        return startError;
+        return problem;
 
       // Only one load runs at a time; the finally block always releases the lock.
       await openLock.WaitAsync();
@@ -59,9 +59,9 @@ namespace Lorledor.UI {
 
         // Sent before Open so that this open attempt uses the password.
         if (password != null)
-          await Script("Stratum.Password(" + JsLiteral(password) + ");");
+          await Script("Stratum.Password(" + JString(password) + ");");
 
-        await Script($"Stratum.Open({JsLiteral("file://" + key)},{JsLiteral(name)});");
+        await Script($"Stratum.Open({JString("file://" + key)},{JString(name)});");
         return await opened.Task;
       }
       catch (OperationCanceledException) {
@@ -70,12 +70,12 @@ namespace Lorledor.UI {
       finally {
         // The registered bytes are dropped whether the open succeeded, failed or was cancelled.
         if (key != null)
-          pdfBlobs.TryRemove(key, out _);
+          servedFiles.TryRemove(key, out _);
         openLock.Release();
       }
     }
 
-    private async Task OpenFileAsync(string path) {
+    internal async Task OpenFileAsync(string path) {
       if (!File.Exists(path)) {
         StratumPdfRecent.Remove(path);
         StratumMessageBox.Show(FindForm(), Path.GetFileName(path) + " was not found.", "File not found", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
@@ -83,24 +83,14 @@ namespace Lorledor.UI {
       }
 
       StratumPdfCommandEventArgs e = new("Open") { Path = path };
-      Command?.Invoke(this, e);
-      // A Command handler can take over the open, and MayReplaceDocument can refuse it.
+      commandRequested?.Invoke(this, e);
+      // A commandRequested handler can take over the open, and MayReplaceDocument can refuse it.
       if (e.Handled || !MayReplaceDocument())
         return;
 
       string error = await OpenAsync(path);
       if (error != null)
         StratumMessageBox.Show(FindForm(), error, "PDF Document", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
-    }
-
-    private async Task<bool> PageHasTextAsync(int page) {
-      if (!await StartAsync())
-        return false;
-
-      using JsonDocument result = JsonDocument.Parse(await Call($"Stratum.PageHasText({page});"));
-      JsonElement rootElement = result.RootElement;
-      rootElement = rootElement.GetProperty("length");
-      return rootElement.GetInt32() > 0;
     }
 
     private async Task<(double x, double y, string text)> PageItemAsync(int n) {
@@ -114,7 +104,7 @@ namespace Lorledor.UI {
       if (!await StartAsync())
         return null;
 
-      return JsonSerializer.Deserialize<List<string>>(await Call(string.Concat("Stratum.FindPages(", JsLiteral(filter), ");")));
+      return JsonSerializer.Deserialize<List<string>>(await Call(string.Concat("Stratum.FindPages(", JString(filter), ");")));
     }
 
     private async Task<bool> HasTextAsync(string action, string value) {
@@ -122,7 +112,7 @@ namespace Lorledor.UI {
         return false;
 
       // A null value goes to the script as JavaScript null, not as the string "null".
-      return JsonSerializer.Deserialize<bool>(await Call($"Stratum.HasText({JsLiteral(action)},{(value == null ? "null" : JsLiteral(value))});"));
+      return JsonSerializer.Deserialize<bool>(await Call($"Stratum.HasText({JString(action)},{(value == null ? "null" : JString(value))});"));
     }
   }
 }

@@ -66,14 +66,14 @@ public partial class StratumPdf : Control
             byte[] value = imageBytes ?? await File.ReadAllBytesAsync(filePath);
             // The blob is only reachable while the call runs; the finally block removes it even
             // when the call throws.
-            string id = RegisterBlob(value);
+            string id = RegisterPdf(value);
             try
             {
                 return await Call(Module1.GetString(1125) + JsonSerializer.Serialize(new ScriptArgs<string, string, string, string>(Module1.GetString(763), Module1.GetString(866) + id, (imageBytes != null) ? Module1.GetString(995) : MimeOf(filePath), (filePath != null) ? Path.GetFileName(filePath) : Module1.GetString(1127))) + Module1.GetString(264));
             }
             finally
             {
-                blobs.TryRemove(id, out _);
+                servedFiles.TryRemove(id, out _);
             }
         }
 
@@ -90,14 +90,14 @@ public partial class StratumPdf : Control
     {
         // The whole file is read into memory before it is registered.
         byte[] value = await File.ReadAllBytesAsync(path);
-        string id = RegisterBlob(value);
+        string id = RegisterPdf(value);
         try
         {
             return await Call(Module1.GetString(990) + JsonSerializer.Serialize(new ScriptArgs<string, string, string, string>(kind, Module1.GetString(866) + id, MimeOf(path), name ?? Path.GetFileName(path))) + Module1.GetString(264));
         }
         finally
         {
-            blobs.TryRemove(id, out _);
+            servedFiles.TryRemove(id, out _);
         }
     }
 
@@ -107,7 +107,7 @@ public partial class StratumPdf : Control
         state.owner = this;
         if (!await StartAsync())
         {
-            throw new InvalidOperationException(startError);
+            throw new InvalidOperationException(problem);
         }
         state.generation = documentGeneration;
         int pageCount = PageCount;
@@ -137,14 +137,14 @@ public partial class StratumPdf : Control
     {
         // True only when the script's reply equals one exact string; any other reply counts as
         // failure.
-        return await Call(Module1.GetString(1130) + Quote(name) + Module1.GetString(475) + Quote(newName) + Module1.GetString(264)) == Module1.GetString(973);
+        return await Call(Module1.GetString(1130) + JString(name) + Module1.GetString(475) + JString(newName) + Module1.GetString(264)) == Module1.GetString(973);
     }
 
     public async Task<byte[]> RenderPageAsync(int page, double scale)
     {
         if (!await StartAsync())
         {
-            throw new InvalidOperationException(startError);
+            throw new InvalidOperationException(problem);
         }
         // Invariant formatting keeps the argument text independent of the current culture, e.g.
         // scale 1.5 stays "1.5" rather than "1,5".
@@ -153,7 +153,7 @@ public partial class StratumPdf : Control
 
     public async Task<bool> ReplaceTextAsync(int page, string old, string text)
     {
-        return await Call(Module1.GetString(1131) + page + Module1.GetString(475) + Quote(old) + Module1.GetString(475) + Quote(text) + Module1.GetString(264)) == Module1.GetString(973);
+        return await Call(Module1.GetString(1131) + page + Module1.GetString(475) + JString(old) + Module1.GetString(475) + JString(text) + Module1.GetString(264)) == Module1.GetString(973);
     }
 
     private async Task<byte[]> InvokeBinaryAsync(string function, string argument)
@@ -165,13 +165,13 @@ public partial class StratumPdf : Control
         TaskCompletionSource<byte[]> completion = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Registered before the script runs, so a reply that arrives quickly still finds its
         // entry. When already disposed, the task is cancelled at once and the await below throws.
-        pendingBinary[id] = completion;
+        pendingBytes[id] = completion;
         if (disposed)
         {
             completion.TrySetCanceled();
         }
         Trace(Module1.GetString(1132) + function + Module1.GetString(60) + id.Substring(0, 6) + Module1.GetString(1133));
-        await Script(Module1.GetString(1134) + function + Module1.GetString(1135) + Quote(id) + ((argument == null) ? Module1.GetString(55) : (Module1.GetString(475) + argument)) + Module1.GetString(264));
+        await Script(Module1.GetString(1134) + function + Module1.GetString(1135) + JString(id) + ((argument == null) ? Module1.GetString(55) : (Module1.GetString(475) + argument)) + Module1.GetString(264));
         Trace(Module1.GetString(1132) + function + Module1.GetString(60) + id.Substring(0, 6) + Module1.GetString(1136));
         try
         {
@@ -186,9 +186,9 @@ public partial class StratumPdf : Control
         }
         finally
         {
-            // Removed on success, failure and cancellation alike, so pendingBinary does not keep
+            // Removed on success, failure and cancellation alike, so pendingBytes does not keep
             // finished requests.
-            pendingBinary.TryRemove(id, out _);
+            pendingBytes.TryRemove(id, out _);
         }
     }
 }

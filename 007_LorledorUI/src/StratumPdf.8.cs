@@ -47,7 +47,7 @@ public partial class StratumPdf : Control
 		{
 			// The generation is captured before any await, so the check after the move can tell
 			// whether another document was loaded while this one was being saved.
-			int generation = loadGeneration;
+			int generation = documentGeneration;
 			byte[] data = await GetPdfAsync(null);
 			// Write to a temp file FIRST, then move it over the target.
 			string temp = path + ".nsaving";
@@ -55,10 +55,10 @@ public partial class StratumPdf : Control
 			// Without overwrite, Move throws when the target already exists, which includes every
 			// save to the document's own path.
 			File.Move(temp, path, overwrite: true);
-			// If another document loaded in the meantime, the file is still written, but FilePath
+			// If another document loaded in the meantime, the file is still written, pendingReplies FilePath
 			// and the recent list are left alone. Otherwise the new document would be tied to this
 			// path.
-			if (generation != loadGeneration)
+			if (generation != documentGeneration)
 			{
 				return null;
 			}
@@ -77,15 +77,15 @@ public partial class StratumPdf : Control
 	/// <returns>A task that produces the script's result.</returns>
 	private async Task<string> Script(string js)
 	{
-		if (disposed || web?.CoreWebView2 == null)
+		if (disposed || webView?.CoreWebView2 == null)
 		{
 			return StringTable.Get(952);
 		}
 		// Calls made before the viewer is ready wait here instead of failing.
-		await webReady.Task;
+		await readySource.Task;
 		// Only the first 60 characters are traced. A 200-character script logs 60.
 		Trace(StringTable.Get(1143) + (js.Length > 60 ? js.Substring(0, 60) : js));
-		string result = await web.CoreWebView2.ExecuteScriptAsync(js);
+		string result = await webView.CoreWebView2.ExecuteScriptAsync(js);
 		Trace(StringTable.Get(1144));
 		return result;
 	}
@@ -97,12 +97,12 @@ public partial class StratumPdf : Control
 	private async Task SendViewerOptionsAsync()
 	{
 		// Checking IsCompleted returns at once before the viewer is ready, instead of parking the
-		// call on webReady inside Script.
-		if (web?.CoreWebView2 == null || !webReady.Task.IsCompleted)
+		// call on readySource inside Script.
+		if (webView?.CoreWebView2 == null || !readySource.Task.IsCompleted)
 		{
 			return;
 		}
-		await Script(StringTable.Get(1145) + JsBool(annotationEditing) + StringTable.Get(1146) + Q(AuthorOrUser) + StringTable.Get(1147) + JsBool(annotationLocking) + StringTable.Get(1148));
+		await Script(StringTable.Get(1145) + JsBool(annotationEditing) + StringTable.Get(1146) + JString(AuthorOrUser) + StringTable.Get(1147) + JsBool(annotationLocking) + StringTable.Get(1148));
 		await Script(StringTable.Get(856) + JsBool(caretBrowsing) + StringTable.Get(264));
 	}
 
@@ -113,7 +113,7 @@ public partial class StratumPdf : Control
 	/// <returns>A task that produces the apply viewer colours value.</returns>
 	public async Task ApplyViewerColoursAsync()
 	{
-		if (web?.CoreWebView2 == null || !webReady.Task.IsCompleted)
+		if (webView?.CoreWebView2 == null || !readySource.Task.IsCompleted)
 		{
 			return;
 		}
@@ -129,7 +129,7 @@ public partial class StratumPdf : Control
 	{
 		// A null name is sent as a fixed token rather than quoted. Success requires an exact match
 		// on the returned text.
-		return await Call(StringTable.Get(1150) + (name == null ? StringTable.Get(952) : Q(name)) + StringTable.Get(264)) == StringTable.Get(973);
+		return await Call(StringTable.Get(1150) + (name == null ? StringTable.Get(952) : JString(name)) + StringTable.Get(264)) == StringTable.Get(973);
 	}
 
 	/// <summary>
@@ -151,7 +151,7 @@ public partial class StratumPdf : Control
 	/// <returns>The int control.</returns>
 	public async Task<int> SetControlVisibleAsync(string name, bool visible)
 	{
-		string result = await Call(StringTable.Get(1152) + (name == null ? StringTable.Get(952) : Q(name)) + StringTable.Get(475) + JsBool(visible) + StringTable.Get(264));
+		string result = await Call(StringTable.Get(1152) + (name == null ? StringTable.Get(952) : JString(name)) + StringTable.Get(475) + JsBool(visible) + StringTable.Get(264));
 		// A result that does not parse is reported as 0, the same as hidden.
 		return int.TryParse(result, out int shown) ? shown : 0;
 	}
@@ -186,7 +186,7 @@ public partial class StratumPdf : Control
 		if (language != null) options[StringTable.Get(1157)] = language;
 		if (zoom != null) options[StringTable.Get(924)] = zoom;
 		if (group != null) options[StringTable.Get(1158)] = group;
-		string result = await Call(StringTable.Get(1159) + Q(name) + StringTable.Get(475) + JsonSerializer.Serialize<Dictionary<string, object>>(options) + StringTable.Get(264));
+		string result = await Call(StringTable.Get(1159) + JString(name) + StringTable.Get(475) + JsonSerializer.Serialize<Dictionary<string, object>>(options) + StringTable.Get(264));
 		return result == StringTable.Get(973);
 	}
 }

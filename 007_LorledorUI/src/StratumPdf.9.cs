@@ -70,7 +70,7 @@ public partial class StratumPdf : Control
       }
 
    /// <summary>
-   /// uiStartup is shared by repeated calls and cleared on failure, so the next call retries.
+   /// setupTask is shared by repeated calls and cleared on failure, so the next call retries.
    /// </summary>
    public async Task<bool> StartAsync( )
       {
@@ -83,27 +83,27 @@ public partial class StratumPdf : Control
          return default;
          }
 
-      if (uiStartup == null)
-         uiStartup = CreateWebViewAsync();
+      if (setupTask == null)
+         setupTask = CreateWebViewAsync();
 
       try
          {
-         await uiStartup;
+         await setupTask;
          }
       catch (InvalidOperationException e) when (e.InnerException != null && e.Message.StartsWith("Failed to create WebView2", StringComparison.Ordinal))
          {
          SetStatus(e.Message);
-         uiStartup = null;
+         setupTask = null;
          return default;
          }
       catch (Exception e)
          {
          SetStatus($"Could not start embedded PDF runner: {e.Message}");
-         uiStartup = null;
+         setupTask = null;
          return default;
          }
 
-      await uiReady.Task;
+      await readySource.Task;
       return true;
       }
 
@@ -119,7 +119,7 @@ public partial class StratumPdf : Control
       {
       if (!await StartAsync())
          return null;
-      string url = $"getThumbnail({Esc(key)},{max})";
+      string url = $"getThumbnail({JString(key)},{max})";
       // The result is a data URL, and the base64 data follows the first comma.
       string data = JsonSerializer.Deserialize<string>(await Call(url)) ?? "";
       var comma = data.IndexOf(',');

@@ -4,14 +4,12 @@ using System.Windows.Forms;
 
 namespace Lorledor.UI;
 
-[System.Drawing.ToolboxBitmapAttribute( typeof( StratumPdf ) )]
-[System.ComponentModel.DefaultEvent( "DocumentOpened" )]
 public partial class StratumPdf : Control
 {
 #pragma warning disable CA1822  // api compatibility
 
    /// <summary>
-   /// Runs one named command. Subscribers to Command get the first chance, lockdown then gates the
+   /// Runs one named command. Subscribers to commandRequested get the first chance, lockdown then gates the
    /// rest, and any failure ends as a single warning box at the end rather than one per step.
    /// </summary>
    async System.Threading.Tasks.Task DoCommandAsync( string name )
@@ -22,16 +20,16 @@ public partial class StratumPdf : Control
       try //...................................................................
       {
          var ev = new StratumPdfCommandEventArgs( name );
-         Command?.Invoke( this, ev );
+         commandRequested?.Invoke( this, ev );
          // Returning here also skips the lockdown check, so a handler can act on a command that
          // lockdown would block.
          if (ev.Handled) return; //............. custom behaviour (or cancelled)
 
-         // Only names listed in Privileges run while locked down; the rest raise Locked and do
+         // Only names listed in Privileges run while locked down; the rest raise featureLocked and do
          // nothing else.
          if (lockdown && !Privileges.Contains( name ))
          {
-            Locked?.Invoke( this, new StratumPdfLockedEventArgs( name ) );
+            featureLocked?.Invoke( this, new StratumPdfLockedEventArgs( name ) );
             return;
          }
 
@@ -71,7 +69,7 @@ public partial class StratumPdf : Control
                if (PageCount == 0) break;
 
                var f = FindForm();
-               error = await StratumPrint.ShowAsync( f, await PrintJobAsync() );
+               error = await StratumPrint.ShowAsync( f, await CreatePrintJobAsync() );
                break;
             }
 
@@ -81,15 +79,15 @@ public partial class StratumPdf : Control
                // "pdf" saves in place once the document has a path; "saveas" always asks for one.
                if (name == "pdf" && FilePath != null) //...... already on disk: save where it lives
                {
-                  error = await SaveAsync( FilePath );
+                  error = await SaveAsAsync( FilePath );
                   if (error == null) Note( "{8s}Saved the PDF{8n}" );
                }
                else //........................ nowhere yet: Save As
                {
-                  var path = AskSavePath( "{8s}*.pdf{1n}{8n}|*.pdf{1n}All Files (*.*)|*.*", "pdf", "Save a PDF File" );
+                  var path = OutputFile( "{8s}*.pdf{1n}{8n}|*.pdf{1n}All Files (*.*)|*.*", "pdf", "Save a PDF File" );
                   if (path == null) break;
 
-                  error = await SaveAsync( path );
+                  error = await SaveAsAsync( path );
                   if (error == null) Note( "{8s}Saved ^" + Path.GetFileName( path ) + "{8n}" );
                }
                break;
@@ -97,7 +95,7 @@ public partial class StratumPdf : Control
 
             case "word":
             {
-               var path = AskSavePath( "*.docx", "docx", "Save a Word Document" );
+               var path = OutputFile( "*.docx", "docx", "Save a Word Document" );
                if (path == null) break;
 
                error = await ConvertToWordAsync( path ); //................. .docx from the pages
@@ -121,7 +119,7 @@ public partial class StratumPdf : Control
                   all = (ch == 0);
                }
 
-               var path = AskSavePath( "*.csv", "csv", "Export as CSV" );
+               var path = OutputFile( "*.csv", "csv", "Export as CSV" );
                if (path == null) break;
 
                error = await ConvertToExcelAsync( path, all );
@@ -199,10 +197,10 @@ public partial class StratumPdf : Control
                // "layer*" is the flatten variant; plain "layers" extracts.
                var t = name.EndsWith( "*", StringComparison.Ordinal );
 
-               var path = AskSavePath( "{8s}*.pdf{1n}{8n}|*.pdf{1n}All Files (*.*)|*.*", "pdf", t ? "Flatten to MD" : "Extract Layers" );
+               var path = OutputFile( "{8s}*.pdf{1n}{8n}|*.pdf{1n}All Files (*.*)|*.*", "pdf", t ? "Flatten to MD" : "Extract Layers" );
                if (path == null) break;
 
-               error = await ExtractLayersAsync( path, t );
+               error = await LoadAsync( path, t );
                if (error == null) Note( "{8s}Saved ^" + Path.GetFileName( path ) + "{8n}" );
 
                break;
@@ -210,7 +208,7 @@ public partial class StratumPdf : Control
 
             case "selpage":
             {
-               using var d = new StratumPdfExtractDialog( this );
+               using var d = new StratumPdfExtractDialog( this, Path.GetFileNameWithoutExtension( FilePath ?? DocumentName ?? "" ) );
 
                if (await StratumPrint.ShowModelessAsync( d, FindForm() ) == DialogResult.OK)
                {
@@ -220,16 +218,16 @@ public partial class StratumPdf : Control
                   // list is not used.
                   if (d.OneFileAPage) //.... each page by itself
                   {
-                     error = await ExtractEachAsync( d.Folder, d.Names );
+                     error = await SaveFilesAsync( d.Names, d.Folder );
                      if (error == null) Note( d.Names.Count + " pages saved to ^" + d.Folder + "{8n}" );
                      // Leaves the switch so the single-file Save As below is not reached.
                      break;
                   }
 
-                  var path = AskSavePath( "{8s}*.pdf{1n}{8n}|*.pdf{1n}All Files (*.*)|*.*", "pdf", "Save Pages" );
+                  var path = OutputFile( "{8s}*.pdf{1n}{8n}|*.pdf{1n}All Files (*.*)|*.*", "pdf", "Save Pages" );
                   if (path != null)
                   {
-                     error = await ExtractPagesAsync( path, pages );
+                     error = await SaveAsync( pages, path );
                      if (error == null) Note( pages.Count + " pages saved to ^" + Path.GetFileName( path ) + "{8n}" );
                   }
                }
@@ -246,7 +244,7 @@ public partial class StratumPdf : Control
                if (ch.ShowDialog(FindForm()) == DialogResult.OK)
                {
                   if (name == "c-del")
-                     await PlaceFileAsync( ch.FileName, "c-del", null );
+                     await ImportFileAsync( ch.FileName, "c-del", null );
                   else
                      await PlaceStampPictureAsync( StratumPdfStampPictures.Keep( ch.FileName ) );
                }
@@ -267,13 +265,13 @@ public partial class StratumPdf : Control
 
                if (ch.ShowDialog(FindForm()) == DialogResult.OK)
                {
-                  await PlaceFileAsync( ch.FileName, "stages", null );
+                  await ImportFileAsync( ch.FileName, "stages", null );
                }
                break;
             }
          }
       }
-      catch (OperationCanceledException) when (_interact) { return; } // quiet stop
+      catch (OperationCanceledException) when (stopping) { return; } // quiet stop
       catch (Exception ex) //.................................................
       { error = ex.Message;
       }

@@ -34,7 +34,7 @@ public partial class StratumPdf : Control
 
   private readonly ConcurrentDictionary<string, byte[]> receivedChunks = new ConcurrentDictionary<string, byte[]>();
 
-  private TaskCompletionSource<string> pendingReply;
+  private TaskCompletionSource<string> openCompletion;
 
   private string problem;
 
@@ -117,7 +117,7 @@ public partial class StratumPdf : Control
   public string Tool { get; private set; } = Module1.ʘ(850);
 
   /// <summary>
-  /// Shown read-only in the property grid, with its name in parentheses, but never serialized.
+  /// Shown read-only in the property grid, with its name in parentheses, pendingReplies never serialized.
   /// </summary>
   [Browsable(true)]
   [Category("Design")]
@@ -184,7 +184,7 @@ public partial class StratumPdf : Control
     SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
     // The static theme event keeps a reference to this control, so it must be unhooked in Dispose
     // or the control stays reachable after it is closed.
-    StratumTheme.Changed += ʘǂ;
+    StratumTheme.Changed += OnThemeChanged;
   }
 
   protected override Size DefaultSize => new Size(640, 480);
@@ -193,7 +193,7 @@ public partial class StratumPdf : Control
   {
     if (disposing)
     {
-      StratumTheme.Changed -= ʘǂ;
+      StratumTheme.Changed -= OnThemeChanged;
       // The flag is set before anything is torn down.
       disposed = true;
       // Every pending wait is cancelled so that callers awaiting a reply or bytes fail with
@@ -202,7 +202,7 @@ public partial class StratumPdf : Control
         source.TrySetCanceled();
       foreach (TaskCompletionSource<string> source in pendingReplies.Values)
         source.TrySetCanceled();
-      pendingReply?.TrySetCanceled();
+      openCompletion?.TrySetCanceled();
       readySource.TrySetCanceled();
       // The browser is disposed only after the waits are cancelled, so no awaiter is still tied to
       // it when it goes away.
@@ -342,7 +342,7 @@ public partial class StratumPdf : Control
       viewOnly = value;
       // Before the browser is ready, only the field changes and nothing is pushed to the page.
       if (webView?.CoreWebView2 != null && readySource.Task.IsCompleted)
-        Script(Module1.ʘ(856) + ǃǃ(viewOnly) + Module1.ʘ(264));
+        Script(Module1.ʘ(856) + JsBool(viewOnly) + Module1.ʘ(264));
     }
   }
 
@@ -459,7 +459,7 @@ public partial class StratumPdf : Control
   {
     // This is an affine matrix with no scale or rotation and the translation in the last two
     // slots, for example dx 10 and dy -5 give {1, 0, 0, 1, 10, -5}.
-    return TransformObjectsAsync(page, ids, new double[] { 1.0, 0.0, 0.0, 1.0, dx, dy });
+    return RenderClonesAsync(page, ids, new double[] { 1.0, 0.0, 0.0, 1.0, dx, dy });
   }
 
   [DefaultValue(true)]
@@ -474,13 +474,13 @@ public partial class StratumPdf : Control
     {
       // There is no equality check, so assigning the same value still runs the refresh.
       thumbnailsVisible = value;
-      ǁǃ();
+      PushThumbnails();
     }
   }
 
   public Task<string> OpenAsync(byte[] pdf, string name = "")
   {
     // A missing name is passed as an empty string, not null.
-    return ǀ(pdf, name, null);
+    return OpenPdfAsync(pdf, name, null);
   }
 }

@@ -12,6 +12,20 @@ sealed partial class StratumPdfAsk : StratumForm
 
 	public int Answer { get; private set; }
 
+	StratumPdfAsk(string title, string text, int width)
+	{
+		Text            = title;
+		FormBorderStyle = FormBorderStyle.FixedDialog;
+		StartPosition   = FormStartPosition.CenterParent;
+		MinimizeBox     = MaximizeBox = ShowInTaskbar = false;
+		ClientSize      = new Size(width, 130);
+		label   = new StratumLabel { Text = text, Dock = DockStyle.Fill, Padding = new Padding(14, 12, 14, 4) };
+		// Right to left: the first button added (Cancel) sits at the right edge.
+		buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 8, 14, 8) };
+		Controls.Add(label);
+		Controls.Add(buttons);
+	}
+
 	StratumButton Button(string text, int answer)
 	{
 		var button = new StratumButton

@@ -43,7 +43,7 @@ public sealed partial class StratumPdfCompare
             await Run("OpenPair(" + J($"{Origin}pdf/{firstToken}") + ',' + J(firstName) + ',' + J($"{Origin}pdf/{secondToken}") + ',' + J(secondName) + ')');
             return await _problemCompletion.Task;
             }
-        catch (OperationCanceledException) { return Problem = StratumPdf.Text.ReloadInterrupted; }
+        catch (OperationCanceledException) { return Problem = StratumPdf.Texts.ReloadInterrupted; }
         finally
             {
             _responses.TryRemove(firstToken, out _);
@@ -66,7 +66,7 @@ public sealed partial class StratumPdfCompare
     public async Task SwapAsync() { await Run("SwapPairs()"); (FirstPath, SecondPath) = (SecondPath, FirstPath); }
     public Task GoToPageAsync(int n) => Run($"GoToPage({n})");
     public Task GoToChangeAsync(int step) => Run($"GoToChange({step})");
-    public Task ShowChangesOnlyAsync(bool only) => ShowPaneAsync(only ? StratumPdfComparePane.Changes : StratumPdfComparePane.Both);
+    public Task ShowChangesOnlyAsync(bool only) => ShowPaneAsync(only ? StratumPdfComparePane.Changes : StratumPdfComparePane.All);
     public Task ShowPaneAsync(StratumPdfComparePane pane) => Run($"SetCompareMode({J(pane switch { StratumPdfComparePane.First => "first", StratumPdfComparePane.Second => "second", StratumPdfComparePane.Changes => "changes", _ => "both" })})");
     /// <summary>
     /// Omitted arguments are sent as null, e.g. ShowKindsAsync(added: false) sends

@@ -52,9 +52,9 @@ public class StratumPdfCompareForm : StratumRibbonForm
         StratumRibbonGroup changes = tab.AddGroup(Terms.Changed);
         this.Add(changes, "changeBack", Terms.PdfComparePrevious, Icons.ArrowUp, Terms.PdfComparePreviousTip, true, () => { _ = this.Compare.GoToChangeAsync(-1); });
         this.Add(changes, "changeFore", Terms.PdfCompareNext, Icons.ArrowDown, Terms.PdfCompareNextTip, true, () => { _ = this.Compare.GoToChangeAsync(1); });
-        this.Add(changes, "changeSame", Terms.PdfCompareSame, string.Empty, Terms.PdfCompareSameTip, false, () => { _ = this.Compare.ShowKindsAsync(showSame: !this.Compare.State.ShowSame); });
-        this.Add(changes, "changeAdded", Terms.PdfCompareShowAdded, string.Empty, Terms.PdfCompareShowAddedTip, false, () => { _ = this.Compare.ShowKindsAsync(showAdded: !this.Compare.State.ShowAdded); });
-        this.Add(changes, "changeDeleted", Terms.PdfCompareShowDeleted, string.Empty, Terms.PdfCompareShowDeletedTip, false, () => { _ = this.Compare.ShowKindsAsync(showDeleted: !this.Compare.State.ShowDeleted); });
+        this.Add(changes, "changeSame", Terms.PdfCompareSame, string.Empty, Terms.PdfCompareSameTip, false, () => { _ = this.Compare.ShowKindsAsync(same: !this.Compare.State.ShowSame); });
+        this.Add(changes, "changeAdded", Terms.PdfCompareShowAdded, string.Empty, Terms.PdfCompareShowAddedTip, false, () => { _ = this.Compare.ShowKindsAsync(added: !this.Compare.State.ShowAdded); });
+        this.Add(changes, "changeDeleted", Terms.PdfCompareShowDeleted, string.Empty, Terms.PdfCompareShowDeletedTip, false, () => { _ = this.Compare.ShowKindsAsync(deleted: !this.Compare.State.ShowDeleted); });
         // These swatches can only be set after Add has stored the buttons under their keys. They
         // stand in for the empty image names passed above.
         this.ceo["changeSame"].Image = ǀ(Color.FromArgb(150, 150, 150));
@@ -77,7 +77,7 @@ public class StratumPdfCompareForm : StratumRibbonForm
         this.Add(zooming, "fore", Terms.PdfViewerZoomFore, Icons.SearchPlus, Terms.PdfViewerZoomForeTip, false, () => { _ = this.Compare.ZoomAsync(1.25); });
         this.ceo["zoomPercent"] = zooming.AddText(string.Empty, false);
 
-        StratumTitleBarItems.AddTheme(this.Ribbon);
+        StratumTitleBarItems.AddTheme(this.Ribbon, Terms.PdfCompare);
 
         this.StatusBar = new StratumStatusBar { Dock = DockStyle.Bottom };
         this.cel = this.StatusBar.AddPanel(string.Empty, true);

@@ -68,9 +68,9 @@ public sealed class StratumPdfExtractDialog : StratumForm
 			Dock = DockStyle.Fill };
 		grid = new StratumGrid();
 		grid.Dock = DockStyle.Fill;
-		grid.AutoSizeColumns = false;
-		grid.AllowUserToAddRows = grid.AllowUserToDeleteRows = grid.AllowUserToResizeRows = false;
-		grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
+		grid.ColumnAutoWidth = false;
+		// StratumGrid never adds, deletes or resizes rows by itself and selects by cell: what
+		// DataGridView's AllowUserTo*Rows = false and CellSelect asked for is its own way.
 		summary = new StratumLabel { TextAlign = ContentAlignment.MiddleRight, Dock = DockStyle.Fill };
 		ok = new StratumButton { Text = "Extract" };
 		rows = new DataTable();
@@ -80,8 +80,8 @@ public sealed class StratumPdfExtractDialog : StratumForm
 		rows.Columns.Add("Name", typeof(string));
 
 		Name = "PdfExtractDialog";
-		BackColor = StratumTheme.Surface;
-		Text = "Extract from " + pdf.Filename;
+		BackColor = StratumTheme.WindowBack;
+		Text = "Extract from " + pdf.DocumentName;
 		Width = 900;
 		Height = 800;
 		StartPosition = FormStartPosition.CenterParent;

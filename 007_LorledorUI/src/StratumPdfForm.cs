@@ -710,7 +710,7 @@ public class StratumPdfForm : StratumRibbonForm
                         }
                         // No path means the save dialog was cancelled, which stops the whole
                         // command just like a failed save.
-                        var error = path is null ? "no file was chosen" : await doc.SaveAsync(path);
+                        var error = path is null ? "no file was chosen" : await doc.SaveAsAsync(path);
                         if (error is not null)
                         {
                             // Saving moved the view onto other documents, so the kept one is shown

@@ -114,7 +114,7 @@ public partial class StratumPdfLayersPanel
                 g.Restore(s);
 
                 if (lab.Length > 0)
-                    TextRenderer.DrawText(g, lab, Font, new(r.X + pad + sz + pad, r.Y, r.Width - sz - 2 * pad, r.Height), on ? StratumTheme.Text : StratumTheme.DisabledText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+                    TextRenderer.DrawText(g, lab, Font, new Rectangle(r.X + pad + sz + pad, r.Y, r.Width - sz - 2 * pad, r.Height), on ? StratumTheme.Text : StratumTheme.DisabledText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             }
         }
 
@@ -256,7 +256,7 @@ public partial class StratumPdfLayersPanel
                     : owner.model.Filter.Length > 0 ? S.NoLayersFilter(owner.model.Filter) + S.NoLayersFilterTail
                         : S.NoLayers;
 
-                TextRenderer.DrawText(g, msg, Font, new(LogicalToDeviceUnits(8), LogicalToDeviceUnits(8), Width - LogicalToDeviceUnits(16), RowHeight * 3), StratumTheme.DisabledText, TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(g, msg, Font, new Rectangle(LogicalToDeviceUnits(8), LogicalToDeviceUnits(8), Width - LogicalToDeviceUnits(16), RowHeight * 3), StratumTheme.DisabledText, TextFormatFlags.WordBreak);
 
                 return;
             }
@@ -274,7 +274,7 @@ public partial class StratumPdfLayersPanel
                 // A drop target: only its text.
                 if (r.Kind == K.Drop)
                 {
-                    TextRenderer.DrawText(g, r.Name, new(Font, FontStyle.Bold), new(LogicalToDeviceUnits(6), re.Y, Width, re.Height), StratumTheme.DisabledText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+                    TextRenderer.DrawText(g, r.Name, new(Font, FontStyle.Bold), new Rectangle(LogicalToDeviceUnits(6), re.Y, Width, re.Height), StratumTheme.DisabledText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 
                     continue;
                 }

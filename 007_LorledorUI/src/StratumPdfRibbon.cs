@@ -338,8 +338,8 @@ public sealed class StratumPdfRibbon
             if (!byKey.TryGetValue(key, out List<StratumRibbonItem>? list)) { byKey[key] = list = new List<StratumRibbonItem>(); }
             list.Add(item);
         }
-        On("Open", () => pdf.PerformCommand("o"));
-        On("Save", () => pdf.PerformCommand("save"));
+        On("Open", () => pdf.PerformCommand("open"));
+        On("Save", () => pdf.PerformCommand("pdf"));
         On("SaveAs", () => pdf.PerformCommand("saveas"));
         On("Print", () => pdf.PerformCommand("print"));
         On("Prev", () => pdf.RunAsync("prevpage"));
@@ -362,9 +362,9 @@ public sealed class StratumPdfRibbon
         On("Bold", () => pdf.ToggleTextAsync("Bold"));
         On("Italic", () => pdf.ToggleTextAsync("Italic"));
         On("Underline", () => pdf.ToggleTextAsync("Underline"));
-        On("InsertPages", () => pdf.PerformCommand("insert"));
-        On("ExtractPages", () => pdf.PerformCommand("extract"));
-        On("Merge", () => pdf.PerformCommand("merge"));
+        On("InsertPages", () => pdf.PerformCommand("csv"));
+        On("ExtractPages", () => pdf.PerformCommand("selpage"));
+        On("Merge", () => pdf.PerformCommand("append"));
         On("RotatePageLeft", () => pdf.RunAsync("rotatepageleft"));
         On("RotatePageRight", () => pdf.RunAsync("rotatepageright"));
         On("DeletePage", () => pdf.RunAsync("deletepage"));
@@ -373,7 +373,7 @@ public sealed class StratumPdfRibbon
         On("Delete", () => pdf.DeleteSelectedObjectsAsync());
         On("Redact", () => pdf.RunAsync("redact"));
         // Toggles greyscale from the viewer's current state.
-        On("Grey", () => pdf.SetGreyAsync(!pdf.IsGrey));
+        On("Grey", () => pdf.SetPageMarksGreyAsync(!pdf.IsGrey));
         On("Properties", () => pdf.PerformCommand("i"));
         On("OpenLinks", () => pdf.PerformCommand("k"));
         // The slice drops "tool:", so "tool:ink" selects the tool "ink". The key list is copied
@@ -541,14 +541,14 @@ public sealed class StratumPdfRibbon
             IReadOnlyList<string> recent = StratumPdfRecent.List();
             foreach (string path in recent)
             {
-                ToolStripMenuItem entry = new(Path.GetFileName(path) + "  " + (Path.GetDirectoryName(path) ?? string.Empty), StratumImages.Get("open", 16), (_, _) => viewer.OpenRecentAsync(path)) { ToolTipText = path };
+                ToolStripMenuItem entry = new(Path.GetFileName(path) + "  " + (Path.GetDirectoryName(path) ?? string.Empty), StratumImages.Get("open", 16), (_, _) => viewer.OpenFileAsync(path)) { ToolTipText = path };
                 // Paths are compared without regard to case, and the open file is ticked.
                 if (string.Equals(path, viewer.FilePath, StringComparison.OrdinalIgnoreCase)) { entry.Checked = true; }
                 menu.Items.Add(entry);
             }
             if (recent.Count == 0) { menu.Items.Add(new ToolStripMenuItem(SR.ReNoneRecent) { Enabled = false }); }
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(SR.ReOpen, StratumImages.Get("folderopen", 16), (_, _) => viewer.PerformCommand("o"));
+            menu.Items.Add(SR.ReOpen, StratumImages.Get("folderopen", 16), (_, _) => viewer.PerformCommand("open"));
             // Uses the singular text for one file. Otherwise the count is appended, e.g. "…3…".
             if (recent.Count > 0) { menu.Items.Add(recent.Count == 1 ? SR.ReForget1 : $"{SR.ReForgetN}{recent.Count}…", StratumImages.Get("clear", 16), (_, _) => StratumPdfRecent.Clear()); }
         };

@@ -29,6 +29,7 @@ public class StratumRadioGroup : Control
     private int eSelected = -1, eHot = -1, eColumns = 1;
 
     public StratumRadioGroup() { SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.UserPaint | ControlStyles.Selectable, true); TabStop = true; Font = StratumTheme.Font; }
+    public StratumRadioGroup(string caption, params string[] items) : this() { Text = caption; SetItems(items); SelectedIndex = 0; }
     protected override Size DefaultSize => new(160, 70);
     public override Font Font { get => base.Font; set => base.Font = value; }
     private new bool ShouldSerializeFont() => !Equals(Font, StratumTheme.Font);

@@ -298,7 +298,7 @@ namespace Lorledor.UI.Pdf
                     // Rgb maps both black and an unreadable colour to "000000", so either one
                     // leaves the cell without a fill.
                     if (colour == "000000") colour = null;
-                    var cell = new PdfCell("", false, uniform: true)
+                    var cell = new PdfCell("", false, Wrap: true)
                     {
                         Border = true, Fill = colour, Colour = colour != null && Dark(colour) ? "000000" : null
                     };
