@@ -249,7 +249,7 @@ public partial class StratumPdf : Control
 		e.Graphics.Clear(StratumTheme.WindowBack);
 		var message = problem ?? (!IsDesignMode ? "Click the Capture icon to take a photo or scan a document." : nameof(StratumPdf) + (documentPath == null ? "" : $" - document: {Path.GetFileName(documentPath)}"));
 		// The margin is 16 logical pixels, which is 24 device pixels at 150% scaling.
-		var area = ClientRectangle; area.Inflate(-LogicalToDeviceUnits(16), -LogicalToDeviceUnits(16));
+		var area = ClientRectangle; area.Inflate(-Dpi.Units(this, 16), -Dpi.Units(this, 16));
 		TextRenderer.DrawText(e.Graphics, message, StratumTheme.Font, area, problem != null ? StratumTheme.Text : StratumTheme.DisabledText, TextFormatFlags.WordBreak | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
 		if (IsDesignMode) DrawTasksBadge(e.Graphics);
 	}
@@ -276,7 +276,7 @@ public partial class StratumPdf : Control
 	internal Rectangle TasksArrowBox {
 		// This is a 16 by 16 logical square, 4 in from the top and right edges. A width of 200 at
 		// 100% puts it at x 180.
-		get { int t = LogicalToDeviceUnits(16); return new(Width - t - LogicalToDeviceUnits(4), LogicalToDeviceUnits(4), t, t); }
+		get { int t = Dpi.Units(this, 16); return new(Width - t - Dpi.Units(this, 4), Dpi.Units(this, 4), t, t); }
 	}
 
 	private void OnSelectionChanged(object? sender, EventArgs e)

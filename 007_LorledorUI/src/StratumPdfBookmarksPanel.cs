@@ -33,7 +33,7 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
     public StratumPdfBookmarksPanel()
     {
         bar = new BookmarkBar(this) { Dock = DockStyle.Top };
-        filterRow.Height = LogicalToDeviceUnits(30);
+        filterRow.Height = Dpi.Units(this, 30);
         filterRow.Controls.AddRange(new Control[] { filterBox, countLabel });
         filterRow.Resize += (_, _) => LayoutFilterRow();
         filterBox.TextChanged += (_, _) =>
@@ -122,9 +122,9 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
 
     private void LayoutFilterRow()
     {
-        var gap = LogicalToDeviceUnits(3);
+        var gap = Dpi.Units(this, 3);
         // With no count the label gets zero width and the box takes the whole row.
-        var width = countLabel.Text.Length == 0 ? 0 : System.Windows.Forms.TextRenderer.MeasureText(countLabel.Text, Font).Width + LogicalToDeviceUnits(6);
+        var width = countLabel.Text.Length == 0 ? 0 : System.Windows.Forms.TextRenderer.MeasureText(countLabel.Text, Font).Width + Dpi.Units(this, 6);
         countLabel.SetBounds(filterRow.Width - gap - width, gap, width, filterRow.Height - 2 * gap);
         // Example: row 300 wide, gap 3, count 50 gives the label x=247 and the box width 300 - 9 -
         // 50 = 241, never under 30.
@@ -141,7 +141,7 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
         // Using AutoScrollPosition.Y as the top keeps the current scroll offset across relayouts.
         // Example: 20 rows of 22 px give 20 * 22 + 4 = 444, or the viewport height if that is
         // larger.
-        list.SetBounds(0, scroll.AutoScrollPosition.Y, width, Math.Max(scroll.ClientSize.Height, rows * list.RowHeight + LogicalToDeviceUnits(4)));
+        list.SetBounds(0, scroll.AutoScrollPosition.Y, width, Math.Max(scroll.ClientSize.Height, rows * list.RowHeight + Dpi.Units(this, 4)));
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
         {
             this.owner = owner;
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.OptimizedDoubleBuffer, true);
-            Height = LogicalToDeviceUnits(28);
+            Height = Dpi.Units(this, 28);
         }
 
         /// <summary>
@@ -233,17 +233,17 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
         internal System.Collections.Generic.List<Rectangle> Boxes()
         {
             var r = new System.Collections.Generic.List<Rectangle>();
-            var x = LogicalToDeviceUnits(3);
-            var icon = LogicalToDeviceUnits(16);
-            var pad = LogicalToDeviceUnits(4);
-            var h = Height - LogicalToDeviceUnits(6);
+            var x = Dpi.Units(this, 3);
+            var icon = Dpi.Units(this, 16);
+            var pad = Dpi.Units(this, 4);
+            var h = Height - Dpi.Units(this, 6);
             foreach (var b in Buttons)
             {
                 // Example at 96 DPI: an icon-only button is 16 + 2 * 4 = 24 wide, and a label adds
                 // its measured width plus 4.
                 var w = icon + 2 * pad + (b.Label.Length > 0 ? System.Windows.Forms.TextRenderer.MeasureText(b.Label, Font).Width + pad : 0);
-                r.Add(new Rectangle(x, LogicalToDeviceUnits(3), w, h));
-                x += w + LogicalToDeviceUnits(1);
+                r.Add(new Rectangle(x, Dpi.Units(this, 3), w, h));
+                x += w + Dpi.Units(this, 1);
             }
             return r;
         }
@@ -255,8 +255,8 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
             using (var p = new Pen(StratumTheme.Border)) g.DrawLine(p, 0, Height - 1, Width, Height - 1);
             var boxes = Boxes();
             var buttons = Buttons;
-            var icon = LogicalToDeviceUnits(16);
-            var pad = LogicalToDeviceUnits(4);
+            var icon = Dpi.Units(this, 16);
+            var pad = Dpi.Units(this, 4);
             for (int i = 0; i < boxes.Count; i++)
             {
                 var b = buttons[i];
@@ -326,31 +326,31 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
         /// <summary>
         /// A row is at least 22 logical px tall, or the font height plus 6 if that is taller.
         /// </summary>
-        internal int RowHeight => Math.Max(LogicalToDeviceUnits(22), FontHeights.Of(Font) + LogicalToDeviceUnits(6));
+        internal int RowHeight => Math.Max(Dpi.Units(this, 22), FontHeights.Of(Font) + Dpi.Units(this, 6));
 
         private System.Collections.Generic.List<BookmarkRowModel> Rows => owner.model.Rows;
 
         /// <summary>
         /// Rows start 2 px down, which matches the 4 px margin added in LayoutList.
         /// </summary>
-        internal Rectangle RowRect(int i) => new(0, LogicalToDeviceUnits(2) + i * RowHeight, Width, RowHeight);
+        internal Rectangle RowRect(int i) => new(0, Dpi.Units(this, 2) + i * RowHeight, Width, RowHeight);
 
         internal Rectangle TwistyRect(int i)
         {
             var r = RowRect(i);
             // Each depth level indents 16 px. Example at 96 DPI: depth 2 puts the twisty at x = 4
             // + 32 = 36.
-            return new Rectangle(LogicalToDeviceUnits(4) + Rows[i].Depth * LogicalToDeviceUnits(16), r.Y, LogicalToDeviceUnits(12), r.Height);
+            return new Rectangle(Dpi.Units(this, 4) + Rows[i].Depth * Dpi.Units(this, 16), r.Y, Dpi.Units(this, 12), r.Height);
         }
 
         private Rectangle TitleRect(int i)
         {
             var t = TwistyRect(i);
-            var icon = LogicalToDeviceUnits(16);
-            var gap = LogicalToDeviceUnits(3);
+            var icon = Dpi.Units(this, 16);
+            var gap = Dpi.Units(this, 3);
             // The title starts after twisty, gap, icon and gap. Example: twisty right edge 48
             // gives a title at x = 48 + 3 + 16 + 3 = 70.
-            return new Rectangle(t.Right + gap + icon + gap, t.Y, Math.Max(10, Width - t.Right - icon - 2 * gap - LogicalToDeviceUnits(4)), t.Height);
+            return new Rectangle(t.Right + gap + icon + gap, t.Y, Math.Max(10, Width - t.Right - icon - 2 * gap - Dpi.Units(this, 4)), t.Height);
         }
 
         internal int RowAt(Point p)
@@ -370,11 +370,11 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
                 var msg = !m.Open ? "Open a document to see its bookmarks."
                     : m.Filter.Length > 0 ? $"No bookmark matches \u201C{m.Filter}\u201D."
                     : "This document has no bookmarks. Add entries here, or Import from a template.";
-                TextRenderer.DrawText(g, msg, Font, new Rectangle(LogicalToDeviceUnits(8), LogicalToDeviceUnits(8), Width - LogicalToDeviceUnits(16), RowHeight * 3),
+                TextRenderer.DrawText(g, msg, Font, new Rectangle(Dpi.Units(this, 8), Dpi.Units(this, 8), Width - Dpi.Units(this, 16), RowHeight * 3),
                     StratumTheme.DisabledText, TextFormatFlags.WordBreak | TextFormatFlags.Top | TextFormatFlags.Left);
                 return;
             }
-            var icon = LogicalToDeviceUnits(16);
+            var icon = Dpi.Units(this, 16);
             for (int i = 0; i < Rows.Count; i++)
             {
                 var row = Rows[i];
@@ -385,7 +385,7 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
                 var twisty = TwistyRect(i);
                 if (row.Kids)
                     TextRenderer.DrawText(g, row.Collapsed ? ">" : "v", Font, twisty, StratumTheme.DisabledText, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
-                LayerIcons.Draw(g, "bookmark", new Rectangle(twisty.Right + LogicalToDeviceUnits(3), row_r.Y + (row_r.Height - icon) / 2, icon, icon), row.Dead ? 0.45f : 1f);
+                LayerIcons.Draw(g, "bookmark", new Rectangle(twisty.Right + Dpi.Units(this, 3), row_r.Y + (row_r.Height - icon) / 2, icon, icon), row.Dead ? 0.45f : 1f);
                 // The font is disposed at the end of each row's iteration.
                 using var font = new Font(Font, row.Dead ? FontStyle.Italic : FontStyle.Regular);
                 // The row being renamed skips its title, so the edit box is not drawn over doubled

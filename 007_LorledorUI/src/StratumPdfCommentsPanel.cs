@@ -70,7 +70,7 @@ public class StratumPdfCommentsPanel : StratumPdfPanelBase
                 e.Appearance.ForeColor = StratumTheme.DisabledText;
         };
 
-        banner.Height = LogicalToDeviceUnits(30);
+        banner.Height = Dpi.Units(this, 30);
         banner.Controls.Add(filterBox);
         banner.Resize += (_, _) => FitFilterBox();
         filterBox.TextChanged += (_, _) => Reload();
@@ -149,7 +149,7 @@ public class StratumPdfCommentsPanel : StratumPdfPanelBase
             if (grid.Columns["Text"] is { } txt) txt.Caption = "Comment";
             if (grid.Columns["Comment"] is { } att)
             {
-                att.Width = LogicalToDeviceUnits(46);
+                att.Width = Dpi.Units(this, 46);
                 att.Alignment = HorizontalAlignment.Center;
             }
 
@@ -202,7 +202,7 @@ public class StratumPdfCommentsPanel : StratumPdfPanelBase
 
     private void FitFilterBox()
     {
-        var inset = LogicalToDeviceUnits(3);
+        var inset = Dpi.Units(this, 3);
         // Centered vertically but never above the inset, and at least 30 pixels wide even in a
         // narrow banner.
         filterBox.SetBounds(inset,

@@ -111,7 +111,7 @@ public class StratumPdfForm : StratumRibbonForm
         // Pages is the active tab of the left dock, with the tabs listed along its side.
         PagesPanel.RootPanel.ActiveChild = PagesPanel;
         PagesPanel.RootPanel.TabsPosition = StratumDockTabsPosition.Left;
-        PagesPanel.RootPanel.Width = LogicalToDeviceUnits(270);
+        PagesPanel.RootPanel.Width = Dpi.Units(this, 270);
         RefreshPanelTabText();
 
         Docks.ActivePanelChanged += OnDockActivePanelChanged;
@@ -871,7 +871,7 @@ public class StratumPdfForm : StratumRibbonForm
         dockPanel.Name = name;
         dockPanel.ImageName = image;
         // 270 is in logical units, so the width scales with the display DPI.
-        dockPanel.Width = LogicalToDeviceUnits(270);
+        dockPanel.Width = Dpi.Units(this, 270);
         // Joins the given panel's tab strip instead of docking on its own.
         if (asTabOf is not null)
             dockPanel.DockAsTab(asTabOf);

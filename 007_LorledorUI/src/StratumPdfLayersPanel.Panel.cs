@@ -56,7 +56,7 @@ public partial class StratumPdfLayersPanel : StratumPdfPanelBase
         defaultLabel.Click += (_, _) => ShowMenu(model.Defaults, defaultLabel.PointToScreen(new Point(0, defaultLabel.Height)));
         new ToolTip().SetToolTip(defaultLabel, S.LayerOrigin);
 
-        filterRow.Height = LogicalToDeviceUnits(30);
+        filterRow.Height = Dpi.Units(this, 30);
         filterRow.Controls.AddRange(new Control[] { filterBox, showButton, hideButton });
         filterRow.Resize += (_, _) => LayoutFilterRow();
 
@@ -159,11 +159,11 @@ public partial class StratumPdfLayersPanel : StratumPdfPanelBase
     /// </summary>
     private void LayoutFilterRow()
     {
-        var m = LogicalToDeviceUnits(3);
+        var m = Dpi.Units(this, 3);
         var h = filterRow.Height - 2 * m;
         // Both buttons share one width: at least 64, or the wider label plus 16. At 96 dpi with a
         // 30-high row, m is 3 and h is 24.
-        var w = Math.Max(LogicalToDeviceUnits(64), Math.Max(TextRenderer.MeasureText(showButton.Text, Font).Width, TextRenderer.MeasureText(hideButton.Text, Font).Width) + LogicalToDeviceUnits(16));
+        var w = Math.Max(Dpi.Units(this, 64), Math.Max(TextRenderer.MeasureText(showButton.Text, Font).Width, TextRenderer.MeasureText(hideButton.Text, Font).Width) + Dpi.Units(this, 16));
 
         // Laid out from the right. With a width of 300 and w of 64, hide is at 233, show at 166,
         // and the box spans 3 to 163, never narrower than 30.
@@ -249,7 +249,7 @@ public partial class StratumPdfLayersPanel : StratumPdfPanelBase
 
         // Y is AutoScrollPosition.Y, which is negative when scrolled, so a relayout keeps the
         // current scroll offset.
-        list.SetBounds(0, scroll.AutoScrollPosition.Y, w, Math.Max(scroll.ClientSize.Height, n * list.RowHeight + LogicalToDeviceUnits(4)));
+        list.SetBounds(0, scroll.AutoScrollPosition.Y, w, Math.Max(scroll.ClientSize.Height, n * list.RowHeight + Dpi.Units(this, 4)));
     }
 
     // ---- the verb ----------------------------------------------------------
@@ -328,7 +328,7 @@ public partial class StratumPdfLayersPanel : StratumPdfPanelBase
         // ResumeLayout must balance SuspendLayout on this early return too.
         if (p is null) { propsPanel.ResumeLayout(); return; }
 
-        var L = LogicalToDeviceUnits(22);
+        var L = Dpi.Units(this, 22);
         var y = 0;
         var w = Math.Max(120, propsPanel.ClientSize.Width);
         var head = new Label

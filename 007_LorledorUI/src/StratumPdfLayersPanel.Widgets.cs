@@ -28,7 +28,7 @@ public partial class StratumPdfLayersPanel
         {
             // Painted entirely in OnPaint, double buffered, and redrawn on resize.
             this.owner = owner; SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
-            Height = LogicalToDeviceUnits(28);
+            Height = Dpi.Units(this, 28);
         }
 
         /// <summary>
@@ -58,10 +58,10 @@ public partial class StratumPdfLayersPanel
         /// </summary>
         internal List<Rectangle> Boxes()
         {
-            var x = LogicalToDeviceUnits(3);
-            var s = LogicalToDeviceUnits(16);
-            var g = LogicalToDeviceUnits(4);
-            var h = Height - LogicalToDeviceUnits(6);
+            var x = Dpi.Units(this, 3);
+            var s = Dpi.Units(this, 16);
+            var g = Dpi.Units(this, 4);
+            var h = Height - Dpi.Units(this, 6);
             var b = new List<Rectangle>();
 
             foreach (var (_, t, _, _) in Buttons)
@@ -71,8 +71,8 @@ public partial class StratumPdfLayersPanel
                 // between buttons.
                 var w = s + 2 * g + (t.Length > 0 ? TextRenderer.MeasureText(t, Font).Width + g : 0);
 
-                b.Add(new(x, LogicalToDeviceUnits(3), w, h));
-                x += w + LogicalToDeviceUnits(2);
+                b.Add(new(x, Dpi.Units(this, 3), w, h));
+                x += w + Dpi.Units(this, 2);
             }
 
             return b;
@@ -88,8 +88,8 @@ public partial class StratumPdfLayersPanel
 
             var boxes = Boxes();
             var buttons = Buttons;
-            var sz = LogicalToDeviceUnits(16);
-            var pad = LogicalToDeviceUnits(4);
+            var sz = Dpi.Units(this, 16);
+            var pad = Dpi.Units(this, 4);
 
             for (int i = 0; i < boxes.Count; i++)
             {
@@ -193,31 +193,31 @@ public partial class StratumPdfLayersPanel
             TabStop = true;
         }
 
-        internal int RowHeight => Math.Max(LogicalToDeviceUnits(22), FontHeights.Of(Font) + LogicalToDeviceUnits(6));
+        internal int RowHeight => Math.Max(Dpi.Units(this, 22), FontHeights.Of(Font) + Dpi.Units(this, 6));
 
         private List<LayerRowModel> Rows => owner.model.Rows;
 
         /// <summary>
         /// Rows start 2 pixels down. With a row height of 22, row 3's top is at 68.
         /// </summary>
-        internal Rectangle RowRect(int i) => new(0, LogicalToDeviceUnits(2) + i * RowHeight, Width, RowHeight);
+        internal Rectangle RowRect(int i) => new(0, Dpi.Units(this, 2) + i * RowHeight, Width, RowHeight);
 
         // What a row is indented by.
-        private int Indent(LayerRowModel r) => LogicalToDeviceUnits(4) + r.Depth * LogicalToDeviceUnits(16);
+        private int Indent(LayerRowModel r) => Dpi.Units(this, 4) + r.Depth * Dpi.Units(this, 16);
 
         internal Rectangle TwistyRect(int i)
         {
             var r = RowRect(i);
 
-            return new(Indent(Rows[i]), r.Y, LogicalToDeviceUnits(12), r.Height);
+            return new(Indent(Rows[i]), r.Y, Dpi.Units(this, 12), r.Height);
         }
 
         internal Rectangle BulbRect(int i)
         {
             var t = TwistyRect(i);
-            var s = LogicalToDeviceUnits(16);
+            var s = Dpi.Units(this, 16);
 
-            return new(t.Right + LogicalToDeviceUnits(2), t.Y + (t.Height - s) / 2, s, s);
+            return new(t.Right + Dpi.Units(this, 2), t.Y + (t.Height - s) / 2, s, s);
         }
 
         // Where the name is drawn and the rename box sits: after the bulb for a layer, after the
@@ -227,12 +227,12 @@ public partial class StratumPdfLayersPanel
             // At 96 dpi, a depth-1 layer has its twisty at 20 to 32, its bulb at 34 to 50, and its
             // name at 72.
             var left = Rows[i].Kind == K.Layer ? BulbRect(i).Right : TwistyRect(i).Right;
-            var s = LogicalToDeviceUnits(16);
-            var g = LogicalToDeviceUnits(3);
+            var s = Dpi.Units(this, 16);
+            var g = Dpi.Units(this, 3);
             var r = RowRect(i);
 
             // The last 22 pixels stay clear for the padlock; the width is never below 10.
-            return new(left + g + s + g, r.Y, Math.Max(10, Width - left - s - 2 * g - LogicalToDeviceUnits(22)), r.Height);
+            return new(left + g + s + g, r.Y, Math.Max(10, Width - left - s - 2 * g - Dpi.Units(this, 22)), r.Height);
         }
 
         internal int RowAt(Point p)
@@ -256,12 +256,12 @@ public partial class StratumPdfLayersPanel
                     : owner.model.Filter.Length > 0 ? S.NoLayersFilter(owner.model.Filter) + S.NoLayersFilterTail
                         : S.NoLayers;
 
-                TextRenderer.DrawText(g, msg, Font, new Rectangle(LogicalToDeviceUnits(8), LogicalToDeviceUnits(8), Width - LogicalToDeviceUnits(16), RowHeight * 3), StratumTheme.DisabledText, TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(g, msg, Font, new Rectangle(Dpi.Units(this, 8), Dpi.Units(this, 8), Width - Dpi.Units(this, 16), RowHeight * 3), StratumTheme.DisabledText, TextFormatFlags.WordBreak);
 
                 return;
             }
 
-            var sz = LogicalToDeviceUnits(16);
+            var sz = Dpi.Units(this, 16);
 
             for (int i = 0; i < Rows.Count; i++)
             {
@@ -274,7 +274,7 @@ public partial class StratumPdfLayersPanel
                 // A drop target: only its text.
                 if (r.Kind == K.Drop)
                 {
-                    TextRenderer.DrawText(g, r.Name, new(Font, FontStyle.Bold), new Rectangle(LogicalToDeviceUnits(6), re.Y, Width, re.Height), StratumTheme.DisabledText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+                    TextRenderer.DrawText(g, r.Name, new(Font, FontStyle.Bold), new Rectangle(Dpi.Units(this, 6), re.Y, Width, re.Height), StratumTheme.DisabledText, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 
                     continue;
                 }
@@ -288,7 +288,7 @@ public partial class StratumPdfLayersPanel
                 if (r.Kids)
                     TextRenderer.DrawText(g, r.Collapsed ? "▸" : "▾", Font, twisty, StratumTheme.DisabledText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
-                var x = twisty.Right + LogicalToDeviceUnits(2);
+                var x = twisty.Right + Dpi.Units(this, 2);
 
                 // Only a layer's row has a bulb, dimmed when it is its own but not drawn.
                 if (r.Kind == K.Layer)
@@ -300,7 +300,7 @@ public partial class StratumPdfLayersPanel
                     x = BulbRect(i).Right;
                 }
 
-                x += LogicalToDeviceUnits(3);
+                x += Dpi.Units(this, 3);
 
                 LayerIcons.Draw(g, r.Kind == K.Layer ? K.Layer : "ref", new(x, re.Y + (re.Height - sz) / 2, sz, sz));
 
@@ -315,7 +315,7 @@ public partial class StratumPdfLayersPanel
 
                 // A locked row shows a padlock at the right.
                 if (r.Locked)
-                    LayerIcons.Draw(g, "padlock", new(Width - sz - LogicalToDeviceUnits(4), re.Y + (re.Height - sz) / 2, sz, sz));
+                    LayerIcons.Draw(g, "padlock", new(Width - sz - Dpi.Units(this, 4), re.Y + (re.Height - sz) / 2, sz, sz));
             }
         }
 

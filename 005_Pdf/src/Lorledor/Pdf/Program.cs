@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,9 +112,9 @@ internal static class Program
                 Module.ʘ(7), PipeName, PipeDirection.InOut);
             pipe.Connect(10_000);
 
-            var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = false };
+            var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = false };
             using (writer)
-            using (var reader = new StreamReader(pipe, leaveOpen: true))
+            using (var reader = new StreamReader(pipe, Encoding.UTF8, true, 1024, leaveOpen: true))
             {
                 foreach (var a in args)
                     writer.WriteLine(a.StartsWith('/') ? a : Path.GetFullPath(a));
@@ -187,14 +188,14 @@ internal static class Program
         {
             try
             {
-                using var reader = new StreamReader(pipe, leaveOpen: true);
-                using var writer = new StreamWriter(pipe, leaveOpen: true);
+                using var reader = new StreamReader(pipe, Encoding.UTF8, true, 1024, leaveOpen: true);
+                using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true);
                 using var bound = new CancellationTokenSource(TimeSpan.FromSeconds(5));
 
                 var got = new List<string>();
                 // The five-second token bounds the whole request, not each line, so a client that
                 // never sends its blank line is cut off and gets no reply.
-                while (reader.ReadLineAsync(bound.Token).AsTask().GetAwaiter().GetResult()
+                while (reader.ReadLineAsync(bound.Token).GetAwaiter().GetResult()
                        is { Length: > 0 } line)
                 {
                     got.Add(line);
@@ -556,8 +557,8 @@ internal static class Program
                     continue;
                 }
                 // Unrecognised switches, including a page option whose number does not parse, are
-                // ignored.
-                if (option.StartsWith('/'))
+                // ignored. A file's own path may start with '/' too (Linux, under Mono).
+                if (option.StartsWith('/') && !File.Exists(option))
                 {
                     continue;
                 }
