@@ -18,7 +18,7 @@ public class StratumShellAddressBar : Control
     [Browsable(true), Category("Design"), ParenthesizePropertyName(true),
      DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden), ReadOnly(true),
      Description("Lorledor.UI 26.1, Windows Forms controls by Lorledor. Version 26.1.0. © 2026 Lorledor. All rights reserved.")]
-    public string About => StratumType.AboutText;
+    public string About => StratumAbout.Stamp;
 
     public event EventHandler? FolderChanged;
     public event EventHandler? RefreshClicked;
@@ -89,7 +89,7 @@ public class StratumShellAddressBar : Control
     /// <summary>
     /// Converts 96-DPI pixels to device pixels. At 144 DPI, Scale(16) = 24.
     /// </summary>
-    private int Scale(int px) => (int)Math.Round(px * DeviceDpi / 96.0);
+    private int Scale(int px) => (int)Math.Round(px * Dpi.Of(this) / 96.0);
     private int ArrowWidth => Scale(16);
 
     protected override void OnResize(EventArgs e)
