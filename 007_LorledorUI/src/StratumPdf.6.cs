@@ -82,7 +82,7 @@ namespace Lorledor.UI {
         return;
       }
 
-      StratumPdfCommandEventArgs e = new("Open") { Path = path };
+      StratumPdfCommandEventArgs e = new("recent") { Path = path };
       commandRequested?.Invoke(this, e);
       // A commandRequested handler can take over the open, and MayReplaceDocument can refuse it.
       if (e.Handled || !MayReplaceDocument())
