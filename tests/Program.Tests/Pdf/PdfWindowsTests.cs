@@ -24,7 +24,19 @@ public sealed class PdfWindowsTests
     private static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
 
-    /// <summary>Runs the UI thread's messages until the condition holds; message boxes shown meanwhile are answered.</summary>
+    /// <summary>
+    /// Where awaits on the UI thread resume: Pump runs them. (Mono's WindowsFormsSynchronizationContext
+    /// posts through one control made on whichever thread first made a context, not always this one.)
+    /// </summary>
+    private sealed class ResumeQueue : SynchronizationContext
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> Work = new();
+        public override void Post(SendOrPostCallback d, object? state) => Work.Enqueue((d, state));
+    }
+
+    private static readonly ResumeQueue Resumes = new();
+
+    /// <summary>Runs the UI thread's messages and resumed awaits until the condition holds; message boxes shown meanwhile are answered.</summary>
     private static void Pump(Func<bool> until, int seconds = 20)
     {
         using var answer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -34,7 +46,12 @@ public sealed class PdfWindowsTests
         };
         answer.Start();
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!until() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(10); }
+        while (!until() && DateTime.UtcNow < end)
+        {
+            Application.DoEvents();
+            while (Resumes.Work.TryDequeue(out var work)) work.Item1(work.Item2);
+            Thread.Sleep(10);
+        }
         Assert.True(until(), "timed out");
     }
 
@@ -59,8 +76,10 @@ public sealed class PdfWindowsTests
             Assert.StartsWith("Files", form.FilesPanel.TabText);
             Assert.Single(form.Documents);
 
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(Resumes);
             Task<string?> open = form.OpenAsync(MadePdf());
-            Pump(() => open.IsCompleted);
+            try { Pump(() => open.IsCompleted); } finally { SynchronizationContext.SetSynchronizationContext(context); }
             Assert.StartsWith("Failed to create WebView2", open.Result);
             // The starter tab is reused, not dropped, and shows why nothing opened.
             Assert.Single(form.Documents);
@@ -77,8 +96,10 @@ public sealed class PdfWindowsTests
             using var form = new StratumPdfCompareForm();
             form.Show();
             Assert.NotEmpty(form.Ribbon.Pages);
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(Resumes);
             Task<string?> open = form.OpenAsync(MadePdf(), MadePdf());
-            Pump(() => open.IsCompleted);
+            try { Pump(() => open.IsCompleted); } finally { SynchronizationContext.SetSynchronizationContext(context); }
             Assert.StartsWith("PDF integration could not start.", open.Result);
             form.Close();
         });
