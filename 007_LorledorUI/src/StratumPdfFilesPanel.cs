@@ -22,6 +22,7 @@ namespace Lorledor.UI;
 public class StratumPdfFilesPanel : StratumPdfPanelBase
 	{
 	public const string PdfFilter = "*.pdf";
+	public const string PdfExtension = ".pdf";
 
 	private readonly StratumShellAddressBar addressBar;
 	private readonly StratumShellTree tree;

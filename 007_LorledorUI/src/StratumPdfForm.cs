@@ -111,7 +111,7 @@ public class StratumPdfForm : StratumRibbonForm
         // Pages is the active tab of the left dock, with the tabs listed along its side.
         PagesPanel.RootPanel.ActiveChild = PagesPanel;
         PagesPanel.RootPanel.TabsPosition = StratumDockTabsPosition.Left;
-        PagesPanel.RootPanel.Width = LogicalToDeviceUnits(270);
+        PagesPanel.RootPanel.Width = Dpi.Units(this, 270);
         RefreshPanelTabText();
 
         Docks.ActivePanelChanged += OnDockActivePanelChanged;
@@ -710,7 +710,7 @@ public class StratumPdfForm : StratumRibbonForm
                         }
                         // No path means the save dialog was cancelled, which stops the whole
                         // command just like a failed save.
-                        var error = path is null ? "no file was chosen" : await doc.SaveAsync(path);
+                        var error = path is null ? "no file was chosen" : await doc.SaveAsAsync(path);
                         if (error is not null)
                         {
                             // Saving moved the view onto other documents, so the kept one is shown
@@ -871,7 +871,7 @@ public class StratumPdfForm : StratumRibbonForm
         dockPanel.Name = name;
         dockPanel.ImageName = image;
         // 270 is in logical units, so the width scales with the display DPI.
-        dockPanel.Width = LogicalToDeviceUnits(270);
+        dockPanel.Width = Dpi.Units(this, 270);
         // Joins the given panel's tab strip instead of docking on its own.
         if (asTabOf is not null)
             dockPanel.DockAsTab(asTabOf);
