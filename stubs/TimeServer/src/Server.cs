@@ -321,6 +321,8 @@ public sealed class Server : IDisposable
     {
         if (body.Number?.Trim() is not { Length: > 0 } number)
             throw new Refused(400, "A project needs a number.");
+        if (body.ApproverIds?.FirstOrDefault(i => _office.People.All(p => p.Id != i)) is { } unknown)
+            throw new Refused(400, $"The office has no person {unknown}.");
         var project = _office.Projects.FirstOrDefault(p => string.Equals(p.Number, number, StringComparison.OrdinalIgnoreCase));
         if (project is null)
             _office.Projects.Add(project = new Project { Number = number });
@@ -328,11 +330,7 @@ public sealed class Server : IDisposable
         project.Active = body.Active;
         // Without approverIds the project keeps the approvers it has.
         if (body.ApproverIds is { } ids)
-        {
-            if (ids.FirstOrDefault(i => _office.People.All(p => p.Id != i)) is { } unknown)
-                throw new Refused(400, $"The office has no person {unknown}.");
             project.Approvers = ids.Distinct().ToList();
-        }
         return ProjectRow(project);
     }
 
