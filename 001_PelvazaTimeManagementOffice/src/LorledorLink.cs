@@ -129,16 +129,16 @@ internal static class LorledorLink
             // Lines without a drawing are still booked, with no drawing, and only counted.
             if (drawingId is null) offDrawings++;
             var isNew = repo.UpsertExternalBooking(
-                reference: desired,
-                projectDrawingId: drawingId,
-                day: ServerClient.Day(l.Day).ToDateTime(TimeOnly.MinValue),
-                employee: account,
+                externalId: desired,
+                drawingId: drawingId,
+                workDate: ServerClient.Day(l.Day).ToDateTime(TimeOnly.MinValue),
+                windowsAccount: account,
                 participantId: Participant(account),
                 task: l.Task,
                 hours: (decimal)l.Hours,
-                note: l.Comment.Length > 0 ? l.Comment : null,
-                authorisedUtc: ServerClient.Moment(l.DecidedAt)?.UtcDateTime,
-                authorisedBy: l.DecidedBy);
+                comment: l.Comment.Length > 0 ? l.Comment : null,
+                approvedUtc: ServerClient.Moment(l.DecidedAt)?.UtcDateTime,
+                approvedBy: l.DecidedBy);
             if (isNew) fresh++; else updated++;
         }
         // Prefixed bookings in the window that are absent from this run are withdrawn, so an empty
@@ -170,12 +170,12 @@ internal static class LorledorLink
             repo.SetMeasuredSeconds(
                 drawingId,
                 day,
-                employee: grp.Key.Account,
+                windowsAccount: grp.Key.Account,
                 participantId: Participant(grp.Key.Account),
                 seconds: grp.Sum(m => m.Seconds),
                 firstUtc: first.Count > 0 ? first.Min() : day.ToUniversalTime(),
                 lastUtc: last.Count > 0 ? last.Max() : day.ToUniversalTime(),
-                computers: string.Join(", ", grp.Select(m => m.Computer).Distinct(StringComparer.OrdinalIgnoreCase)));
+                workstation: string.Join(", ", grp.Select(m => m.Computer).Distinct(StringComparer.OrdinalIgnoreCase)));
             drawingDays++;
         }
 

@@ -81,14 +81,14 @@ internal sealed class OfficeForm : StratumRibbonForm
             StratumRibbonButton switcher = Button(page.AddGroup("Office"), "Office", "users", (_, _) => { }, large: true);
             switcher.DropDown = OfficeMenu();
             switcher.ToolTip = $"{link.Office} on {link.Where}. Switch to another office you have joined, join one, or leave this one.";
-            StratumRibbonButton updates = Button(page.AddGroup("TimeLog"), "Check for updates", "download", (_, _) => StratumUpdate.CheckInteractiveAsync(this, "TimeLog", product: "TimeLog"), large: true);
+            StratumRibbonButton updates = Button(page.AddGroup("TimeLog"), "Check for updates", "download", (_, _) => StratumUpdate.CheckInteractiveAsync(this, "TimeLog", title: "TimeLog"), large: true);
             updates.ToolTip = $"TimeLog {StratumUpdate.Current()}: see whether a newer version is on downloads.example, and install it";
         }
         // About, for every person, in the title bar.
         TitleBarItems.Add(Ribbon, () =>
         {
             using StratumAboutDialog about = new StratumAboutDialog("TimeLog Office", "Approves timesheets per project and runs the office's reports.", "TimeLog",
-                guideFile: "timelog-guide.html", tutorialFile: "timelog-tutorial-guide.html");
+                guide: "timelog-guide.html", tutorial: "timelog-tutorial-guide.html");
             about.ShowDialog(this);
         }, "TimeLog Office's version");
         Shown += (_, _) => StratumUpdate.CheckQuietlyAsync(this, "TimeLog", "TimeLog Office");
@@ -311,7 +311,7 @@ internal sealed class OfficeForm : StratumRibbonForm
         if (task.DropDownItems.Count > 0) task.DropDownItems.Add(new ToolStripSeparator());
         task.DropDownItems.Add(new ToolStripMenuItem("Another task…", image: null, async (_, _) =>
         {
-            string? t = StratumInputBox.Show(this, "The task it should be:", "Task");
+            string? t = StratumInputBox.Show(this, "The task it should be:", "Task", "");
             // Blank input cancels. Otherwise the lines go through the same prompt as a listed
             // task, with the typed task as the suggestion.
             if (!string.IsNullOrWhiteSpace(t)) await ReturnWithAsync(lines, $"Should be task {t.Trim()}.");
