@@ -10,7 +10,7 @@ namespace Pelvaza.TimeManagement.Forms
     /// The window an employee joins their office with: the office's web address and the
     /// code it gave them.
     /// </summary>
-    internal sealed class JoinForm : StratumForm
+    public sealed class JoinForm : StratumForm
     {
         private readonly StratumTextBox _url;
         private readonly StratumTextBox _code;
