@@ -456,10 +456,11 @@ sealed class ReportsPage : Panel
             g.Clear(Color.White);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            // A point is 110/72 pixels of the bitmap, which matches the bitmap size worked out
-            // above whatever resolution the bitmap reports. (Scaled from pixels rather than by
-            // PageUnit Point, whose text Mono's GDI+ draws unconverted.)
-            g.ScaleTransform(pixelsPerPoint, pixelsPerPoint);
+            g.PageUnit = GraphicsUnit.Point;
+            // PageUnit Point maps a point to DpiX/72 pixels of the bitmap. Scaling by dpi/DpiX
+            // makes that 110/72, which matches the bitmap size worked out above whatever
+            // resolution the bitmap reports.
+            g.ScaleTransform(dpi / g.DpiX, dpi / g.DpiY);
             GdiRenderer.DrawPage(g, document.Pages[0], 0f);
         }
         bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
