@@ -59,9 +59,24 @@ public static class FormsCompat
         }
     }
 
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>.NET Core's Vista-style dialog puts the description in the title; net48's shows it above the folders, so nothing changes.</summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
+    extension(Application)
+    {
+        /// <summary>net48 takes its DPI awareness from the program's manifest or app.config, and Mono scales nothing: not set here.</summary>
+        public static bool SetHighDpiMode(HighDpiMode mode) => false;
+    }
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
 }
+
+/// <summary>.NET Core's DPI modes, for Application.SetHighDpiMode above.</summary>
+public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
 
 /// <summary>
 /// The display scale of a control. Mono's Windows Forms lacks Control.DeviceDpi and

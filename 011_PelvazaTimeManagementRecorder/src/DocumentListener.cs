@@ -35,7 +35,7 @@ internal sealed class DocumentListener : IDisposable
                     PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(_stop.Token);
                 using var reader = new StreamReader(pipe, Encoding.UTF8);
-                var line = reader.ReadLineAsync(_stop.Token).AsTask();
+                var line = reader.ReadLineAsync(_stop.Token);
                 // A caller gets two seconds to send its line. Cancelling also ends the delay,
                 // which throws and ends the loop.
                 if (await Task.WhenAny(line, Task.Delay(2000, _stop.Token)) != line)

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using CYLALIN.Desktop.Client;
@@ -238,7 +239,7 @@ internal sealed class PelvazaLicence : IDisposable
         // The old timer goes first, so at most one grace end is pending.
         _expiry?.Dispose();
         _expiry = null;
-        if (Verdict.State != LicenceState.Grace || Verdict.Until is not { } until)
+        if (Verdict.State != LicenceState.Offline || Verdict.Until is not { } until)
         {
             return;
         }

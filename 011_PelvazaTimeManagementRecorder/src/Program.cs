@@ -55,7 +55,7 @@ static class Program
             var only = Array.IndexOf(args, "--only");
             if (only >= 0 && only + 1 < args.Length)
                 ChooseForm.ShotOnly = new HashSet<string>(
-                    args[only + 1].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                    args[only + 1].Split(',').Select(s => s.Trim()).Where(s => s.Length > 0),
                     StringComparer.OrdinalIgnoreCase);
 
             using Form window = args.Contains("--choose")

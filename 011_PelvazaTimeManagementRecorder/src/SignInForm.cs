@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Pelvaza.TimeManagement.Core.Forms;
 using Lorledor.UI;
 using CYLALIN.Desktop.Client;
 
@@ -76,7 +75,7 @@ namespace Pelvaza.TimeManagement.Recorder
 
             // In the Grace branch this relies on Until being set. Other states never read it.
             _about.Text = signedIn
-                ? "Signed in as " + who!.UserEmail + "." + (_licence.Verdict.State != LicenceState.Grace
+                ? "Signed in as " + who!.UserEmail + "." + (_licence.Verdict.State != LicenceState.Offline
                     ? " TimeLog checks the licence by itself every hour."
                     : " The licence server cannot be reached; TimeLog records until " +
                       _licence.Verdict.Until!.Value.LocalDateTime.ToString("d MMM HH:mm") + " and checks again when it can.")

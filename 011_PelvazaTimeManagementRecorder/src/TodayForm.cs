@@ -125,13 +125,13 @@ internal sealed class TodayForm : StratumRibbonForm
 
         // A status bar: what is measured right now, and what has been measured this week.
         StratumStatusBar status = new StratumStatusBar { Dock = DockStyle.Bottom, AllowHtml = true };
-        _now = status.AddPanel("", grow: true);
-        _idle = status.AddPanel("", grow: false);
+        _now = status.AddPanel("", spring: true);
+        _idle = status.AddPanel("", spring: false);
         _idle.ToolTip = "Time on this day with no keyboard or mouse while TimeLog was recording. "
             + "Not counted while the computer sleeps or is locked. Kept on this computer "
             + "only, and never sent.";
-        _week = status.AddPanel("", grow: false);
-        status.AddPanel("Kept on this computer only", grow: false);
+        _week = status.AddPanel("", spring: false);
+        status.AddPanel("Kept on this computer only", spring: false);
         Controls.Add(status);
 
         // The row in front of the person looking now is highlighted, for the programs

@@ -381,7 +381,7 @@ internal sealed class Tray : Forms.ApplicationContext
             () => StratumLicensing.Full ? StratumLicensing.Describe()
                 : _pelvaza.Verdict switch
                 {
-                    { State: LicenceState.Licensed } =>
+                    { State: LicenceState.SignedIn } =>
                         "Licensed: signed in to your organisation's licence",
                     { State: LicenceState.Offline, Records: true } v =>
                         "Licensed: the licence server is not reached, recording "
