@@ -14,7 +14,7 @@ namespace Pelvaza.TimeManagement.Recorder;
 internal sealed class PelvazaLicence : IDisposable
 {
     /// <summary>The licence server.</summary>
-    public static readonly Uri Server = new("https://licence-server.example/mlbsapi/");
+    public static readonly Uri Server = new(Environment.GetEnvironmentVariable("TIMELOG_LICENCE_SERVER") ?? "https://licence-server.example/mlbsapi/");
 
     /// <summary>What TimeLog is called on the server.</summary>
     public const string ProductCode = "54494D454C4F47";   // TIMELOG, in hex
