@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
+using Timer = System.Threading.Timer;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using CYLALIN.Desktop.Client;
@@ -13,7 +14,7 @@ namespace Pelvaza.TimeManagement.Recorder;
 internal sealed class PelvazaLicence : IDisposable
 {
     /// <summary>The licence server.</summary>
-    public static readonly Uri Server = new("https://licence-server.example/mlbsapi/");
+    public static readonly Uri Server = new(Environment.GetEnvironmentVariable("TIMELOG_LICENCE_SERVER") ?? "https://licence-server.example/mlbsapi/");
 
     /// <summary>What TimeLog is called on the server.</summary>
     public const string ProductCode = "54494D454C4F47";   // TIMELOG, in hex
@@ -238,7 +239,7 @@ internal sealed class PelvazaLicence : IDisposable
         // The old timer goes first, so at most one grace end is pending.
         _expiry?.Dispose();
         _expiry = null;
-        if (Verdict.State != LicenceState.Grace || Verdict.Until is not { } until)
+        if (Verdict.State != LicenceState.Offline || Verdict.Until is not { } until)
         {
             return;
         }
