@@ -57,8 +57,8 @@ internal sealed class OfficeForm : StratumRibbonForm
         _host.BringToFront();
 
         StratumStatusBar bar = new StratumStatusBar { Dock = DockStyle.Bottom };
-        _who = bar.AddPanel($"{link.Office} on {link.Where}, as {link.Person}", growing: true);
-        _state = bar.AddPanel("", growing: false);
+        _who = bar.AddPanel($"{link.Office} on {link.Where}, as {link.Person}", spring: true);
+        _state = bar.AddPanel("", spring: false);
         Controls.Add(bar);
 
         // Created before the Build calls, which use it. The lambda lets the reports read _me as it
@@ -1218,8 +1218,7 @@ internal sealed class OfficeForm : StratumRibbonForm
         {
             // Set before the window is built, so the automatic scan is already narrowed. The names
             // are comma separated and case is ignored.
-            ShotOnly = new HashSet<string>(args[only + 1].Split(',',
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.OrdinalIgnoreCase);
+            ShotOnly = new HashSet<string>(args[only + 1].Split(',').Select(s => s.Trim()).Where(s => s.Length > 0), StringComparer.OrdinalIgnoreCase);
         }
         using OfficeForm window = new OfficeForm(link, folder) { StartPosition = FormStartPosition.Manual, Location = new Point(-5000, -5000), ShowInTaskbar = false };
         window.Show();
