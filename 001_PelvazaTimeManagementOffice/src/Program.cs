@@ -132,9 +132,11 @@ static class Program
         {
             var client = link.Client();
             var me = client.ConfigAsync().GetAwaiter().GetResult();
-            var (data, parameters, rows) = ReportsPage.LoadAsync(
+            // Loaded on a worker: after the Join window this thread has a Windows Forms context,
+            // which the awaits inside would wait for while this thread waits for them.
+            var (data, parameters, rows) = Task.Run(() => ReportsPage.LoadAsync(
                 client, me, args[shot + 1], ServerClient.Day(args[shot + 3]),
-                ServerClient.Day(args[shot + 4]), args.Contains("--nameless")).GetAwaiter().GetResult();
+                ServerClient.Day(args[shot + 4]), args.Contains("--nameless"))).GetAwaiter().GetResult();
             // Definition picks up a saved design if there is one, so the picture shows what
             // running the report on its page would show.
             int pages = ReportsPage.RenderFirstPage(ReportsPage.Definition(args[shot + 1]), data, parameters, args[shot + 2]);
@@ -150,8 +152,8 @@ static class Program
                 Console.WriteLine("No StratumVault database is named.");
                 return 2;
             }
-            Console.WriteLine(LorledorLink.RunAsync(
-                link.Client(), settings.ConnectionString, 90).GetAwaiter().GetResult());
+            Console.WriteLine(Task.Run(() => LorledorLink.RunAsync(
+                link.Client(), settings.ConnectionString, 90)).GetAwaiter().GetResult());
             return 0;
         }
         int shotAt = Array.IndexOf(args, "--shot");
