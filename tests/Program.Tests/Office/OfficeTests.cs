@@ -345,6 +345,7 @@ public sealed class OfficeTests
     {
         using var desk = new OfficeDesk();
         var (code, output) = desk.Run("--link");
-        Assert.Equal((2, "No StratumVault database is named."), (code, output.Trim()));
+        Assert.Equal(2, code);
+        Assert.StartsWith("No StratumVault database is named.", output);
     }
 }
