@@ -57,8 +57,8 @@ internal sealed class OfficeForm : StratumRibbonForm
         _host.BringToFront();
 
         StratumStatusBar bar = new StratumStatusBar { Dock = DockStyle.Bottom };
-        _who = bar.AddPanel($"{link.Office} on {link.Where}, as {link.Person}", growing: true);
-        _state = bar.AddPanel("", growing: false);
+        _who = bar.AddPanel($"{link.Office} on {link.Where}, as {link.Person}", spring: true);
+        _state = bar.AddPanel("", spring: false);
         Controls.Add(bar);
 
         // Created before the Build calls, which use it. The lambda lets the reports read _me as it
@@ -81,14 +81,14 @@ internal sealed class OfficeForm : StratumRibbonForm
             StratumRibbonButton switcher = Button(page.AddGroup("Office"), "Office", "users", (_, _) => { }, large: true);
             switcher.DropDown = OfficeMenu();
             switcher.ToolTip = $"{link.Office} on {link.Where}. Switch to another office you have joined, join one, or leave this one.";
-            StratumRibbonButton updates = Button(page.AddGroup("TimeLog"), "Check for updates", "download", (_, _) => StratumUpdate.CheckInteractiveAsync(this, "TimeLog", product: "TimeLog"), large: true);
+            StratumRibbonButton updates = Button(page.AddGroup("TimeLog"), "Check for updates", "download", (_, _) => StratumUpdate.CheckInteractiveAsync(this, "TimeLog", title: "TimeLog"), large: true);
             updates.ToolTip = $"TimeLog {StratumUpdate.Current()}: see whether a newer version is on downloads.example, and install it";
         }
         // About, for every person, in the title bar.
         TitleBarItems.Add(Ribbon, () =>
         {
             using StratumAboutDialog about = new StratumAboutDialog("TimeLog Office", "Approves timesheets per project and runs the office's reports.", "TimeLog",
-                guideFile: "timelog-guide.html", tutorialFile: "timelog-tutorial-guide.html");
+                guide: "timelog-guide.html", tutorial: "timelog-tutorial-guide.html");
             about.ShowDialog(this);
         }, "TimeLog Office's version");
         Shown += (_, _) => StratumUpdate.CheckQuietlyAsync(this, "TimeLog", "TimeLog Office");
@@ -311,7 +311,7 @@ internal sealed class OfficeForm : StratumRibbonForm
         if (task.DropDownItems.Count > 0) task.DropDownItems.Add(new ToolStripSeparator());
         task.DropDownItems.Add(new ToolStripMenuItem("Another task…", image: null, async (_, _) =>
         {
-            string? t = StratumInputBox.Show(this, "The task it should be:", "Task");
+            string? t = StratumInputBox.Show(this, "The task it should be:", "Task", "");
             // Blank input cancels. Otherwise the lines go through the same prompt as a listed
             // task, with the typed task as the suggestion.
             if (!string.IsNullOrWhiteSpace(t)) await ReturnWithAsync(lines, $"Should be task {t.Trim()}.");
@@ -1218,8 +1218,7 @@ internal sealed class OfficeForm : StratumRibbonForm
         {
             // Set before the window is built, so the automatic scan is already narrowed. The names
             // are comma separated and case is ignored.
-            ShotOnly = new HashSet<string>(args[only + 1].Split(',',
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.OrdinalIgnoreCase);
+            ShotOnly = new HashSet<string>(args[only + 1].Split(',').Select(s => s.Trim()).Where(s => s.Length > 0), StringComparer.OrdinalIgnoreCase);
         }
         using OfficeForm window = new OfficeForm(link, folder) { StartPosition = FormStartPosition.Manual, Location = new Point(-5000, -5000), ShowInTaskbar = false };
         window.Show();
