@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace Pelvaza.TimeManagement.Recorder;
 
 /// <summary>Listens on the document pipe for the process and document another program reports, and hands each to the UI thread.</summary>
-internal sealed class DocumentListener : IDisposable
+public sealed class DocumentListener : IDisposable
 {
     private readonly SynchronizationContext _ui;
     private readonly Action<int, string> _told;
@@ -25,15 +25,21 @@ internal sealed class DocumentListener : IDisposable
 
     private async Task ListenAsync()
     {
+        NamedPipeServerStream? next = null;
         while (!_stop.IsCancellationRequested)
         {
             try
             {
                 // A new pipe is made for each caller. CurrentUserOnly lets only this user's
                 // programs connect, and up to four instances may share the name.
-                using var pipe = new NamedPipeServerStream(DocumentPipe.Name, PipeDirection.In, 4, PipeTransmissionMode.Byte,
-                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                using var pipe = next ?? Listen();
+                next = null;
+                // Mono's wait does not end on the token: closing the pipe ends it.
+                using var closing = _stop.Token.Register(pipe.Dispose);
                 await pipe.WaitForConnectionAsync(_stop.Token);
+                // The next pipe listens before this one closes: Mono drops the callers waiting on
+                // the name once no pipe of it is left.
+                next = Listen();
                 using var reader = new StreamReader(pipe, Encoding.UTF8);
                 var line = reader.ReadLineAsync(_stop.Token);
                 // A caller gets two seconds to send its line. Cancelling also ends the delay,
@@ -51,6 +57,7 @@ internal sealed class DocumentListener : IDisposable
             }
             catch (OperationCanceledException)
             {
+                next?.Dispose();
                 return;
             }
             catch (IOException ex)
@@ -69,6 +76,9 @@ internal sealed class DocumentListener : IDisposable
             }
         }
     }
+
+    private static NamedPipeServerStream Listen() => new(DocumentPipe.Name, PipeDirection.In, 4, PipeTransmissionMode.Byte,
+        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
 
     public void Dispose()
     {

@@ -9,7 +9,7 @@ namespace Pelvaza.TimeManagement.Recorder;
 /// Records, about once a second, which watched program is in front and with which document, and
 /// whether anyone is at the keyboard; the counted seconds go into the day store.
 /// </summary>
-internal sealed class Recorder : IDisposable
+public sealed class Recorder : IDisposable
 {
     [DllImport("user32.dll")] static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(nint window, out uint process);
