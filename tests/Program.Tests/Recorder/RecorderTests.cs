@@ -192,11 +192,15 @@ public sealed class RecorderTests : IDisposable
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pelvaza.TimeManagement.Recorder.exe");
         using var run = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --folder \"{_folder}\" --sheettest")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
-        // Its first window raises the controls' licence notice (no signed licence in the tree): OK.
-        Run("xdotool", "search --sync --name \"^Licence$\" windowfocus --sync key Return");
-        var output = run.StandardOutput.ReadToEnd();
-        Assert.True(run.WaitForExit(60000));
-        Assert.Contains("all held", output);
+        var output = run.StandardOutput.ReadToEndAsync();
+        // Its first window raises the controls' licence notice (no signed licence in the tree): OK,
+        // pressed again while the notice stands (a key sent before it is ready is lost).
+        for (var until = DateTime.Now.AddSeconds(60); !run.HasExited && DateTime.Now < until; Thread.Sleep(1000))
+            using (var key = Process.Start(new ProcessStartInfo("xdotool", "search --name \"^Licence$\" windowfocus key Return") { UseShellExecute = false })!)
+                key.WaitForExit(10000);
+        if (!run.HasExited) run.Kill();
+        Assert.True(run.WaitForExit(10000));
+        Assert.Contains("all held", output.Result);
         Assert.Equal(0, run.ExitCode);
     }
 
