@@ -1,0 +1,87 @@
+using System.Windows.Forms;
+using Lorledor.UI;
+using Lorledor.UI.Grid;
+using Pelvaza.TimeManagement;
+using Pelvaza.TimeManagement.Forms;
+using Program.Tests.Core;
+using Program.Tests.LorledorUI;
+using Program.Tests.Office;
+using Xunit;
+using static Program.Tests.Office.OfficeDesk;
+using TimeOffice = Program.Tests.TimeServer.Office;
+
+namespace Program.Tests.Recorder;
+
+/// <summary>The Recorder's windows as a person uses them, against the time server stand-in.</summary>
+[Collection("DocumentPipe")]
+public sealed class RecorderJobsTests : IDisposable
+{
+    private readonly TempFolder _folder = new();
+    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Now);
+
+    public void Dispose() => _folder.Dispose();
+
+    private static Form Make(string type, params object?[] args)
+        => (Form)Activator.CreateInstance(typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder." + type, true)!,
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, args, null)!;
+
+    [Fact]
+    public void A_week_booked_after_joining_is_sent_to_the_office_and_shows_its_decisions()
+    {
+        using var office = new TimeOffice();
+        var (admin, _) = office.AdminAsync().GetAwaiter().GetResult();
+        var code = admin.AddPersonAsync("Ann", @"OFFICE\ann", false, true).GetAwaiter().GetResult().Code!;
+        var store = new DayStore(Path.Combine(_folder.Path, "Days"));
+        var nine = DateTime.Today.AddHours(9);
+        store.Add([new("acad", Today, 7200, nine, nine.AddHours(2))],
+                  [new(new DocumentKey("acad", "GE-01.dwg"), Today, 6000, nine, nine.AddMinutes(100))],
+                  names: _ => "AutoCAD", null);
+        UiThread.Run(() =>
+        {
+            using var answers = new Answers();
+            // Join your office, as the tray's Join does: the link kept, then the office's lists.
+            using (var join = new JoinForm("", "recorder", null))
+            {
+                join.Shown += (_, _) =>
+                {
+                    Get<StratumTextBox>(join, "_url").Text = office.Url;
+                    Get<StratumTextBox>(join, "_code").Text = code;
+                    Press(join, "Join");
+                };
+                Assert.Equal(DialogResult.OK, join.ShowDialog());
+                join.Link!.Save(_folder.Path);
+                OfficeLists.Apply(join.Link.Client().ConfigAsync().GetAwaiter().GetResult(), _folder.Path);
+            }
+            using var recorder = new Pelvaza.TimeManagement.Recorder.Recorder(store, RecorderSettings.Load(_folder.Path));
+            using var form = Make("TimesheetForm", _folder.Path, store, recorder, null);
+            form.StartPosition = FormStartPosition.Manual;
+            form.Location = new System.Drawing.Point(-4000, -4000);
+            form.Show();
+            Application.DoEvents();
+            var suggested = Get<StratumGrid>(form, "_suggested");
+            suggested.FocusedRowHandle = Enumerable.Range(0, suggested.RowCount).First(i => suggested.GetRowCellValue(i, "Document") as string == "GE-01.dwg");
+            Call(form, "SetOnSelected", "Project", "P-100");
+            Call(form, "SetOnSelected", "Task", "Drawing");
+            Call(form, "BookSuggestion");
+            Call(form, "AddUnmeasured");
+            var booked = Get<StratumGrid>(form, "_booked");
+            booked.CloseEditor(accept: false);
+            Assert.Equal(2, booked.RowCount);
+            Call(form, "RemoveLine");
+            Assert.Equal(1, booked.RowCount);
+
+            answers.Then(f => Press(f, "OK"));
+            Call(form, "Send");
+            // Marked sent once the server has taken it; then the office lists it as waiting.
+            Until(() => answers.Done && Get<Timesheet>(form, "_sheet").SentAt is not null);
+            var pending = admin.LinesAsync("pending").GetAwaiter().GetResult();
+            var line = Assert.Single(pending);
+            Assert.Equal(("Ann", "P-100", "Drawing", "GE-01.dwg", 1.75), (line.Person, line.Project, line.Task, line.Document, line.Hours));
+
+            admin.DecideAsync([new Decision(line.PersonId, line.Computer, line.Week, line.BookingId, true, "", line.Revision)]).GetAwaiter().GetResult();
+            // The office approves; the week shown again carries its decision.
+            Call(form, "ShowWeek", Today, null!);
+            Until(() => Get<StratumStatusPanel>(form, "_state").Text.Contains("The office: 1 approved"));
+        });
+    }
+}
