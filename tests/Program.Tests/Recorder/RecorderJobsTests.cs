@@ -84,4 +84,30 @@ public sealed class RecorderJobsTests : IDisposable
             Until(() => Get<StratumStatusPanel>(form, "_state").Text.Contains("The office: 1 approved"));
         });
     }
+
+    [Fact]
+    public void A_sign_in_the_licence_server_refuses_gives_a_verdict_that_does_not_record()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/LicenceServer/bin/Debug/net48/LicenceServer.exe"));
+        using var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" --port {port}")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        try
+        {
+            Assert.Contains("Listening", server.StandardOutput.ReadLine());
+            // The one setting that points PelvazaLicence at another server, read as its type loads.
+            Environment.SetEnvironmentVariable("TIMELOG_LICENCE_SERVER", $"http://127.0.0.1:{port}/mlbsapi/");
+            var type = typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder.PelvazaLicence", true)!;
+            using var licence = (IDisposable)Activator.CreateInstance(type, true)!;
+            dynamic result = type.GetMethod("SignInAsync")!.Invoke(licence, ["ann@example.com", "12345"])!;
+            Assert.False((bool)((Task)result).ContinueWith(t => ((dynamic)t).Result.IsAllowed).GetAwaiter().GetResult());
+            var verdict = (LicenceVerdict)type.GetProperty("Verdict")!.GetValue(licence)!;
+            Assert.False(verdict.Records);
+            Assert.Contains("sign-in refused", verdict.Why);
+        }
+        finally { server.Kill(); }
+    }
 }
