@@ -110,4 +110,38 @@ public sealed class RecorderJobsTests : IDisposable
         }
         finally { server.Kill(); }
     }
+
+    [Fact]
+    public void Clear_old_days_moves_the_days_past_those_kept()
+    {
+        var store = new DayStore(Path.Combine(_folder.Path, "Days"));
+        var nine = DateTime.Today.AddHours(9);
+        foreach (var day in new[] { Today, Today.AddDays(-400), Today.AddDays(-800) })
+            store.Add([new("acad", day, 600, nine, nine.AddMinutes(10))], [], names: _ => "AutoCAD", null);
+        UiThread.Run(() =>
+        {
+            using var form = Make("ClearDaysForm", store, new TimesheetStore(Path.Combine(_folder.Path, "Timesheets")));
+            form.Show();
+            Application.DoEvents();
+            Press(form, "Move 2 day files to the Recycle Bin");
+            Assert.Equal([store.PathOf(Today)], Directory.GetFiles(store.Folder, "*.json"));
+        });
+    }
+
+    [Fact]
+    public void Start_with_Windows_writes_the_Run_value_and_takes_it_off_again()
+    {
+        var type = typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder.StartWithWindows", true)!;
+        var on = type.GetProperty("On")!;
+        // Opened afresh at each look: Mono's registry key keeps what it read when opened.
+        static object? Run() { using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"); return key?.GetValue("TimeLog"); }
+        try
+        {
+            on.SetValue(null, true);
+            Assert.EndsWith("\" --tray", (string)Run()!);
+            on.SetValue(null, false);
+            Assert.Null(Run());
+        }
+        finally { on.SetValue(null, false); }
+    }
 }
