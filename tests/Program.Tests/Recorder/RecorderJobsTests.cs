@@ -144,4 +144,23 @@ public sealed class RecorderJobsTests : IDisposable
         }
         finally { on.SetValue(null, false); }
     }
+
+    [Fact]
+    public void The_offices_rules_reach_the_computer_at_the_sync_and_Leave_forgets_the_office()
+    {
+        using var office = new TimeOffice();
+        var (admin, _) = office.AdminAsync().GetAwaiter().GetResult();
+        var code = admin.AddPersonAsync("Ann", @"OFFICE\ann", false, true).GetAwaiter().GetResult().Code!;
+        var link = ServerLink.From(office.Url, ServerClient.JoinAsync(office.Url, code, "ANN-PC", "recorder").GetAwaiter().GetResult());
+        link.Save(_folder.Path);
+        // The office changes its rules; the next sync (the tray's, every five minutes) applies them.
+        admin.SaveSettingsAsync([new ServerApplication("acad", "AutoCAD", 2)], ["dwg"], 45, 600, ["Drawing"]).GetAwaiter().GetResult();
+        OfficeLists.Apply(ServerLink.Load(_folder.Path).Client().ConfigAsync().GetAwaiter().GetResult(), _folder.Path);
+        var settings = RecorderSettings.Load(_folder.Path);
+        Assert.Equal(("acad", 45, 600), (Assert.Single(settings.Applications).Process, settings.MinVisitSeconds, settings.IdleSeconds));
+        Assert.Equal("P-100", Assert.Single(Catalogue.Load(_folder.Path).Projects).Number);
+
+        ServerLink.Forget(_folder.Path);
+        Assert.False(ServerLink.Load(_folder.Path).Joined);
+    }
 }
