@@ -55,7 +55,7 @@ public partial class StratumPdf : Control
 			// Without overwrite, Move throws when the target already exists, which includes every
 			// save to the document's own path.
 			File.Move(temp, path, overwrite: true);
-			// If another document loaded in the meantime, the file is still written, pendingReplies FilePath
+			// If another document loaded in the meantime, the file is still written, but FilePath
 			// and the recent list are left alone. Otherwise the new document would be tied to this
 			// path.
 			if (generation != documentGeneration)

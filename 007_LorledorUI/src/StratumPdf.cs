@@ -117,7 +117,7 @@ public partial class StratumPdf : Control
   public string Tool { get; private set; } = Module1.ʘ(850);
 
   /// <summary>
-  /// Shown read-only in the property grid, with its name in parentheses, pendingReplies never serialized.
+  /// Shown read-only in the property grid, with its name in parentheses, but never serialized.
   /// </summary>
   [Browsable(true)]
   [Category("Design")]
