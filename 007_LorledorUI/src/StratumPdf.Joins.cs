@@ -41,8 +41,8 @@ public partial class StratumPdf
     /// <summary>View-only gates the commands (DoCommandAsync): only <see cref="Privileges"/> run.</summary>
     private bool lockdown => viewOnly;
 
-    /// <summary>The commands that change nothing in the document, so view-only still runs them.</summary>
-    private static readonly HashSet<string> Privileges = new(StringComparer.Ordinal) { "open", "print" };
+    /// <summary>The commands that viewing needs, so view-only still runs them.</summary>
+    private static readonly HashSet<string> Privileges = new(StringComparer.Ordinal) { "open" };
 
     /// <summary>The page's keys of the generic font families.</summary>
     public const string Sans = "sans-serif", Serif = "serif", Mono = "monospace";
