@@ -73,7 +73,7 @@ namespace Pelvaza.TimeManagement.Recorder
             // verdict also allows recording.
             bool signedIn = _licence.Verdict.Records && who != null;
 
-            // In the Grace branch this relies on Until being set. Other states never read it.
+            // In the Offline branch this relies on Until being set. Other states never read it.
             _about.Text = signedIn
                 ? "Signed in as " + who!.UserEmail + "." + (_licence.Verdict.State != LicenceState.Offline
                     ? " TimeLog checks the licence by itself every hour."
