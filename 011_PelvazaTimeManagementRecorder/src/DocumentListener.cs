@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace Pelvaza.TimeManagement.Recorder;
 
 /// <summary>Listens on the document pipe for the process and document another program reports, and hands each to the UI thread.</summary>
-public sealed class DocumentListener : IDisposable
+internal sealed class DocumentListener : IDisposable
 {
     private readonly SynchronizationContext _ui;
     private readonly Action<int, string> _told;

@@ -50,6 +50,10 @@ public sealed class RecorderTests : IDisposable
         Assert.True(run.WaitForExit(10000), program + " " + args);
     }
 
+    /// <summary>The Recorder's document pipe listener (internal), as the tray starts it.</summary>
+    private static IDisposable Listener(SynchronizationContext ui, Action<int, string> told)
+        => (IDisposable)Activator.CreateInstance(typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder.DocumentListener", true)!, ui, told)!;
+
     /// <summary>The UI thread's messages for a while, so the recorder's timer ticks.</summary>
     private static void Pump(double seconds)
     {
@@ -153,7 +157,7 @@ public sealed class RecorderTests : IDisposable
             var store = new DayStore(Path.Combine(_folder, "Days"));
             var window = Window("told.dwg - xmessage");
             using var recorder = new Pelvaza.TimeManagement.Recorder.Recorder(store, Settings());
-            using var listener = new DocumentListener(new WindowsFormsSynchronizationContext(), recorder.Told);
+            using var listener = Listener(new WindowsFormsSynchronizationContext(), recorder.Told);
             Thread.Sleep(300);
             using (var pipe = new NamedPipeClientStream(".", DocumentPipe.Name, PipeDirection.Out))
             {
@@ -173,7 +177,7 @@ public sealed class RecorderTests : IDisposable
     public void The_six_lines_of_the_Inventor_example_all_reach_the_listener()
     {
         var told = new BlockingCollection<(int, string)>();
-        using (new DocumentListener(new InOrder(), (pid, path) => told.Add((pid, path))))
+        using (Listener(new InOrder(), (pid, path) => told.Add((pid, path))))
         {
             Thread.Sleep(300);
             InventorHost.Program.Run(["/jobs/A.ipt", "/jobs/B part.ipt"]);
