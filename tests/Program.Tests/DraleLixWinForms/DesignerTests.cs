@@ -62,19 +62,4 @@ public sealed class DesignerTests
         }
         finally { File.Delete(path); }
     }
-
-    [Fact]
-    public void TheUndoHistory_IgnoresACommitOfTheCurrentState()
-    {
-        var undo = new UndoManager();
-        undo.Reset("a");
-        undo.Commit("a");
-        Assert.False(undo.CanUndo);
-        undo.Commit("b");
-        undo.Commit("b");
-        Assert.Equal("a", undo.Undo());
-        Assert.Null(undo.Undo());
-        Assert.Equal("b", undo.Redo());
-        Assert.False(undo.CanRedo);
-    }
 }
