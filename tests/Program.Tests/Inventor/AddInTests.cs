@@ -1,14 +1,12 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO.Pipes;
-using System.Text;
 using InventorHost;
-using Pelvaza.TimeManagement;
+using Pelvaza.TimeManagement.Recorder;
 using Xunit;
 
 namespace Program.Tests.Inventor;
 
-/// <summary>The Inventor add-in, loaded by the stand-in Inventor, telling a listener on the document pipe.</summary>
+/// <summary>The Inventor add-in, loaded by the stand-in Inventor, telling the recorder's listener on the document pipe.</summary>
 [Collection("DocumentPipe")]
 public sealed class AddInTests
 {
@@ -65,65 +63,32 @@ public sealed class AddInTests
         Assert.Null(listener.NextOrNone());
     }
 
-    /// <summary>Reads the document pipe as the recorder does: one line for each connection.</summary>
+    /// <summary>The recorder's own listener on the document pipe, keeping each line it is told in order.</summary>
     private sealed class Listener : IDisposable
     {
-        private readonly BlockingCollection<string> _lines = new();
-        private readonly object _gate = new();
-        private readonly Task _loop;
-        private NamedPipeServerStream _pipe = Listen();
-        private bool _stopped;
+        private readonly BlockingCollection<(int, string)> _told = new();
+        private readonly DocumentListener _listener;
 
         public Listener()
         {
-            _loop = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    NamedPipeServerStream pipe;
-                    lock (_gate)
-                    {
-                        if (_stopped)
-                            return;
-                        pipe = _pipe;
-                    }
-                    await pipe.WaitForConnectionAsync();
-                    // The next pipe listens before this one closes: Mono drops the connections
-                    // waiting on a name once no pipe of it is left.
-                    lock (_gate)
-                    {
-                        if (!_stopped)
-                            _pipe = Listen();
-                    }
-                    using (pipe)
-                    using (var reader = new StreamReader(pipe, Encoding.UTF8))
-                        _lines.Add(reader.ReadLine() ?? "");
-                }
-            });
+            _listener = new DocumentListener(new InOrder(), (pid, path) => _told.Add((pid, path)));
+            Thread.Sleep(300);
         }
-
-        private static NamedPipeServerStream Listen() =>
-            new(DocumentPipe.Name, PipeDirection.In, 4, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
         public (int, string) Next()
         {
-            Assert.True(_lines.TryTake(out var line, TimeSpan.FromSeconds(5)), "no line on the pipe");
-            Assert.True(DocumentPipe.TryParse(line, out var pid, out var path), line);
-            return (pid, path);
+            Assert.True(_told.TryTake(out var line, TimeSpan.FromSeconds(5)), "a line was lost");
+            return line;
         }
 
-        public string? NextOrNone() => _lines.TryTake(out var line, TimeSpan.FromSeconds(1)) ? line : null;
+        public (int, string)? NextOrNone() => _told.TryTake(out var line, TimeSpan.FromSeconds(1)) ? line : null;
 
-        // Under Mono only closing the waiting pipe ends its wait; left waiting, it would take the
-        // next listener's lines.
-        public void Dispose()
-        {
-            lock (_gate)
-            {
-                _stopped = true;
-                _pipe.Dispose();
-            }
-            try { _loop.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
-        }
+        public void Dispose() => _listener.Dispose();
+    }
+
+    /// <summary>Hands each line on at once, in the order read, as the UI thread's queue does.</summary>
+    private sealed class InOrder : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => d(state);
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text;
@@ -170,23 +169,6 @@ public sealed class RecorderTests : IDisposable
     }
 
     [Fact]
-    public void The_six_lines_of_the_Inventor_example_all_reach_the_listener()
-    {
-        var told = new BlockingCollection<(int, string)>();
-        using (new DocumentListener(new InOrder(), (pid, path) => told.Add((pid, path))))
-        {
-            Thread.Sleep(300);
-            InventorHost.Program.Run(["/jobs/A.ipt", "/jobs/B part.ipt"]);
-            var pid = Process.GetCurrentProcess().Id;
-            foreach (var path in new[] { "/jobs/A.ipt", "/jobs/A.ipt", "/jobs/B part.ipt", "/jobs/B part.ipt", "/jobs/B part.ipt", "" })
-            {
-                Assert.True(told.TryTake(out var line, 5000), "a line was lost");
-                Assert.Equal((pid, path), line);
-            }
-        }
-    }
-
-    [Fact]
     public void The_sheet_test_holds()
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pelvaza.TimeManagement.Recorder.exe");
@@ -202,11 +184,5 @@ public sealed class RecorderTests : IDisposable
         Assert.True(run.WaitForExit(10000));
         Assert.Contains("all held", output.Result);
         Assert.Equal(0, run.ExitCode);
-    }
-
-    /// <summary>Hands each line on at once, in the order read, as the UI thread's queue does.</summary>
-    private sealed class InOrder : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => d(state);
     }
 }
