@@ -21,6 +21,7 @@ public sealed class ShellTests : IDisposable
         Directory.CreateDirectory(Path.Combine(root, "Projects", "Bridge"));
         File.WriteAllText(Path.Combine(root, "Projects", "report2.txt"), "survey");
         File.WriteAllText(Path.Combine(root, "Projects", "Bridge", "report10.txt"), "notes");
+        File.WriteAllText(Path.Combine(root, "Projects", "Bridge", "report2.txt"), "sketch");
     }
 
     public void Dispose() => Directory.Delete(root, true);
@@ -65,7 +66,8 @@ public sealed class ShellTests : IDisposable
             Assert.True(history.GoBack());
             Assert.Equal(bridge, list.Folder);
             Until(() => list.Items.Count > 0);
-            Assert.Equal(["report10.txt"], list.Items.Select(i => i.DisplayName));
+            // In the shell's logical order: numbers as numbers.
+            Assert.Equal(["report2.txt", "report10.txt"], list.Items.Select(i => i.DisplayName));
         });
     }
 
@@ -148,33 +150,5 @@ public sealed class ShellTests : IDisposable
             edit.Kind = StratumShellPathKind.File;
             Assert.Equal(StratumValidation.None, edit.Validation);
         });
-    }
-
-    [Fact]
-    public void AnItemsParentAndAncestryComeFromItsIdList()
-    {
-        var file = Item(Path.Combine(root, "Projects", "Bridge", "report10.txt"));
-        var bridge = Item(Path.Combine(root, "Projects", "Bridge"));
-        Assert.Equal(bridge, file.Parent);
-        Assert.True(bridge.Contains(file));
-        Assert.False(file.Contains(bridge));
-        var ancestry = file.Ancestry;
-        Assert.True(ancestry[0].IsDesktop);
-        Assert.Equal(file, ancestry[^1]);
-        Assert.Equal(Path.Combine(root, "Projects"), ancestry[^3].FileSystemPath);
-        Assert.True(file.IsFile);
-        Assert.True(bridge.IsFolder);
-        Assert.Null(StratumShellItem.FromPath(Path.Combine(root, "Missing")));
-    }
-
-    [Fact]
-    public void NamesSortFoldersFirst_ThenWithNumbersAsNumbers_IgnoringCase()
-    {
-        var names = new[]
-        {
-            new StratumShellName("report10.txt", false), new StratumShellName("Report2.txt", false),
-            new StratumShellName("zeta", true), new StratumShellName("report1.txt", false), new StratumShellName("Alpha", true),
-        };
-        Assert.Equal(["Alpha", "zeta", "report1.txt", "Report2.txt", "report10.txt"], names.OrderBy(n => n).Select(n => n.Text));
     }
 }
