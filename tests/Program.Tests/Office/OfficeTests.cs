@@ -338,6 +338,12 @@ public sealed class OfficeTests
         });
         using var picture = new System.Drawing.Bitmap(png);
         Assert.Equal((1220, 780), (picture.Width, picture.Height));
+        // Drawn, not blank: each of the People grid's three rows has dark writing in its light Name cell.
+        foreach (var top in new[] { 201, 222, 243 })
+        {
+            var cell = (from x in Enumerable.Range(15, 170) from y in Enumerable.Range(top, 18) select picture.GetPixel(x, y)).ToList();
+            Assert.True(cell.Any(c => c.A == 255 && c.GetBrightness() < 0.3f) && cell.Any(c => c.A == 255 && c.GetBrightness() > 0.8f), $"row at {top}");
+        }
     }
 
     [Fact]
