@@ -12,7 +12,6 @@ namespace Program.Tests.Update;
 /// The update check against the stand-in site, stubs/UpdateSite, served as the README serves it
 /// (python3 -m http.server on 127.0.0.1) and pointed at by STRATUM_UPDATE_SITE.
 /// </summary>
-[Collection("StratumUpdate.Site")]
 public sealed class UpdateSiteTests : IDisposable
 {
     private readonly Process site;
