@@ -133,7 +133,7 @@ public sealed class ServerLink
 
     public ServerClient Client()
     {
-        // Bad Base64, a DPAPI refusal under another account or computer, and non-Windows all
+        // Bad Base64 and a DPAPI refusal under another account or computer both
         // become a 401, so callers treat each as "join again".
         try { return new ServerClient(Url, Encoding.UTF8.GetString(Dpapi.Unprotect(Convert.FromBase64String(ProtectedToken)))); }
         catch (Exception ex) when (ex is Win32Exception or FormatException or PlatformNotSupportedException)
