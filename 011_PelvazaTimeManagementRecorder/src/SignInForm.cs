@@ -43,6 +43,8 @@ namespace Pelvaza.TimeManagement.Recorder
 
             AcceptButton = _signIn;
             CancelButton = closeButton;
+            // DialogResult closes only a form shown with ShowDialog; the tray shows this one with Show.
+            closeButton.Click += (_, _) => Close();
 
             _signIn.Click += async (_, _) => await SignInAsync();
             _register.Click += async (_, _) => await RegisterAsync();
