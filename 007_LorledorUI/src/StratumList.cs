@@ -73,7 +73,9 @@ namespace Lorledor.UI
             var items = list.Items.Cast<object>().ToArray();
             var selected = list.SelectedIndex;
             // With OwnerDrawVariable, heights are measured only as items are added, so re-adding
-            // every item makes MeasureItem run again with the current grouping.
+            // every item makes MeasureItem run again with the current grouping. Mono's ListBox
+            // keeps each item's height, even past Clear, until Refresh forgets them.
+            list.Refresh();
             list.BeginUpdate(); list.Items.Clear(); list.Items.AddRange(items);
             // Restores the selection only while that index still exists; -1 (no selection) passes
             // through unchanged.

@@ -181,6 +181,8 @@ namespace Pelvaza.TimeManagement.Recorder
             foreach (var choice in shown)
                 _list.SetChecked(_list.Items.Add(choice), _ticked.Contains(choice.App.Process));
             _list.ResumeLayout();
+            // An item that starts a group now may not have before: its header needs its height.
+            _list.RefreshHeights();
             _filling = false;
             Count();
         }
