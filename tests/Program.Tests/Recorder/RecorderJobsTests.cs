@@ -163,4 +163,64 @@ public sealed class RecorderJobsTests : IDisposable
         ServerLink.Forget(_folder.Path);
         Assert.False(ServerLink.Load(_folder.Path).Joined);
     }
+
+    [Fact]
+    public void Close_and_Escape_close_Sign_in_shown_as_the_tray_shows_it()
+    {
+        var type = typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder.PelvazaLicence", true)!;
+        using var licence = (IDisposable)Activator.CreateInstance(type, true)!;
+        UiThread.Run(() =>
+        {
+            using var answers = new Answers();
+            // Shown with Show, not ShowDialog, as the tray and --signin's Application.Run show it.
+            using var closed = Make("SignInForm", licence, "The trial has ended.");
+            closed.Show();
+            Press(closed, "Close");
+            Assert.True(closed.IsDisposed);
+            using var escaped = Make("SignInForm", licence, "The trial has ended.");
+            escaped.Show();
+            Call(escaped, "ProcessDialogKey", Keys.Escape);
+            Assert.True(escaped.IsDisposed);
+        });
+    }
+
+    [Fact]
+    public void A_program_found_after_a_scan_shows_below_its_group_header_and_can_be_ticked()
+    {
+        const string uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+        // Two programs as installers list themselves; the one found is not the first of its group.
+        foreach (var (key, name, file) in new[] { ("RecorderTestsA", "Recorder Tests Album", "rtalbum"), ("RecorderTestsB", "Recorder Tests Message Board", "rtboard") })
+            using (var entry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(uninstall + key))
+            {
+                entry.SetValue("DisplayName", name);
+                entry.SetValue("DisplayIcon", $@"C:\Program Files\{name}\{file}.exe,0");
+            }
+        try
+        {
+            UiThread.Run(() =>
+            {
+                using var answers = new Answers();
+                using var form = Make("ChooseForm", new RecorderSettings());
+                form.Show();
+                Application.DoEvents();
+                Press(form, "Scan installed programs");
+                Until(() => Get<StratumButton>(form, "_scan").Text == "Scan again");
+                Call(form, "Find", "tests message");
+                var list = Get<StratumList>(form, "_list");
+                Assert.Equal(1, list.ItemCount);
+                // Its header above it, its own row and tick box below the header.
+                var inner = Get<ListBox>(list, "list");
+                var row = inner.GetItemRectangle(0);
+                var tick = (System.Drawing.Rectangle)Call(list, "TickBoxOf", 0)!;
+                Assert.InRange(tick.Top, row.Top + 24, row.Bottom - tick.Height);
+                Call(inner, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, tick.X + 6, tick.Y + 6, 0));
+                Assert.Equal("Record 1 program", Get<StratumButton>(form, "_ok").Text);
+            });
+        }
+        finally
+        {
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(uninstall + "RecorderTestsA", false);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(uninstall + "RecorderTestsB", false);
+        }
+    }
 }
