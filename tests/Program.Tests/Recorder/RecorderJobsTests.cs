@@ -138,6 +138,9 @@ public sealed class RecorderJobsTests : IDisposable
         try
         {
             on.SetValue(null, true);
+            // KeepRunning reads the same key on a worker thread meanwhile; under Mono its close drops
+            // every open key of that name, which then reads as missing, so the look is made again.
+            Until(() => Run() is string);
             Assert.EndsWith("\" --tray", (string)Run()!);
             on.SetValue(null, false);
             Assert.Null(Run());
