@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using InventorHost;
-using Pelvaza.TimeManagement.Recorder;
+using Program.Tests.Recorder;
 using Xunit;
 
 namespace Program.Tests.Inventor;
@@ -71,9 +71,7 @@ public sealed class AddInTests
 
         public Listener()
         {
-            // DocumentListener is internal: made by reflection, as the Recorder tests reach it.
-            var type = typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder.DocumentListener", true)!;
-            _listener = (IDisposable)Activator.CreateInstance(type, new InOrder(), (Action<int, string>)((pid, path) => _told.Add((pid, path))))!;
+            _listener = RecorderTests.Listener(new InOrder(), (pid, path) => _told.Add((pid, path)));
             Thread.Sleep(300);
         }
 

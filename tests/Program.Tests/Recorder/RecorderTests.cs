@@ -50,7 +50,7 @@ public sealed class RecorderTests : IDisposable
     }
 
     /// <summary>The Recorder's document pipe listener (internal), as the tray starts it.</summary>
-    private static IDisposable Listener(SynchronizationContext ui, Action<int, string> told)
+    internal static IDisposable Listener(SynchronizationContext ui, Action<int, string> told)
         => (IDisposable)Activator.CreateInstance(typeof(Pelvaza.TimeManagement.Recorder.Recorder).Assembly.GetType("Pelvaza.TimeManagement.Recorder.DocumentListener", true)!, ui, told)!;
 
     /// <summary>The UI thread's messages for a while, so the recorder's timer ticks.</summary>
