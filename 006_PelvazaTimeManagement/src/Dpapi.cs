@@ -40,11 +40,14 @@ public static class Dpapi
         {
             // Off Windows, the framework's data protection for the current user (Mono keeps a per-user
             // key); a refusal reads as crypt32's does, a Win32Exception, which ServerLink expects.
+            // Mono makes that key on first use without a lock, so two first calls at once would make
+            // two keys and one token would not read back: one call at a time.
             try
             {
-                return protect
-                    ? System.Security.Cryptography.ProtectedData.Protect(data, null, System.Security.Cryptography.DataProtectionScope.CurrentUser)
-                    : System.Security.Cryptography.ProtectedData.Unprotect(data, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                lock (typeof(Dpapi))
+                    return protect
+                        ? System.Security.Cryptography.ProtectedData.Protect(data, null, System.Security.Cryptography.DataProtectionScope.CurrentUser)
+                        : System.Security.Cryptography.ProtectedData.Unprotect(data, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {

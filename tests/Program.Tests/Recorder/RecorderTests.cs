@@ -9,6 +9,10 @@ using Xunit;
 
 namespace Program.Tests.Recorder;
 
+/// <summary>One document pipe, and the X server's one input focus, which a window another test shows would take: alone.</summary>
+[CollectionDefinition("DocumentPipe", DisableParallelization = true)]
+public sealed class DocumentPipeCollection { }
+
 /// <summary>
 /// The real Recorder under Xvfb, behind the licence check as "--shot" makes it: X windows in front
 /// (xmessage, given the focus with xdotool), the idle time of the X server, lines on the document pipe.
