@@ -373,8 +373,8 @@ public partial class StratumSheetView
 		menu.Show(this, at);
 	}
 
-	// The right-click menu on a picture. Reset Size moves the picture to where
-	// it already is, at the size it already has.
+	// The right-click menu on a picture. Reset Size keeps the picture where it
+	// is and gives it back its drawing's own size in pixels.
 	private void ShowPictureMenu(Worksheet s, SheetPicture picture, Point at)
 	{
 		_pictureName = picture.Name;

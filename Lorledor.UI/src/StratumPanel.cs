@@ -215,6 +215,22 @@ public class StratumPanel : Panel
     }
 
     /// <summary>
+    /// A panel folded before it was shown read all its children as hidden then, so they are
+    /// gathered up now that it shows.
+    /// </summary>
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        if (!collapsed || !Visible) return;
+        foreach (Control child in Controls)
+            if (child.Visible)
+            {
+                hiddenChildren.Add(child);
+                child.Visible = false;
+            }
+    }
+
+    /// <summary>
     /// Empty when the strip is off, so the mouse handlers never hit it.
     /// </summary>
     internal Rectangle Strip =>

@@ -202,7 +202,7 @@ public partial class StratumPdf : Control
 	/// caller go on. The caption falls back to the product name when there is no form or its title
 	/// is empty.
 	/// </summary>
-	internal bool MayReplaceDocument() => !IsModified || StratumMessageBox.Show(FindForm(), "This document has unsaved changes. Save them before opening another document?", FindForm()?.Text is {Length: > 0} t ? t : Application.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
+	internal bool MayReplaceDocument() => !IsModified || StratumMessageBox.Show(FindForm(), "This document has unsaved changes. Discard them and open another document?", FindForm()?.Text is {Length: > 0} t ? t : Application.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
 
 	private string? OutputFile(string filter, string extension, string title)
 	{

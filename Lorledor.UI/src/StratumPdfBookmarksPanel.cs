@@ -163,8 +163,8 @@ public class StratumPdfBookmarksPanel : StratumPdfPanelBase
         Item("Add Entry", "add", bar.Add);
         Item("Add Child", "child", bar.Child);
         menu.Items.Add(new ToolStripSeparator());
-        Item("Duplicate", "rename", bar.Rename, "Ctrl+D");
-        Item("Delete Entry", "del", bar.Del, "Delete Entry");
+        Item("Duplicate", "setdest", bar.Setdest, "Ctrl+D");
+        Item("Delete Entry", "del", bar.Del, "Del");
         menu.Items.Add(new ToolStripSeparator());
         Item("Move Up", "up", bar.Up);
         Item("Move Down", "down", bar.Down);

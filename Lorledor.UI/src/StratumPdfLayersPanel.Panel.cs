@@ -421,12 +421,12 @@ public partial class StratumPdfLayersPanel : StratumPdfPanelBase
     {
         if (model.Props is null) return;
 
-        // ToDictionary throws if two rows in any sections share a label. Controls whose label is
-        // no longer present keep their old tag.
-        var j = model.Props.Sections.SelectMany(s => s.Rows).ToDictionary(r => r.Label);
+        // The content is unchanged, so the tagged editors stand in the rows' order, one per row,
+        // even where two sections share a label.
+        using var j = model.Props.Sections.SelectMany(s => s.Rows).GetEnumerator();
 
         foreach (Control c in propsPanel.Controls)
-            if (c.Tag is LayerPropRow r && j.TryGetValue(r.Label, out var r2)) c.Tag = r2;
+            if (c.Tag is LayerPropRow && j.MoveNext()) c.Tag = j.Current;
     }
 
     // ---- within ------------------------------------------------------------

@@ -48,7 +48,7 @@ namespace Lorledor.UI
             new Dictionary<string, (Color, Color)>
             {
                 ["ink"        ] = (Color.FromArgb( 59,  68,  80), Color.FromArgb(213, 218, 225)),
-                ["paper"      ] = (Color.FromArgb( 59,  68,  80), Color.FromArgb( 42,  48,  56)),
+                ["paper"      ] = (Color.FromArgb(255, 255, 255), Color.FromArgb( 42,  48,  56)),
                 ["surface"    ] = (Color.FromArgb(255, 255, 255), Color.FromArgb(242, 244, 247)),
                 ["muted"      ] = (Color.FromArgb(138, 147, 159), Color.FromArgb(156, 164, 175)),
                 ["line"       ] = (Color.FromArgb(201, 206, 214), Color.FromArgb(107, 115, 126)),

@@ -669,8 +669,13 @@ public partial class StratumGrid : Control
         {
             var values = ((DateLeaf)leaf.Tag!).Values;
             // The current filter carries the date half here; the period items below carry the other.
-            leaf.Checked = current == null || current.Kind != GridFilterKind.AnyOf || values.Any(v =>
-                current.Values.Any(w => GridDataView.CompareValues(w, v) == 0));
+            leaf.Checked = current?.Kind switch
+            {
+                GridFilterKind.AnyOf => values.Any(v => current.Values.Any(w => GridDataView.CompareValues(w, v) == 0)),
+                GridFilterKind.IsEmpty => values.Any(v => v == null),
+                GridFilterKind.IsNotEmpty => values.Any(v => v != null),
+                _ => true,
+            };
         }
         Settle(all);
         settling = false;
@@ -736,7 +741,7 @@ public partial class StratumGrid : Control
                 SetColumnFilter(column, chosen.Count == 0 || leaves.All(n => n.Checked)
                     ? null
                     : chosen.Any(v => v == null || v is DBNull)
-                        ? chosen.All(v => v == null || v is DBNull) ? GridFilter.Blanks() : GridFilter.NotBlanks()
+                        ? chosen.All(v => v == null || v is DBNull) ? GridFilter.Blanks() : GridFilter.AnyOf(chosen)
                         : GridFilter.AnyOf(chosen));
             }
             drop.Close();

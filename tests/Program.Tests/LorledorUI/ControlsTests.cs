@@ -226,4 +226,26 @@ public sealed class ControlsTests
             Assert.Same(host, files.Parent);
         });
     }
+
+    [Fact]
+    public void APanelFoldedBeforeItShows_HidesItsChildrenOnceShown_AndOpensThemAgain()
+    {
+        UiThread.Run(() =>
+        {
+            using var window = new Form { Size = new Size(400, 300) };
+            var panel = new StratumPanel { Dock = DockStyle.Left, Width = 200, Collapsible = true };
+            var child = new StratumButton { Text = "Go" };
+            var hidden = new StratumButton { Text = "Off", Visible = false };
+            panel.Controls.AddRange([child, hidden]);
+            window.Controls.Add(panel);
+            panel.Collapsed = true;
+            window.Show();
+            Assert.False(child.Visible);
+            Assert.Equal(StratumPanel.StripSize, panel.Width);
+            panel.Collapsed = false;
+            Assert.True(child.Visible);
+            Assert.False(hidden.Visible);
+            Assert.Equal(200, panel.Width);
+        });
+    }
 }

@@ -27,6 +27,16 @@ public sealed class RulesTests
     }
 
     [Fact]
+    public void AnSvgPaperClass_IsLightBehindInkInTheLightTheme_AndDarkInTheDark()
+    {
+        const string svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 16 16\"><rect class=\"paper\" x=\"0\" y=\"0\" width=\"16\" height=\"16\"/><rect class=\"ink\" x=\"6\" y=\"6\" width=\"4\" height=\"4\"/></svg>";
+        using var light = StratumSvg.Render(svg, 16);
+        using var dark = StratumSvg.Render(svg, 16, dark: true);
+        Assert.True(light.GetPixel(2, 2).GetBrightness() > light.GetPixel(8, 8).GetBrightness());
+        Assert.True(dark.GetPixel(2, 2).GetBrightness() < dark.GetPixel(8, 8).GetBrightness());
+    }
+
+    [Fact]
     public void AnSvgPathWithANumberAfterItsClose_IsRefused_NotParsedForever()
     {
         var render = Task.Run(() => StratumSvg.Render("<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 16 16\"><path d=\"M2 2 L14 2 L14 14 Z 4 4\"/></svg>", 16));

@@ -170,6 +170,46 @@ public sealed class StratumGridTests
     }
 
     [Fact]
+    public void DateFilter_KeepsTheTickedDatesWithTheBlanks_AndReopensOnABlanksFilter() => LorledorUI.UiThread.Run(() =>
+    {
+        var table = new DataTable();
+        table.Columns.Add("Name", typeof(string));
+        table.Columns.Add("Day", typeof(DateTime));
+        table.Rows.Add("a", new DateTime(2026, 1, 5));
+        table.Rows.Add("b", new DateTime(2026, 1, 6));
+        table.Rows.Add("c", DBNull.Value);
+        using var form = new Form { ClientSize = new Size(500, 300) };
+        var grid = new Grid { Dock = DockStyle.Fill, DataSource = table };
+        form.Controls.Add(grid);
+        form.Show();
+
+        // The funnel's drop-down, as the header opens it; its tree is found among the open windows.
+        (TreeView Tree, Button Ok) Open()
+        {
+            typeof(StratumGrid).GetMethod("ShowDateFilter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(grid, [grid.Columns["Day"]!, new Rectangle(0, 0, 80, 20), true]);
+            var windows = (System.Collections.Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd")!
+                .GetField("windows", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+            var tree = windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<TreeView>().Single(t => !t.IsDisposed && t.Visible);
+            return (tree, tree.Parent!.Controls.OfType<Button>().First(b => b.Text == "OK"));
+        }
+        IEnumerable<TreeNode> Leaves(TreeNode n) => n.Nodes.Count == 0 ? [n] : n.Nodes.Cast<TreeNode>().SelectMany(Leaves);
+
+        var (tree, ok) = Open();
+        Leaves(tree.Nodes[0]).Single(n => n.Text.StartsWith("6")).Checked = false;
+        ok.PerformClick();
+        Application.DoEvents();
+        Assert.Equal(["a", "c"], Names(grid));
+
+        grid.SetColumnFilter(grid.Columns["Day"]!, GridFilter.Blanks());
+        (tree, ok) = Open();
+        Assert.Equal(["(Blanks)"], Leaves(tree.Nodes[0]).Where(n => n.Checked).Select(n => n.Text));
+        ok.PerformClick();
+        Application.DoEvents();
+        Assert.Equal(["c"], Names(grid));
+    });
+
+    [Fact]
     public void ExportTable_HoldsTheVisibleColumnsInOrder_WithValueAndShownText()
     {
         var grid = NewGrid();

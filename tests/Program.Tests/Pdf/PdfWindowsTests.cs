@@ -108,6 +108,28 @@ public sealed class PdfWindowsTests
     }
 
     [Fact]
+    public void LayerProperties_WithOneLabelInTwoSections_KeepEachEditorOnItsOwnRow()
+    {
+        UiThread.Run(() =>
+        {
+            using var panel = new StratumPdfLayersPanel();
+            var model = typeof(StratumPdfLayersPanel).GetField("model", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var build = typeof(StratumPdfLayersPanel).GetMethod("BuildProps", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            // The viewer's pane as it reads it: a text row named Colour in each of two sections.
+            object Pane(string fill, string line) => JsonSerializer.Deserialize(
+                $$$"""{"Props":{"Sections":[{"Title":"Fill","Rows":[{"Label":"Colour","Kind":"","Action":"{{{fill}}}"}]},{"Title":"Line","Rows":[{"Label":"Colour","Kind":"","Action":"{{{line}}}"}]}]}}""",
+                model.FieldType)!;
+            model.SetValue(panel, Pane("fill", "line"));
+            build.Invoke(panel, null);
+            // The same rows again with new actions keep the editors and point them at the new rows.
+            model.SetValue(panel, Pane("fill2", "line2"));
+            build.Invoke(panel, null);
+            var editors = Descendants(panel).OfType<StratumTextBox>().Where(t => t.Tag != null);
+            Assert.Equal(["fill2", "line2"], editors.Select(t => (string)t.Tag!.GetType().GetProperty("Action")!.GetValue(t.Tag)!));
+        });
+    }
+
+    [Fact]
     public void ACompareWindowOpens_AndItsPairMeetsTheMissingRuntime()
     {
         UiThread.Run(() =>
@@ -185,4 +207,7 @@ public sealed class PdfWindowsTests
         Assert.True(summary.RootElement.TryGetProperty("error", out _));
         Assert.False(summary.RootElement.TryGetProperty("summary", out _));
     }
+
+    private static IEnumerable<Control> Descendants(Control control) =>
+        control.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 }
