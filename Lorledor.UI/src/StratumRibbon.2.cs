@@ -119,7 +119,7 @@ public class StratumRibbon : Control
                 if (item.Large)
                 {
                     if (column > 0) { x += columnW + 2; column = 0; columnW = 0; }
-                    int w = Math.Max(48, (item.Bold ? LargeLines(g, item.Text, BoldFont).Max(l => TextRenderer.MeasureText(g, l, BoldFont).Width) : LargeTextWidth(g, item.Text)) + 12);
+                    int w = Math.Max(48, LargeTextWidth(g, item.Text, item.Bold ? BoldFont : Font) + 12);
                     items.Add((item, new Rectangle(x, top, w, LargeHeight)));
                     x += w + 2;
                 }
@@ -142,15 +142,15 @@ public class StratumRibbon : Control
     }
 
     // Large text wraps to two lines at the space nearest the middle.
-    private int LargeTextWidth(Graphics g, string text)
+    private int LargeTextWidth(Graphics g, string text, Font font)
     {
         var parts = text.Split(' ');
-        if (parts.Length < 2) return TextRenderer.MeasureText(g, text, Font).Width;
+        if (parts.Length < 2) return TextRenderer.MeasureText(g, text, font).Width;
         int best = int.MaxValue;
         for (int cut = 1; cut < parts.Length; cut++)
         {
-            int a = TextRenderer.MeasureText(g, string.Join(' ', parts[..cut]), Font).Width;
-            int b = TextRenderer.MeasureText(g, string.Join(' ', parts[cut..]), Font).Width;
+            int a = TextRenderer.MeasureText(g, string.Join(' ', parts[..cut]), font).Width;
+            int b = TextRenderer.MeasureText(g, string.Join(' ', parts[cut..]), font).Width;
             best = Math.Min(best, Math.Max(a, b));
         }
         return best;

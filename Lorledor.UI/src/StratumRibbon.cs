@@ -1110,7 +1110,7 @@ namespace Lorledor.UI {
         /// the drop arrow drawn after its second line.
         /// </summary>
         int LargeWidth(Graphics g, StratumRibbonItem item) =>
-            Math.Max(48, (item.Bold ? SplitTwoLines(g, item.Text, BoldFont).Max(l => TextRenderer.MeasureText(g, l, BoldFont).Width) : TwoLineWidth(g, item.Text))
+            Math.Max(48, TwoLineWidth(g, item.Text, item.Bold ? BoldFont : Font)
                          + 12 + (item is StratumRibbonButton { DropDown: not null } && item.Text.Contains(' ') ? 16 : 0));
 
         int FoldedWidth(Graphics g, StratumRibbonGroup group) =>
@@ -1168,16 +1168,16 @@ namespace Lorledor.UI {
         }
 
         /// <summary>The width of a caption broken over two lines at its best word break.</summary>
-        int TwoLineWidth(Graphics g, string text) {
+        int TwoLineWidth(Graphics g, string text, Font font) {
             // The break is chosen to make the wider of the two lines as narrow as possible. This
             // must split the same way as SplitTwoLines, or large items would be sized for one
             // break and drawn with another.
             string[] words = text.Split(' ');
-            if (words.Length < 2) return TextRenderer.MeasureText(g, text, Font).Width;
+            if (words.Length < 2) return TextRenderer.MeasureText(g, text, font).Width;
             int best = int.MaxValue;
             for (int i = 1; i < words.Length; i++) {
-                int left = TextRenderer.MeasureText(g, string.Join(' ', words[..i]), Font).Width;
-                int right = TextRenderer.MeasureText(g, string.Join(' ', words[i..]), Font).Width;
+                int left = TextRenderer.MeasureText(g, string.Join(' ', words[..i]), font).Width;
+                int right = TextRenderer.MeasureText(g, string.Join(' ', words[i..]), font).Width;
                 best = Math.Min(best, Math.Max(left, right));
             }
             return best;
