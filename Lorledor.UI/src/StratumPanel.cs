@@ -126,12 +126,7 @@ public class StratumPanel : Panel
                 // This must be read before the resize below; read afterwards it would always be
                 // StripSize.
                 expandedSize = FoldsWidth ? Width : Height;
-                foreach (Control child in Controls)
-                    if (child.Visible)
-                    {
-                        hiddenChildren.Add(child);
-                        child.Visible = false;
-                    }
+                GatherVisibleChildren();
             }
 
             // Marks the resize as the panel's own, so SetBoundsCore lets it through.
@@ -221,7 +216,14 @@ public class StratumPanel : Panel
     protected override void OnVisibleChanged(EventArgs e)
     {
         base.OnVisibleChanged(e);
-        if (!collapsed || !Visible) return;
+        if (collapsed && Visible) GatherVisibleChildren();
+    }
+
+    /// <summary>
+    /// Hides the children that show and keeps them, so opening shows them again.
+    /// </summary>
+    private void GatherVisibleChildren()
+    {
         foreach (Control child in Controls)
             if (child.Visible)
             {
