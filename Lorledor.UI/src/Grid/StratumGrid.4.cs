@@ -217,15 +217,7 @@ public partial class StratumGrid
         if (row >= 0)
         {
             // The commit can re-sort or regroup rows, so the row is found again by its record.
-            row = -1;
-            for (int i = 0; i < RowCount; i++)
-            {
-                if (!IsGroupRow(i) && View.Rows[i].SourceIndex == source)
-                {
-                    row = i;
-                    break;
-                }
-            }
+            row = RowOfSource(source);
             if (row < 0)
             {
                 Focus();
@@ -284,16 +276,26 @@ public partial class StratumGrid
             // the record is filtered out.
             int source = View.Rows[row].SourceIndex;
             View.Refresh();
-            for (int i = 0; i < RowCount; i++)
+            int moved = RowOfSource(source);
+            if (moved >= 0)
             {
-                if (!IsGroupRow(i) && View.Rows[i].SourceIndex == source)
-                {
-                    FocusedRowHandle = i;
-                    break;
-                }
+                FocusedRowHandle = moved;
             }
         }
         Invalidate();
+    }
+
+    /// <summary>The display row that shows the record at <paramref name="source"/>, or -1 when none does.</summary>
+    private int RowOfSource(int source)
+    {
+        for (int i = 0; i < RowCount; i++)
+        {
+            if (!IsGroupRow(i) && View.Rows[i].SourceIndex == source)
+            {
+                return i;
+            }
+        }
+        return -1;
     }
 
     private void ShowCellError(int row, StratumGridColumn column, string message)
