@@ -1,5 +1,5 @@
 /*
- * A plain stand-in for the Windows DLLs that Lorledor.UI (Lorledor.UI) calls: user32, gdi32, kernel32,
+ * A plain stand-in for the Windows DLLs that Lorledor.UI calls: user32, gdi32, kernel32,
  * dwmapi and uxtheme. Under Mono on Linux the windows are Mono's own X11 windows, with no Win32
  * window manager, device contexts, layered windows or Desktop Window Manager behind them, and
  * Mono lacks these exports (EntryPointNotFoundException / DllNotFoundException on the controls'
